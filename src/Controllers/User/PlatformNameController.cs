@@ -10,13 +10,14 @@ namespace SubdomainPlatform.Controllers.User
     {
         private readonly HttpClient _httpClient;
         private readonly string _openAiApiKey;
-        private readonly string _openAiApiUrl = "https://api.openai.com/v1/chat/completions";
+        private readonly string _openAiApiUrl;
         private readonly IOpenAIFailureNotificationService _openAIFailureNotification;
 
         public PlatformNameController(HttpClient httpClient, IConfiguration configuration, IOpenAIFailureNotificationService openAIFailureNotification)
         {
             _httpClient = httpClient;
             _openAiApiKey = configuration["OpenAI:ApiKey"];
+            _openAiApiUrl = configuration["OpenAI:ChatCompletionsUrl"];
             _openAIFailureNotification = openAIFailureNotification;
         }
 

@@ -13,12 +13,13 @@ namespace SubdomainPlatform.Controllers.User
         private readonly HttpClient _httpClient;
         private readonly string _openAI_API_KEY;
         private readonly IOpenAIFailureNotificationService _openAIFailureNotification;
-        private const string OPENAI_API_URL = "https://api.openai.com/v1/chat/completions";
+        private readonly string OPENAI_API_URL;
 
         public ProductRecommendationController(HttpClient httpClient, IConfiguration configuration, IOpenAIFailureNotificationService openAIFailureNotification)
         {
             _httpClient = httpClient;
             _openAI_API_KEY = configuration["OpenAI:ApiKey"];
+            OPENAI_API_URL = configuration["OpenAI:ChatCompletionsUrl"];
             _openAIFailureNotification = openAIFailureNotification;
         }
 

@@ -25,4 +25,9 @@ public interface IOpenAIFailureNotificationService
         string? httpStatusCode = null);
 
     Task NotifyOpenAISuccessAsync(string context, string summary, string? additionalInfo = null);
+
+    /// <summary>
+    /// Mails the admins, platform support and the user that a background task failed.
+    /// </summary>
+    Task SendBackgroundTaskFailureNotificationAsync(string taskType, string errorMessage, string? email, string? organizationName);
 }

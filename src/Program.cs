@@ -1,0 +1,21 @@
+using SubdomainPlatform.Services.Interfaces;
+using SubdomainPlatform.Services.User;
+
+var builder = WebApplication.CreateBuilder(args);
+
+builder.Services.AddControllersWithViews();
+builder.Services.AddDistributedMemoryCache();
+builder.Services.AddSession();
+builder.Services.AddHttpClient();
+builder.Services.AddSingleton<IOpenAIFailureNotificationService, OpenAIFailureNotificationService>();
+
+var app = builder.Build();
+
+app.UseStaticFiles();
+app.UseRouting();
+app.UseSession();
+app.MapControllerRoute(name: "default", pattern: "{controller=SubdomainForm}/{action=Step}/{id?}");
+
+app.Run();
+
+public partial class Program { }
