@@ -8,6 +8,7 @@ builder.Services.AddDistributedMemoryCache();
 builder.Services.AddSession();
 builder.Services.AddHttpClient();
 builder.Services.AddSingleton<IOpenAIFailureNotificationService, OpenAIFailureNotificationService>();
+builder.Services.AddScoped<IFormService, FormService>();
 
 var app = builder.Build();
 
