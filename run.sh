@@ -31,7 +31,7 @@ services() {
 }
 
 case "${1:-}" in
-  test) services; dotnet test tests/SubdomainPlatform.Tests ;;
+  test) services; dotnet test tests/SubdomainPlatform.Tests --nologo -v q ;;
   start) services; cd src && exec dotnet run --urls http://127.0.0.1:5000 ;;
   services) services ;;
   *) echo "usage: $0 test|start|services" >&2; exit 2 ;;
