@@ -1,3 +1,6 @@
+using Microsoft.Data.SqlClient;
+using Microsoft.EntityFrameworkCore;
+using SubdomainPlatform.Data;
 using SubdomainPlatform.Services.Interfaces;
 using SubdomainPlatform.Services.User;
 
@@ -7,6 +10,7 @@ builder.Services.AddControllersWithViews();
 builder.Services.AddDistributedMemoryCache();
 builder.Services.AddSession();
 builder.Services.AddHttpClient();
+builder.Services.AddDbContext<AppDbContext>(options => options.UseNpgsql(new SqlConnection(builder.Configuration.GetConnectionString("DefaultConnection")), contextOwnsConnection: true));
 builder.Services.AddSingleton<IOpenAIFailureNotificationService, OpenAIFailureNotificationService>();
 
 var app = builder.Build();
