@@ -12,6 +12,7 @@ builder.Services.AddSession();
 builder.Services.AddHttpClient();
 builder.Services.AddDbContext<AppDbContext>(options => options.UseNpgsql(new SqlConnection(builder.Configuration.GetConnectionString("DefaultConnection")), contextOwnsConnection: true));
 builder.Services.AddSingleton<IOpenAIFailureNotificationService, OpenAIFailureNotificationService>();
+builder.Services.AddScoped<IFormService, FormService>();
 
 var app = builder.Build();
 
