@@ -13,6 +13,8 @@ builder.Services.AddHttpClient();
 builder.Services.AddDbContext<AppDbContext>(options => options.UseNpgsql(new SqlConnection(builder.Configuration.GetConnectionString("DefaultConnection")), contextOwnsConnection: true));
 builder.Services.AddSingleton<IOpenAIFailureNotificationService, OpenAIFailureNotificationService>();
 builder.Services.AddScoped<IFormService, FormService>();
+builder.Services.AddScoped<IUserService, UserService>();
+builder.Services.AddScoped<IDomainService, DomainService>();
 
 var app = builder.Build();
 

@@ -19,8 +19,8 @@ namespace SubdomainPlatform.Services.Interfaces
         /// User sign up - creates user account
         /// </summary>
         /// <param name="userProfile">User profile information</param>
-        /// <returns>Tuple containing (UserMasterMappingId, SessionId)</returns>
-        Task<(long UserMasterMappingId, string SessionId)> UserSignUpAsync(UserProfile userProfile);
+        /// <returns>Tuple containing (UserId, Status)</returns>
+        Task<(long UserId, string Status)> UserSignUpAsync(UserProfile userProfile);
 
         /// <summary>
         /// Validate user with email and OTP

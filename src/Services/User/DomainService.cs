@@ -1,5 +1,4 @@
 using SubdomainPlatform.Models;
-using SubdomainPlatform.Models.Enums;
 using SubdomainPlatform.Data;
 using SubdomainPlatform.Services.Base;
 using SubdomainPlatform.Services.Interfaces;
@@ -361,8 +360,8 @@ namespace SubdomainPlatform.Services.User
                 var domainList = new List<string>();
                 
                 // Execute the GetDomainStepDetails stored procedure
-                using var connection = _context.Database.GetDbConnection();
-                await connection.OpenAsync();
+                var connection = _context.Database.GetDbConnection();
+                if (connection.State != System.Data.ConnectionState.Open) await connection.OpenAsync();
                 
                 Console.WriteLine("[GetAllDomainListAsync] Connection opened successfully");
                 

@@ -65,7 +65,7 @@ namespace SubdomainPlatform.Services.User
                 var objCommon = new ClsCommon(_configuration);
 
                 var ObJParameterCOl = new DataHelper.DBParameterCollection();
-                ObJParameterCOl.Add(new DataHelper.DBParameter("@Ref_Domain_ID", userProfile.Ref_Domain_ID, DbType.Int32, ParameterDirection.Input));
+                ObJParameterCOl.Add(new DataHelper.DBParameter("@Ref_Domain_ID", userProfile.Ref_Domain_ID, DbType.Int64, ParameterDirection.Input));
                 // If no user code is supplied, the email doubles as the user code, so the email
                 // must be present whenever the code is empty.
                 ObJParameterCOl.Add(new DataHelper.DBParameter("@UserCode", string.IsNullOrEmpty(userProfile.UserCode) ? userProfile.Email : userProfile.UserCode, DbType.String, ParameterDirection.Input));
