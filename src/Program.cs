@@ -1,6 +1,7 @@
 using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;
 using SubdomainPlatform.Data;
+using SubdomainPlatform.Services.Admin;
 using SubdomainPlatform.Services.Interfaces;
 using SubdomainPlatform.Services.User;
 
@@ -15,6 +16,8 @@ builder.Services.AddSingleton<IOpenAIFailureNotificationService, OpenAIFailureNo
 builder.Services.AddScoped<IFormService, FormService>();
 builder.Services.AddScoped<IUserService, UserService>();
 builder.Services.AddScoped<IDomainService, DomainService>();
+builder.Services.AddScoped<IAdminService, AdminService>();
+builder.Services.AddSingleton<IDomainProvisioningFailureNotificationService, DomainProvisioningFailureNotificationService>();
 
 var app = builder.Build();
 
