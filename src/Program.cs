@@ -1,3 +1,4 @@
+using SubdomainPlatform.Services.Admin;
 using SubdomainPlatform.Services.Interfaces;
 using SubdomainPlatform.Services.User;
 
@@ -8,6 +9,7 @@ builder.Services.AddDistributedMemoryCache();
 builder.Services.AddSession();
 builder.Services.AddHttpClient();
 builder.Services.AddSingleton<IOpenAIFailureNotificationService, OpenAIFailureNotificationService>();
+builder.Services.AddSingleton<IDynamicConfigurationService, DynamicConfigurationService>();
 
 var app = builder.Build();
 

@@ -94,11 +94,10 @@ public class VersionControlService
         try
         {
             var fileNameWithoutExt = Path.GetFileNameWithoutExtension(fileName);
-            // The pattern also matches .meta.json files, hence the filter. Ordering is by path
-            // text, so "v10" sorts before "v2".
+            // The pattern also matches .meta.json files, hence the filter.
             var versionFiles = Directory.GetFiles(_versionsDirectory, $"{fileNameWithoutExt}_v*.json")
                 .Where(f => !f.EndsWith(".meta.json"))
-                .OrderByDescending(f => f)
+                .OrderByDescending(VersionOf)
                 .ToList();
 
             var versions = new List<VersionHistoryResponse>();
@@ -268,6 +267,9 @@ public class VersionControlService
         }
     }
 
+    private static int VersionOf(string path) =>
+        int.TryParse(Path.GetFileNameWithoutExtension(path).Split('_').SkipLast(1).LastOrDefault()?.Replace("v", ""), out var n) ? n : 0;
+
     /// <summary>
     /// Clean old versions (keep last N versions)
     /// </summary>
@@ -276,17 +278,16 @@ public class VersionControlService
         try
         {
             var fileNameWithoutExt = Path.GetFileNameWithoutExtension(fileName);
-            // The list includes .meta.json files, so keepVersionCount counts files, not versions.
-            // The default of 10 keeps about five versions that have metadata. Ordering is by path
-            // text.
             var versionFiles = Directory.GetFiles(_versionsDirectory, $"{fileNameWithoutExt}_v*.json")
-                .OrderByDescending(f => f)
+                .Where(f => !f.EndsWith(".meta.json"))
+                .OrderByDescending(VersionOf)
                 .ToList();
 
             var filesToDelete = versionFiles.Skip(keepVersionCount).ToList();
             foreach (var file in filesToDelete)
             {
                 File.Delete(file);
+                File.Delete(Path.ChangeExtension(file, ".meta.json"));
             }
 
             _logger.LogInformation($"Cleaned {filesToDelete.Count} old versions for {fileName}");

@@ -72,7 +72,7 @@ namespace SubdomainPlatform.Services.User
                 var json = JsonSerializer.Serialize(requestBody);
                 var content = new StringContent(json, Encoding.UTF8, "application/json");
                 
-                var response = await httpClient.PostAsync("https://api.openai.com/v1/chat/completions", content);
+                var response = await httpClient.PostAsync(_configuration["OpenAI:ChatCompletionsUrl"], content);
                 response.EnsureSuccessStatusCode();
 
                 var responseContent = await response.Content.ReadAsStringAsync();
@@ -87,11 +87,11 @@ namespace SubdomainPlatform.Services.User
             {
                 await LogErrorAsync(ex, "Error getting AI product recommendations", new { Request = request });
                 _openAIFailureNotification.NotifyOpenAIFailureAsync(
-                    methodName: "AIRecommendationService_GetAIRecommendation",
+                    context: "AIRecommendationService_GetAIRecommendation",
                     errorMessage: ex.Message,
-                    exception: ex,
-                    httpStatus: null,
-                    responseBody: null);
+                    ex: ex,
+                    httpStatusCode: null,
+                    additionalInfo: null);
                 return new List<ProductRecommendationResponse>();
             }
         }
@@ -144,7 +144,7 @@ namespace SubdomainPlatform.Services.User
                 var json = JsonSerializer.Serialize(requestBody);
                 var content = new StringContent(json, Encoding.UTF8, "application/json");
                 
-                var response = await httpClient.PostAsync("https://api.openai.com/v1/chat/completions", content);
+                var response = await httpClient.PostAsync(_configuration["OpenAI:ChatCompletionsUrl"], content);
                 response.EnsureSuccessStatusCode();
 
                 var responseContent = await response.Content.ReadAsStringAsync();
@@ -185,11 +185,11 @@ namespace SubdomainPlatform.Services.User
             {
                 await LogErrorAsync(ex, "Error generating AI platform names", new { Request = request });
                 _openAIFailureNotification.NotifyOpenAIFailureAsync(
-                    methodName: "AIRecommendationService_GeneratePlatformNames",
+                    context: "AIRecommendationService_GeneratePlatformNames",
                     errorMessage: ex.Message,
-                    exception: ex,
-                    httpStatus: null,
-                    responseBody: null);
+                    ex: ex,
+                    httpStatusCode: null,
+                    additionalInfo: null);
                 return new PlatformNameResponse { PlatformNames = new List<string>() };
             }
         }
@@ -238,7 +238,7 @@ namespace SubdomainPlatform.Services.User
                 var json = JsonSerializer.Serialize(requestBody);
                 var content = new StringContent(json, Encoding.UTF8, "application/json");
                 
-                var response = await httpClient.PostAsync("https://api.perplexity.ai/chat/completions", content);
+                var response = await httpClient.PostAsync(_configuration["Perplexity:ChatCompletionsUrl"], content);
                 response.EnsureSuccessStatusCode();
 
                 var responseContent = await response.Content.ReadAsStringAsync();
@@ -490,7 +490,7 @@ namespace SubdomainPlatform.Services.User
                 var json = JsonSerializer.Serialize(requestBody);
                 var content = new StringContent(json, Encoding.UTF8, "application/json");
                 
-                var response = await httpClient.PostAsync("https://api.openai.com/v1/chat/completions", content);
+                var response = await httpClient.PostAsync(_configuration["OpenAI:ChatCompletionsUrl"], content);
                 response.EnsureSuccessStatusCode();
 
                 var responseContent = await response.Content.ReadAsStringAsync();
