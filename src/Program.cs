@@ -21,6 +21,8 @@ builder.Services.AddScoped<IAdminService, AdminService>();
 builder.Services.AddSingleton<IDomainProvisioningFailureNotificationService, DomainProvisioningFailureNotificationService>();
 builder.Services.AddSingleton<IDynamicConfigurationService, DynamicConfigurationService>();
 builder.Services.AddScoped<ISSOService, SSOService>();
+builder.Services.AddScoped<IAIRecommendationService, AIRecommendationService>();
+builder.Services.AddScoped<VersionControlService>();
 
 var app = builder.Build();
 

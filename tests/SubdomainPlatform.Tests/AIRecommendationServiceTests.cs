@@ -1,0 +1,75 @@
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.DependencyInjection;
+using SubdomainPlatform.Models.User;
+using SubdomainPlatform.Services.Interfaces;
+
+namespace SubdomainPlatform.Tests;
+
+// Chat calls go to the AI stand-in on 127.0.0.1:5100; the organisation site is a page served here on 127.0.0.1.
+public class AIRecommendationServiceTests : IClassFixture<WebApplicationFactory<Program>>, IAsyncLifetime
+{
+    private readonly WebApplicationFactory<Program> _factory;
+    private readonly WebApplication _site = WebApplication.Create();
+    private string _siteUrl = "";
+    public AIRecommendationServiceTests(WebApplicationFactory<Program> factory) => _factory = factory;
+
+    public async Task InitializeAsync()
+    {
+        _site.Urls.Add("http://127.0.0.1:0");
+        _site.MapGet("/", () => Results.Content("<style>h1{color:#c0392b} a{color:#c0392b} .bar{background:#c0392b} nav{background:#1e3a8a} p{color:#1e3a8a}</style><h1>Acme</h1>", "text/html"));
+        _site.MapMethods("/logo.png", new[] { "GET", "HEAD" }, () => Results.Bytes(Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8DwHwAFBQIAX8jx0gAAAABJRU5ErkJggg=="), "image/png"));
+        await _site.StartAsync();
+        _siteUrl = _site.Urls.First();
+    }
+
+    public async Task DisposeAsync() => await _site.DisposeAsync();
+
+    private IAIRecommendationService Service() => _factory.Services.CreateScope().ServiceProvider.GetRequiredService<IAIRecommendationService>();
+
+    [Fact]
+    public async Task Product_recommendation_names_a_product()
+    {
+        var products = await Service().GetAIRecommendationAsync(new ProductRecommendationRequest { OrganizationName = "Acme", Industry = "Retail", UseCases = "Employee Training", NoOfUser = 500 });
+        Assert.NotEmpty(products);
+        Assert.All(products, p => Assert.False(string.IsNullOrWhiteSpace(p.ProductName)));
+    }
+
+    [Fact]
+    public async Task Platform_names_are_single_words()
+    {
+        var names = (await Service().GeneratePlatformNamesAsync(new PlatformNameRequest { Organization = "Acme", Industry = "Retail", UseCases = new() { "Sales Training" } })).PlatformNames;
+        Assert.NotEmpty(names);
+        Assert.All(names, n => Assert.DoesNotContain(' ', n));
+        Assert.Contains(names, n => n.StartsWith("Acme"));
+    }
+
+    [Fact]
+    public async Task Communication_medium_is_among_the_listed_options()
+    {
+        var medium = await Service().GetCommunicationMediumRecommendationAsync(new CommunicationMediumRecommendationRequest { UseCases = new() { "Sales Training" }, ExpectedUserCount = "5000" });
+        var options = new[] { "Email", "SMS", "WhatsApp", "In App Notification", "Push Notification", "Desktop Notification", "MS Teams Notification" };
+        Assert.NotEqual("Fallback to default due to API error", medium.Reasoning);
+        Assert.All(medium.RecommendedMedium.Split(", "), m => Assert.Contains(m, options));
+    }
+
+    [Fact]
+    public async Task Branding_takes_the_site_colours_most_used_first()
+    {
+        var branding = await Service().GetBrandingAsync(_siteUrl);
+        Assert.Equal(("#c0392b", "#1e3a8a"), (branding.PrimaryColor, branding.SecondaryColor));
+        Assert.Matches("^#[0-9a-f]{6}$", branding.TertiaryColor);
+        Assert.NotEqual(branding.PrimaryColor, branding.TertiaryColor);
+    }
+
+    [Fact]
+    public async Task Url_and_image_checks_follow_status_and_content_type()
+    {
+        var ai = Service();
+        Assert.True(await ai.IsUrlWorkingAsync(_siteUrl));
+        Assert.False(await ai.IsUrlWorkingAsync(_siteUrl + "/missing"));
+        Assert.True(await ai.IsValidImageUrlAsync(_siteUrl + "/logo.png"));
+        Assert.False(await ai.IsValidImageUrlAsync(_siteUrl));
+    }
+}
