@@ -11,6 +11,7 @@ builder.Services.AddControllersWithViews();
 builder.Services.AddDistributedMemoryCache();
 builder.Services.AddSession();
 builder.Services.AddHttpClient();
+builder.Services.AddHttpContextAccessor();
 builder.Services.AddDbContext<AppDbContext>(options => options.UseNpgsql(new SqlConnection(builder.Configuration.GetConnectionString("DefaultConnection")), contextOwnsConnection: true));
 builder.Services.AddSingleton<IOpenAIFailureNotificationService, OpenAIFailureNotificationService>();
 builder.Services.AddScoped<IFormService, FormService>();
@@ -18,6 +19,10 @@ builder.Services.AddScoped<IUserService, UserService>();
 builder.Services.AddScoped<IDomainService, DomainService>();
 builder.Services.AddScoped<IAdminService, AdminService>();
 builder.Services.AddSingleton<IDomainProvisioningFailureNotificationService, DomainProvisioningFailureNotificationService>();
+builder.Services.AddSingleton<IDynamicConfigurationService, DynamicConfigurationService>();
+builder.Services.AddScoped<ISSOService, SSOService>();
+builder.Services.AddScoped<IAIRecommendationService, AIRecommendationService>();
+builder.Services.AddScoped<VersionControlService>();
 
 var app = builder.Build();
 
