@@ -1,3 +1,4 @@
+using SubdomainPlatform.Services.Admin;
 using SubdomainPlatform.Services.Interfaces;
 using SubdomainPlatform.Services.User;
 
@@ -9,6 +10,7 @@ builder.Services.AddSession();
 builder.Services.AddHttpClient();
 builder.Services.AddSingleton<IOpenAIFailureNotificationService, OpenAIFailureNotificationService>();
 builder.Services.AddScoped<IFormService, FormService>();
+builder.Services.AddSingleton<IDynamicConfigurationService, DynamicConfigurationService>();
 
 var app = builder.Build();
 
