@@ -5,7 +5,6 @@ using SubdomainPlatform.Services.Utilities;
 using SubdomainPlatform.Models.User;
 using System.Text.Json;
 using System.Text;
-using Rotativa.AspNetCore;
 using Microsoft.Data.SqlClient;
 using System.Data;
 
@@ -17,16 +16,9 @@ using SubdomainPlatform.Services.User;
 
 using SubdomainPlatform.Models.User;
 using System.Data;
-using System.Data.SqlClient;
 using Microsoft.Data.SqlClient;
 using System.Security.Cryptography;
 using SubdomainPlatform.Services.Utilities;
-using SixLabors.ImageSharp;
-using SixLabors.ImageSharp.PixelFormats;
-using SixLabors.ImageSharp.Processing;
-using SixLabors.ImageSharp.Drawing.Processing;
-using SixLabors.ImageSharp.Drawing;
-using SixLabors.Fonts;
 using SubdomainPlatform.Data;
 using System.Text;
 using Microsoft.Extensions.Caching.Memory;
@@ -398,7 +390,7 @@ namespace SubdomainPlatform.Controllers.User
                 if (!recommendationsAlreadyPersisted && !lowCreditsDetected)
                 {
                     Console.WriteLine("[GenerateImagesAndStoreData] Generating fresh banner images for new session");
-                    await GenerateAndSaveBannerImagesAsync(replicateService);
+                    await GenerateAndSaveBannerImages(replicateService);
                 }
                 else if (recommendationsAlreadyPersisted)
                 {

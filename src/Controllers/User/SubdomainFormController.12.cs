@@ -1,4 +1,3 @@
-using Cronos;
 using Microsoft.AspNetCore.Mvc;
 using System.Linq;
 using Microsoft.AspNetCore.Http;
@@ -16,19 +15,15 @@ using SubdomainPlatform.Services.Interfaces;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.Configuration;
 using Microsoft.EntityFrameworkCore;
-using Rotativa.AspNetCore;
-using Rotativa.AspNetCore.Options;
 using Violet.API.DataHelper;
 using System.Data;
 using Microsoft.Data.SqlClient;
-using OfficeOpenXml;
 using Microsoft.Extensions.Caching.Memory;
 using System.Text.Encodings.Web;
 using System.Text.Unicode;
 using SubdomainPlatform.Controllers.Base;
 using SubdomainPlatform.Models;
 using SubdomainPlatform.Services.Utilities;
-using SubdomainPlatform.Services.Google;
 
 namespace SubdomainPlatform.Controllers.User
 {
@@ -729,7 +724,7 @@ Return the response as a JSON array with this exact format:
                 httpClient.DefaultRequestHeaders.Clear();
                 httpClient.DefaultRequestHeaders.Add("Authorization", $"Bearer {apiKey}");
 
-                var response = await httpClient.PostAsync("https://api.openai.com/v1/chat/completions", content);
+                var response = await httpClient.PostAsync(_configuration["OpenAI:ChatCompletionsUrl"], content);
                 Console.WriteLine($"[GenerateMOOCCourseRecommendations] OpenAI API Status Code: {response.StatusCode}");
 
                 if (!response.IsSuccessStatusCode)

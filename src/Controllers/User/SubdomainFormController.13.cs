@@ -14,24 +14,16 @@ using SubdomainPlatform.Controllers.Base;
 using SubdomainPlatform.Data;
 using SubdomainPlatform.Models.User;
 using SubdomainPlatform.Models;
-using SubdomainPlatform.Services.Binding;
-using SubdomainPlatform.Services.API.Interfaces;
 using System.Net.Http;
-using SubdomainPlatform.Services.API.Services;
 using SubdomainPlatform.Services.Utilities;
 using System.Threading.Tasks;
-using SubdomainPlatform.Services.API.Helpers;
 using Microsoft.Data.SqlClient;
-using Rotativa.AspNetCore;
 using System.Text;
 using global::System.Text.Json;
 using System.Reflection;
 using Microsoft.AspNetCore.Hosting;
 using System.Net.Http.Json;
 using Microsoft.Extensions.Caching.Memory;
-using System.Drawing.Imaging;
-using SixLabors.ImageSharp;
-using SixLabors.ImageSharp.PixelFormats;
 
 
 namespace SubdomainPlatform.Controllers.User

@@ -1,4 +1,3 @@
-using Cronos;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Data.SqlClient;
 using System.Text;
@@ -116,7 +115,7 @@ Return the response as a JSON array with the exact format specified in the syste
                 httpClient.DefaultRequestHeaders.Clear();
                 httpClient.DefaultRequestHeaders.Add("Authorization", $"Bearer {apiKey}");
 
-                var response = await httpClient.PostAsync("https://api.openai.com/v1/chat/completions", content);
+                var response = await httpClient.PostAsync(_configuration["OpenAI:ChatCompletionsUrl"], content);
                 Console.WriteLine($"[GenerateMOOCCourseRecommendationsInternal] OpenAI API Status Code: {response.StatusCode}");
 
                 if (response.IsSuccessStatusCode)

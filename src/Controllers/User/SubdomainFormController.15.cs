@@ -3,28 +3,16 @@ using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Caching.Memory;
 using SubdomainPlatform.Models.User;
-using SubdomainPlatform.Models.Database;
 using SubdomainPlatform.Services;
 using SubdomainPlatform.Controllers.Base;
 using System.Linq;
-using Google.Apis.Sheets.v4;
-using Google.Apis.Auth.OAuth2;
 using System.Net.Http.Json;
 using System.Text.Json;
-using SixLabors.ImageSharp;
-using SixLabors.ImageSharp.Processing;
-using SixLabors.ImageSharp.PixelFormats;
-using LicenseContext = OfficeOpenXml.LicenseContext;
 
 namespace SubdomainPlatform.Controllers.User
 {
     public partial class SubdomainFormController : BaseController
     {
-        /// <summary>
-        /// Keys ignore case, so session ids that differ only in letter case share one entry.
-        /// </summary>
-        private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, System.Threading.CancellationTokenSource> _backgroundJobTokens 
-            = new System.Collections.Concurrent.ConcurrentDictionary<string, System.Threading.CancellationTokenSource>(StringComparer.OrdinalIgnoreCase);
 
         // Track which sessions have already reported detailed timings to avoid duplicate console noise
         private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, byte> _stepTimingsReportedSessions = new();
@@ -502,22 +490,6 @@ namespace SubdomainPlatform.Controllers.User
         }
 
         /// <summary>
-        /// Returns the first normalized part that matches and removes it from the list, so a later
-        /// call cannot claim the same part. Returns an empty string when nothing matches.
-        /// </summary>
-        private static string TakeMatchingPart(System.Predicate<string> predicate, ref RecordComponents a)
-        {
-            int num = a.normalizedParts.FindIndex(predicate);
-            if (num < 0)
-            {
-                return string.Empty;
-            }
-            string result = a.normalizedParts[num];
-            a.normalizedParts.RemoveAt(num);
-            return result;
-        }
-
-        /// <summary>
         /// Matches the field name exactly, including case. Gives "" when the step, its Fields, the
         /// field or its Value is null.
         /// </summary>
@@ -639,7 +611,7 @@ namespace SubdomainPlatform.Controllers.User
         /// Extra items keep their original text, and unused thumbnails are dropped. Null or empty
         /// items give an empty list; null thumbnails leave every item unchanged.
         /// </summary>
-        internal static List<string> ApplyThumbnails(
+        internal static List<string> EnsureEnoughImages(
             List<string> items,
             List<string>? thumbnails,
             string contentType)

@@ -14,6 +14,7 @@ using SubdomainPlatform.Models.User;
 using SubdomainPlatform.Services.Interfaces;
 using SubdomainPlatform.Services.Utilities;
 using System.Data;
+using Dapper;
 using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
@@ -33,7 +34,7 @@ namespace SubdomainPlatform.Controllers.User
     /// Handles POSTs of the multi-step onboarding form: saves the submitted step to session, starts
     /// background content jobs for certain steps, then picks the next step and the response.
     /// </summary>
-    public class SubdomainFormController : BaseController
+    public partial class SubdomainFormController : BaseController
     {
         /// <summary>
         /// Order matters: the session cache is restored and the steps loaded before any form data
@@ -302,7 +303,7 @@ namespace SubdomainPlatform.Controllers.User
                                     taskType: "MOOC Content Generation",
                                     errorMessage: $"OpenAI course content generation failed during provider selection: {ex.Message}",
                                     email: bgUserEmail,
-                                    organizationName: userOrgInfo.organizationName);
+                                    organizationName: userOrgInfo.orgName);
                                 
                                 System.Console.WriteLine($"[Background] ✓ Failure notification emails sent to admin, platform support, and user");
                             }
@@ -677,7 +678,7 @@ namespace SubdomainPlatform.Controllers.User
                                     taskType: "Virtual Classroom Content Setup",
                                     errorMessage: $"OpenAI course content setup failed: {ex.Message}",
                                     email: bgUserEmail,
-                                    organizationName: notificationUserInfoVc.organizationName);
+                                    organizationName: notificationUserInfoVc.orgName);
                                 
                                 Console.WriteLine($"[Background] ✓ Failure notification emails sent to admin, platform support, and user");
                             }

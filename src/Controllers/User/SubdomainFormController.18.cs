@@ -5,7 +5,6 @@ using System.Diagnostics;
 using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
-using Cronos;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Data.SqlClient;
@@ -17,25 +16,14 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using SubdomainPlatform.Models.User;
-using SubdomainPlatform.Models.User.ViewModels;
 using SubdomainPlatform.Services.Interfaces;
 using SubdomainPlatform.Services.Utilities;
-using SubdomainPlatform.Services.AI;
 using SubdomainPlatform.Services;
 using Violet.API.DataAccessLayer;
-using Violet.API.DataAccessLayer.BaseClasses;
-using Violet.API.DataAccessLayer.Helpers;
-using Violet.API.DataAccessLayer.Interfaces;
 using Violet.API.DataHelper;
-using Violet.API.DataHelper.API;
 using System.Collections.Concurrent;
 using System.Text.Json.Nodes;
 using SubdomainPlatform.Data;
-using SubdomainPlatform.Services.Student;
-using SubdomainPlatform.Services.Chat;
-using SubdomainPlatform.Core.Platform;
-using SubdomainPlatform.DTOs.Chat;
-using SubdomainPlatform.Core.Student;
 
 namespace SubdomainPlatform.Controllers.User
 {
@@ -108,7 +96,7 @@ namespace SubdomainPlatform.Controllers.User
             string? bgUserEmail,
             string? sessionIdForDb,
             (string? UserName, string? UserEmail, string? UserPhone, string? OrganizationName, string? OrganizationUrl, string? DomainName, string? SenderEmail, string? SupportEmail) notificationUserInfoVc,
-            IOpenAINotificationService? openAINotificationClassroom)
+            IOpenAIFailureNotificationService? openAINotificationClassroom)
         {
             var bgSessionId = sessionId;
             var bgFormData = formData;

@@ -2,13 +2,9 @@ using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Text.Json;
 using SubdomainPlatform.Controllers.Base;
-using SubdomainPlatform.Filters;
-using SubdomainPlatform.Helper;
 using SubdomainPlatform.Models.User;
 using SubdomainPlatform.Services.Interfaces;
 using SubdomainPlatform.Services.User;
-using SubdomainPlatform.Models.DTO;
-using Violet.API.DataAccessLayer.Helpers;
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -31,7 +27,7 @@ namespace SubdomainPlatform.Controllers.User
                 // The task runs outside the request, so services come from a fresh scope instead
                 // of the request's own, which may already be disposed; disposing the scope here
                 // ends every service resolved from it.
-                using var scope = _serviceScopeFactory.CreateScope();
+                using var scope = _scopeFactory.CreateScope();
                 var domainService = scope.ServiceProvider.GetRequiredService<IDomainService>();
 
                 // Fetch existing domains using stored procedure
@@ -81,7 +77,7 @@ namespace SubdomainPlatform.Controllers.User
 
                         // Without a key the AI call is skipped, but the domains fetched above stay
                         // cached for the session.
-                        if (!string.IsNullOrWhiteSpace(openAIKey))
+                        if (!string.IsNullOrWhiteSpace(_openAI_API_KEY))
                         {
                             // Ensure platform name generation uses cached domains only
                             var perfSw = Stopwatch.StartNew();
@@ -91,7 +87,7 @@ namespace SubdomainPlatform.Controllers.User
                             var platformNamesTwo = await GeneratePlatformNamesWithCachedDomainsAsync(
                                 platformRequest,
                                 domainService,
-                                openAIKey,
+                                _openAI_API_KEY,
                                 existing);
                             perfSw.Stop();
 
@@ -187,7 +183,7 @@ namespace SubdomainPlatform.Controllers.User
                 var platformNames = await GeneratePlatformNamesWithCachedDomainsAsync(
                     originalRequest,
                     domainService,
-                    openAIKey,
+                    _openAI_API_KEY,
                     cachedDomains);
                 perfSw.Stop();
 

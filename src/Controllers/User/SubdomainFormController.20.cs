@@ -1,8 +1,5 @@
 using Microsoft.AspNetCore.Mvc;
 using SubdomainPlatform.Controllers.Base;
-using SubdomainPlatform.DataAccessLayer.IDataAccessLayer.User;
-using SubdomainPlatform.DataAccessLayer.DataAccessLayer.User.Helpers;
-using SubdomainPlatform.DataAccessLayer.Repositories.Account.RepoInterface;
 using SubdomainPlatform.Models.User;
 using SubdomainPlatform.Services.User;
 using SubdomainPlatform.Services.Interfaces;
@@ -50,7 +47,7 @@ namespace SubdomainPlatform.Controllers.User
 
                 // A fresh scope is created because this runs in the background; the domain service
                 // is resolved from the scope and is disposed with it when the method exits.
-                using var scope = _serviceScopeFactory.CreateScope();
+                using var scope = _scopeFactory.CreateScope();
                 var domainService = scope.ServiceProvider.GetRequiredService<IDomainService>();
 
                 // Get or fetch existing domains (cache first)
@@ -87,12 +84,12 @@ namespace SubdomainPlatform.Controllers.User
                     .ToDictionary(x => x.StepId, x => x);
 
                 // Extract step data
-                var orgDetails = _eog.GetFormDataByStepId(formDataDict, "stp_organizationdetails");
-                var industryDetails = _eog.GetFormDataByStepId(formDataDict, "stp_industrydetails");
-                var usecasesDetails = _eog.GetFormDataByStepId(formDataDict, "stp_usecasesdetails");
-                var aiSuggestProductDetails = _eog.GetFormDataByStepId(formDataDict, "stp_aisuggestproductdetails");
-                var addFeatureDetails = _eog.GetFormDataByStepId(formDataDict, "stp_addfeaturedetails");
-                var expectedUserCountDetails = _eog.GetFormDataByStepId(formDataDict, "stp_expectedusercountdetails");
+                var orgDetails = GetFormDataByStepId(formDataDict, "stp_organizationdetails");
+                var industryDetails = GetFormDataByStepId(formDataDict, "stp_industrydetails");
+                var usecasesDetails = GetFormDataByStepId(formDataDict, "stp_usecasesdetails");
+                var aiSuggestProductDetails = GetFormDataByStepId(formDataDict, "stp_aisuggestproductdetails");
+                var addFeatureDetails = GetFormDataByStepId(formDataDict, "stp_addfeaturedetails");
+                var expectedUserCountDetails = GetFormDataByStepId(formDataDict, "stp_expectedusercountdetails");
 
                 // Extract organization
                 var organization = orgDetails?.Fields?.FirstOrDefault(f => f.Name == "Organization")?.Value ?? string.Empty;
@@ -113,11 +110,11 @@ namespace SubdomainPlatform.Controllers.User
                     Organization = organization,
                     Industry = industryDetails?.Fields?.FirstOrDefault(f => f.Name == "Industry")?.Value ?? string.Empty,
                     UseCases = usecasesDetails != null
-                        ? _eog.GetUseCasesFromFormData(usecasesDetails).Split(',').Select(s => s.Trim()).Where(s => !string.IsNullOrWhiteSpace(s)).ToList()
+                        ? GetUseCasesFromFormData(usecasesDetails).Split(',').Select(s => s.Trim()).Where(s => !string.IsNullOrWhiteSpace(s)).ToList()
                         : new List<string>(),
                     SelectedProduct = aiSuggestProductDetails?.Fields?.FirstOrDefault(f => f.Name == "selectedproduct")?.Value ?? "VioletLMS",
                     SelectedFeatures = addFeatureDetails != null
-                        ? _eog.GetSelectedFeaturesFromFormData(addFeatureDetails)
+                        ? GetSelectedFeaturesFromFormData(addFeatureDetails)
                         : new List<string>(),
                     ExpectedUserCount = expectedUserCountDetails?.Fields != null
                         ? (int.TryParse(expectedUserCountDetails.Fields.FirstOrDefault(f => f.Name == "ExpectedUserCount")?.Value, out var userCount) ? userCount : 1000)
@@ -133,10 +130,10 @@ namespace SubdomainPlatform.Controllers.User
                 var stopwatch = System.Diagnostics.Stopwatch.StartNew();
 
                 // Generate platform names against the known domains
-                var platformNameResponse = await _eog.GeneratePlatformNamesWithCachedDomainsAsync(
+                var platformNameResponse = await GeneratePlatformNamesWithCachedDomainsAsync(
                     platformNameRequest,
                     domainService,
-                    _openAIKey,
+                    _openAI_API_KEY,
                     domainsCache);
 
                 stopwatch.Stop();
@@ -164,16 +161,16 @@ namespace SubdomainPlatform.Controllers.User
 
                 // Every failure other than cancellation is reported through the OpenAI failure
                 // notice, including errors from the domain fetch or form parsing.
-                _eog.NotifyOpenAIFailureFromBackground(
+                NotifyOpenAIFailureFromBackground(
                     "PlatformNameBackgroundJob",
                     ex.Message,
                     ex);
             }
             finally
             {
-                // The job is ended with the session id from _eog.GetCacheSessionId(), not the
+                // The job is ended with the session id from sessionId, not the
                 // sessionId parameter, so the end call matches only when the two values agree.
-                PlatformNameCache.EndPlatformNameJob(_eog.GetCacheSessionId(), jobToken);
+                PlatformNameCache.EndPlatformNameJob(sessionId, jobToken);
                 CancelBackgroundJobToken(jobToken, "Platform name background task completed");
             }
         }

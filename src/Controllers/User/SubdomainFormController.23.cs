@@ -6,9 +6,7 @@ using SubdomainPlatform.Models.User;
 using SubdomainPlatform.Services.User;
 using SubdomainPlatform.Services.Utilities;
 using SubdomainPlatform.Services.Admin;
-using SubdomainPlatform.Controllers.Admin;
 using SubdomainPlatform.Controllers.Base;
-using SubdomainPlatform.Filters;
 using SubdomainPlatform.Helpers;
 using System.Text;
 using System.Net.Http;
@@ -132,7 +130,7 @@ namespace SubdomainPlatform.Controllers.User
                     // A null or whitespace result means every retry failed without throwing, and
                     // it is handled the same as a caught exception: the placeholder branch runs
                     // below.
-                    banner1ImageUrl = await GenerateBannerImageWithRetry(replicateService, organizationName, bannerTitle, bannerPrompt1, maxRetries: 3);
+                    banner1ImageUrl = await GenerateBannerImageWithRetry(replicateService, organizationName, bannerTitle, bannerPrompt1, maxAttempts: 3);
                     if (!string.IsNullOrWhiteSpace(banner1ImageUrl))
                     {
                         Console.WriteLine($"[GenerateAndSaveBannerImages] Banner-1 generated: {banner1ImageUrl}");
@@ -163,7 +161,7 @@ namespace SubdomainPlatform.Controllers.User
                 // still saved.
                 try
                 {
-                    banner2ImageUrl = await GenerateBannerImageWithRetry(replicateService, organizationName, bannerTitle, bannerPrompt2, maxRetries: 3);
+                    banner2ImageUrl = await GenerateBannerImageWithRetry(replicateService, organizationName, bannerTitle, bannerPrompt2, maxAttempts: 3);
                     if (!string.IsNullOrWhiteSpace(banner2ImageUrl))
                     {
                         Console.WriteLine($"[GenerateAndSaveBannerImages] Banner-2 generated: {banner2ImageUrl}");

@@ -13,31 +13,19 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using SubdomainPlatform.Controllers.Base;
 using SubdomainPlatform.Data;
-using SubdomainPlatform.Data.DataAccessLayer.User;
 using SubdomainPlatform.Models.Admin;
-using SubdomainPlatform.Models.SuperAdmin;
 using SubdomainPlatform.Models.User;
-using SubdomainPlatform.Services.Identity;
 using SubdomainPlatform.Services.Interfaces;
 using System.Text;
 using System.Text.Json;
 using System.Net.Http;
-using Cronos;
-using Google.Apis.Auth.OAuth2;
-using Google.Apis.Sheets.v4;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
-using OfficeOpenXml;
-using SixLabors.ImageSharp;
-using SixLabors.ImageSharp.Processing;
-using SixLabors.ImageSharp.Formats.Png;
 using SubdomainPlatform.Services;
-using SubdomainPlatform.Services.Pdf;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Metadata;
 using Microsoft.EntityFrameworkCore.Storage;
-using Rotativa.AspNetCore;
 
 namespace SubdomainPlatform.Controllers.User
 {
@@ -206,7 +194,7 @@ Return the response in the specified JSON format with exactly 50 unique platform
                 httpClient.DefaultRequestHeaders.Add("Authorization", $"Bearer {_openAI_API_KEY}");
                 // Any network error or timeout within the 120-second limit throws and is caught by
                 // the outer handler, which returns the default names.
-                var response = await httpClient.PostAsync("https://api.openai.com/v1/chat/completions", content);
+                var response = await httpClient.PostAsync(_configuration["OpenAI:ChatCompletionsUrl"], content);
 
                 // Debug: Log the API response
                 Console.WriteLine($"DEBUG - Platform Name - OpenAI API Status Code: {response.StatusCode}");

@@ -7,7 +7,6 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Linq;
-using OfficeOpenXml;
 using SubdomainPlatform.Controllers.Base;
 
 namespace SubdomainPlatform.Controllers.User
@@ -19,7 +18,7 @@ namespace SubdomainPlatform.Controllers.User
         /// This method is used for pre-loading platform names after the form loads.
         /// Excludes existing domains from generated names based on provided cached domains or database check.
         /// </summary>
-        private async Task<PlatformNameResponse> GeneratePlatformNamesWithCachedDomainsAsync(PlatformNameRequest request, List<string>? cachedDomains, IDomainService domainService, string openAIKey)
+        private async Task<PlatformNameResponse> GeneratePlatformNamesWithCachedDomainsAsync(PlatformNameRequest request, IDomainService domainService, string openAIKey, List<string>? cachedDomains)
         {
             try
             {
@@ -139,7 +138,7 @@ Return the response in the specified JSON format with exactly 50 unique platform
                 httpClient.DefaultRequestHeaders.Clear();
                 httpClient.DefaultRequestHeaders.Add("Authorization", $"Bearer {openAIKey}");
 
-                var response = await httpClient.PostAsync("https://api.openai.com/v1/chat/completions", content);
+                var response = await httpClient.PostAsync(_configuration["OpenAI:ChatCompletionsUrl"], content);
 
                 Console.WriteLine($"DEBUG - Platform Name (Background) - OpenAI API Status Code: {response.StatusCode}");
 

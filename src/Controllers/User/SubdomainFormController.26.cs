@@ -440,7 +440,7 @@ Return ONLY the JSON array with the keys 'Library', 'Course', 'LP', 'Assessment'
                 client.DefaultRequestHeaders.Clear();
                 client.DefaultRequestHeaders.Add("Authorization", $"Bearer {_openAI_API_KEY}");
 
-                HttpResponseMessage response = await client.PostAsync("https://api.openai.com/v1/chat/completions", content);
+                HttpResponseMessage response = await client.PostAsync(_configuration["OpenAI:ChatCompletionsUrl"], content);
                 
                 Console.WriteLine($"DEBUG - OpenAI API Status Code: {response.StatusCode}");
                 

@@ -1,6 +1,5 @@
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Caching.Memory;
-using SubdomainPlatform.Controllers.Admin;
 using System.ComponentModel.DataAnnotations;
 using SubdomainPlatform.Controllers.Base;
 using SubdomainPlatform.Models.User;
@@ -17,7 +16,7 @@ namespace SubdomainPlatform.Controllers.User
     /// recommendations, plus session hydration of manual selections and platform names between
     /// steps.
     /// </summary>
-    public class SubdomainFormController : BaseController
+    public partial class SubdomainFormController : BaseController
     {
         /// <summary>
         /// Ask OpenAI directly which product (VioletLMS or VioletLXP) fits the organization.
@@ -63,7 +62,7 @@ namespace SubdomainPlatform.Controllers.User
                     httpClient.DefaultRequestHeaders.Clear();
                     httpClient.DefaultRequestHeaders.Add("Authorization", $"Bearer {_openAI_API_KEY}");
 
-                    var response = await httpClient.PostAsync("https://api.openai.com/v1/chat/completions", content);
+                    var response = await httpClient.PostAsync(_configuration["OpenAI:ChatCompletionsUrl"], content);
                     Console.WriteLine($"DEBUG - Direct AI - OpenAI API Status Code: {response.StatusCode}");
 
                     if (!response.IsSuccessStatusCode)

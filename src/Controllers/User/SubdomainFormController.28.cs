@@ -5,7 +5,6 @@ using System.Linq;
 using System.Net.Mail;
 using System.Text.Json;
 using SubdomainPlatform.Controllers.Base;
-using Google.Apis.Auth;
 using Microsoft.AspNetCore.Http;
 
 namespace SubdomainPlatform.Controllers.User
@@ -16,7 +15,7 @@ namespace SubdomainPlatform.Controllers.User
         /// Stores the recommended product names in session under "AIRecommendedProducts" as a JSON
         /// array of strings; every path ends with that key set, and exceptions are not rethrown.
         /// </summary>
-        private async Task GetAIRecommendationFromFormData(Dictionary<string, DynamicStepModel> formData, bool hasCurrentLMS, DynamicStepModel model)
+        private async Task HandleProductRecommendationTransitionAsync(Dictionary<string, DynamicStepModel> formData, bool hasCurrentLMS, DynamicStepModel model = null)
         {
             try
             {
@@ -36,7 +35,7 @@ namespace SubdomainPlatform.Controllers.User
 
                 _logger?.LogDebug($"Calling OpenAI API for product recommendations");
 
-                var aiResponse = await GetAIRecommendation(request);
+                var aiResponse = await GetDirectAIProductRecommendations(request);
 
                 var recommendedProductNames = aiResponse.Select(r => r.ProductName).ToList();
 

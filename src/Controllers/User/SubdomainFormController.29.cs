@@ -1,16 +1,11 @@
 using Microsoft.AspNetCore.Mvc;
 using SubdomainPlatform.Models.User;
 using System.Text.Json;
-using Google.Apis.Auth.OAuth2;
-using Google.Apis.Sheets.v4;
-using Google.Apis.Sheets.v4.Data;
 using Violet.API.DataHelper;
 using Violet.API.DataAccessLayer;
 using System.Diagnostics;
 using SubdomainPlatform.Controllers.Base;
 using SubdomainPlatform.Services;
-using Cronos;
-using Violet.API.Controllers;
 
 namespace SubdomainPlatform.Controllers.User
 {
@@ -117,7 +112,7 @@ namespace SubdomainPlatform.Controllers.User
                     {
                         Console.WriteLine($"[BRANDING] Secondary color is white (#ffffff), generating contrasting color for primary: {branding.PrimaryColor}");
                         // Generate a contrasting color based on primary color
-                        finalSecondaryColor = GenerateContrastingColor(branding.PrimaryColor);
+                        finalSecondaryColor = DeriveLessContrastSecondary(branding.PrimaryColor);
                         Console.WriteLine($"[BRANDING] Generated contrasting secondary color: {finalSecondaryColor}");
                     }
                     
@@ -180,7 +175,7 @@ namespace SubdomainPlatform.Controllers.User
 
                         // Remove white-ish colors
                         var nonWhiteColors = normalizedPalette
-                            .Where(c => !IsWhiteOrOffWhite(c))
+                            .Where(c => !IsWhiteishOrNearWhite(c))
                             .ToList();
 
                         // If every colour is white-ish, the first one is kept anyway. This means

@@ -1,12 +1,9 @@
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Data.SqlClient;
-using SixLabors.ImageSharp;
-using SixLabors.ImageSharp.Processing;
 using System.Collections.Concurrent;
 using SubdomainPlatform.Controllers.Base;
 using SubdomainPlatform.Models;
-using SubdomainPlatform.Models.DatabaseModels;
 using SubdomainPlatform.Models.User;
 using SubdomainPlatform.Services;
 using System;

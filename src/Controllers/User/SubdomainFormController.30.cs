@@ -63,7 +63,7 @@ namespace SubdomainPlatform.Controllers.User
                     // The stopwatch covers only the awaited AI call, not building the request or
                     // writing the session.
                     var aiTimer = Stopwatch.StartNew();
-                    var recommendations = await GetAIRecommendation(recommendationRequest);
+                    var recommendations = await GetDirectAIProductRecommendations(recommendationRequest);
                     aiTimer.Stop();
 
                     Console.WriteLine($"[AI_TIMER] HandleStep8 (product recommendations) {aiTimer.ElapsedMilliseconds} ms");

@@ -14,9 +14,7 @@ using Microsoft.Extensions.Logging;
 using Violet.API.DataAccessLayer;
 using Violet.API.DataHelper;
 using SubdomainPlatform.Models;
-using SubdomainPlatform.Services.DataAccessServices;
 using SubdomainPlatform.Models.User;
-using SubdomainPlatform.Services.Repositories;
 using SubdomainPlatform.Data;
 using Microsoft.AspNetCore.StaticFiles;
 using System.Data;
@@ -333,28 +331,6 @@ namespace SubdomainPlatform.Controllers.User
             return Json(new { success = true });
         }
 
-        [HttpGet]
-        public async Task<IActionResult> GetDomainNameByStepId(string stepId)
-        {
-            return await HandleExceptionAsync(async () =>
-            {
-                const string query = @"
-                    SELECT TOP 1 DomainUrl
-                    FROM API.EmailAddress 
-                    WHERE ref_step_id = @StepId";
-
-                using var connection = _context.Database.GetDbConnection();
-                await connection.OpenAsync();
-
-                using var command = connection.CreateCommand();
-                command.CommandText = query;
-                command.Parameters.Add(new SqlParameter("@StepId", SqlDbType.Int) { Value = stepId });
-
-                var result = await command.ExecuteScalarAsync();
-                return Json(new { domainName = result?.ToString() });
-            }, "GetDomainNameByStepId");
-        }
-
         // AJAX endpoint for frontend to check if email is already registered
         [HttpGet]
         public async Task<IActionResult> CheckEmailRegistration(string email)
@@ -370,33 +346,6 @@ namespace SubdomainPlatform.Controllers.User
             {
                 Console.WriteLine($"Error checking email registration: {ex.Message}");
                 return Json(new { success = false, message = "An error occurred while checking the email." });
-            }
-        }
-
-        // Central method to fetch email and check registration with proper error handling
-        private async Task<bool> CheckIfUserAlreadyRegistered(string email)
-        {
-            try
-            {
-                using (var connection = _context.Database.GetDbConnection())
-                {
-                    await connection.OpenAsync();
-                    using (var command = connection.CreateCommand())
-                    {
-                        command.CommandText = "API.CheckUserEmailRegistration";
-                        command.CommandType = System.Data.CommandType.StoredProcedure;
-                        
-                        command.Parameters.Add(new Microsoft.Data.SqlClient.SqlParameter("@UserEmailID", email));
-                        
-                        var result = await command.ExecuteScalarAsync();
-                        return result != null && Convert.ToInt32(result) == 1;
-                    }
-                }
-            }
-            catch (Exception ex)
-            {
-                Console.WriteLine($"Error checking user registration in file: SubdomainFormController.cs -> {ex.Message}");
-                return false;
             }
         }
 

@@ -5,12 +5,9 @@ using Microsoft.Extensions.Logging;
 using Microsoft.AspNetCore.Hosting;
 using SubdomainPlatform.Models.User;
 using System.Text.Json;
-using SubdomainPlatform.Models.Base;
 using SubdomainPlatform.Controllers.Base;
 using SubdomainPlatform.Services.User;
 using SubdomainPlatform.Services.Base;
-using SubdomainPlatform.Utilities.User;
-using SubdomainPlatform.Filters;
 using System.Data;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -529,11 +526,11 @@ namespace SubdomainPlatform.Controllers.User
             }
             else if (model?.StepId == "stp_addfeaturedetails" && nextStepId == "stp_nameforyourplatformdetails")
             {
-                await HandlePlatformNameTransitionAsync(formData);
+                await HandlePlatformNameTransition();
             }
             else if (model?.StepId == "stp_virtualclassroomintegration" && nextStepId == "stp_communicationmediumintegration")
             {
-                await HandleCommunicationMediumTransitionAsync(formData, model);
+                await GetCommunicationMediumRecommendationFromChatGPT(formData, model);
             }
         }
 

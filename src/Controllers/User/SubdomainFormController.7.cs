@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using System.Drawing.Imaging;
 using System.Security.Cryptography;
 using System.Text.Json;
 using SubdomainPlatform.Models.Entities;

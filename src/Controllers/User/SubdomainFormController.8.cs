@@ -2,7 +2,6 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Http;
 using SubdomainPlatform.Models.User;
 using SubdomainPlatform.Controllers.Base;
-using SubdomainPlatform.Services.API;
 using SubdomainPlatform.Services.Utilities;
 using SubdomainPlatform.Services.User;
 using System;
@@ -151,120 +150,6 @@ namespace SubdomainPlatform.Controllers.User
                 default:
                     Console.WriteLine($"DEBUG - Unknown operator: {condition.Operator}");
                     return false;
-            }
-        }
-
-        private async Task<List<ProductRecommendationResponse>> GetAIRecommendation(ProductRecommendationRequest request)
-        {
-            return new List<ProductRecommendationResponse>();
-        }
-
-        /// <summary>
-        /// Never throws: any failure, including one from the recommendation service, returns the
-        /// built-in default list.
-        /// </summary>
-        private async Task<PlatformNameResponse> GeneratePlatformNames(PlatformNameRequest request)
-        {
-            try
-            {
-                Console.WriteLine($"DEBUG - Generating platform names for use case: {request.CurrentValue}");
-                
-                // Create a more specific prompt with explicit format requirements
-                var platformPrompt = $"Generate exactly 20 unique learning platform names for: {request.CurrentValue}. " +
-                                   "CRITICAL NAMING RULES: " +
-                                   "1. ABSOLUTELY NO SPACES in the name - platform names MUST be single words or compound words without ANY spaces " +
-                                   "2. Each name must be ONLY ONE WORD (like 'ThriveLearn') or compound words joined without spaces (like 'IgnitusLMS', 'BrightPath', 'EduConnect', 'SkillVault') " +
-                                   "3. Each name MUST be unique - no duplicates " +
-                                   "4. Provide ONLY the platform names, separated by commas " +
-                                   "5. DO NOT include numbers, explanations, or formatting - just the names " +
-                                   "6. NO spaces, hyphens, underscores, or any other characters between words in platform names " +
-                                   "7. Examples of GOOD names: 'ThriveLearn', 'IgnitusLMS', 'BrightPath', 'LearnQuest', 'EduFlow', 'SkillForge', 'GrowthHub', 'LearnVault' " +
-                                   "8. Examples of BAD names: 'Syvanex LMS' (contains space), 'Edu Academy' (contains space), 'Learn Now' (contains space) " +
-                                   "FORMAT: ThriveLearn, IgnitusLMS, BrightPath, LearnQuest, EduFlow, SkillForge, GrowthHub, LearnVault, EduSphere, TalentBridge, KnowledgeBase, LearnMatrix, EduConnect, SkillVault, LearnHub, EduForge, TalentFlow, KnowledgeFlow, LearnSphere, EduMatrix";
-
-                Console.WriteLine($"DEBUG - Platform generation prompt: {platformPrompt}");
-                
-                // Platform naming uses RAG (chat-with-uploaded-docs).
-                // Pass RequestId (logOrSessionKey) separately from DesignCode (persisted in DB).
-                var generatedPlatformNames = await _openAiService.GetProductRecommendationAsync("Learning Platform Names", platformPrompt, logOrSessionKey: "PlatformGeneration");
-                
-                Console.WriteLine($"DEBUG - Generated platform names raw: {generatedPlatformNames}");
-                
-                // Parse the generated names and ensure uniqueness, excluding current platform name
-                var platformNames = ParsePlatformNames(generatedPlatformNames, request.CurrentValue);
-
-                // Enforce that the recommended platform name is NEVER one of the AI response's use cases.
-                // Request.CurrentValue is expected to be the selected use-case string (comma-separated).
-                var selectedUseCases = (request.CurrentValue ?? "")
-                    .Split(',')
-                    .Select(s => s.Trim())
-                    .Where(s => !string.IsNullOrWhiteSpace(s))
-                    .ToList();
-
-                HashSet<string> useCaseNameSet = new(StringComparer.OrdinalIgnoreCase);
-
-                // Try to extract use-case -> recommended name pairs from the raw LLM output, but never
-                // use them as the recommended platform name.
-                try
-                {
-                    using var scope = _serviceScopeFactory.CreateScope();
-                    var services = scope.ServiceProvider;
-                    // The cast yields null if the registered IDataHelper is another
-                    // implementation, and the use-case exclusion is then skipped.
-                    var dbHelper = services.GetRequiredService<Violet.API.DataHelper.IDataHelper>() as Violet.API.DataHelper.DataHelper;
-                    if (dbHelper != null)
-                    {
-                        var useCaseMappings = ExtractUseCaseRecommendations(generatedPlatformNames ?? "", dbHelper, "PlatformGeneration", "");
-                        if (useCaseMappings.Count > 0)
-                        {
-                            useCaseNameSet = useCaseMappings.Values
-                                .Where(v => !string.IsNullOrWhiteSpace(v))
-                                .ToHashSet(StringComparer.OrdinalIgnoreCase);
-                        }
-                    }
-                }
-                catch
-                {
-                    // Ignore errors here; the fallback removal below will still prevent exact matches
-                }
-
-                // Remove any name that exactly equals any selected use-case string (case-insensitive)
-                platformNames = platformNames
-                    .Where(n => !selectedUseCases.Any(uc => string.Equals(uc, n, StringComparison.OrdinalIgnoreCase)))
-                    .ToList();
-
-                // Remove any name that exactly matches recommendations produced for use-cases in the RAG content
-                if (useCaseNameSet.Count > 0)
-                {
-                    platformNames = platformNames
-                        .Where(n => !useCaseNameSet.Contains(n))
-                        .ToList();
-                }
-                
-                // Check if we have enough names
-                if (platformNames.Count == 0)
-                {
-                    Console.WriteLine($"DEBUG - No platform names found after filtering, using defaults");
-                    platformNames = GetDefaultPlatformNames().PlatformNames
-                        .Where(n => !selectedUseCases.Any(uc => string.Equals(uc, n, StringComparison.OrdinalIgnoreCase)))
-                        .ToList();
-                }
-
-                var response = new PlatformNameResponse
-                {
-                    PlatformNames = platformNames,
-                    RecommendedName = platformNames.FirstOrDefault() ?? "SyvaNex"
-                };
-
-                Console.WriteLine($"DEBUG - Final platform names: {string.Join(", ", platformNames)}");
-                return response;
-            }
-            catch (Exception ex)
-            {
-                Console.WriteLine($"DEBUG - Error generating platform names: {ex.Message}");
-                // Return default platform names on error
-                var defaultNames = GetDefaultPlatformNames();
-                return defaultNames;
             }
         }
 
@@ -572,70 +457,6 @@ namespace SubdomainPlatform.Controllers.User
             }
         }
 
-        private async Task ProcessMOOCProviderSelectionAsync(DynamicStepModel model)
-        {
-            try
-            {
-                if (model.Fields == null)
-                {
-                    return;
-                }
-
-                // Find the selected MOOC provider radio button
-                var selectedMOOCProvider = model.Fields.FirstOrDefault(f => 
-                    f.Name == "selectedmoocprovider");
-
-                // Reads the single radio value; an empty or missing selection removes any earlier
-                // provider from the session.
-                if (selectedMOOCProvider != null && !string.IsNullOrEmpty(selectedMOOCProvider.Value))
-                {
-                    var selectedProviderName = selectedMOOCProvider.Value;
-
-                    // Store the selected MOOC provider in session
-                    HttpContext.Session.SetString("SelectedMOOCProvider", selectedProviderName);
-                    Console.WriteLine($"DEBUG - Selected MOOC provider: {selectedProviderName}");
-                }
-                else
-                {
-                    // Clear the session if no provider is selected
-                    HttpContext.Session.Remove("SelectedMOOCProvider");
-                    Console.WriteLine("DEBUG - No MOOC provider selected, clearing session");
-                }
-            }
-            catch (System.Exception ex)
-            {
-                Console.WriteLine($"DEBUG - ProcessMOOCProviderSelectionAsync error: {ex.Message}");
-            }
-        }
-
-        /// <summary>
-        /// Only logs the session value set by ProcessMOOCProviderSelectionAsync; it changes no
-        /// state.
-        /// </summary>
-        private async Task CaptureAllMOOCProvidersFromForm()
-        {
-            try
-            {
-                // This method will be called during form submission to capture all MOOC provider selections
-                
-                // Get the selected MOOC provider from session
-                var selectedProvider = HttpContext.Session.GetString("SelectedMOOCProvider");
-                
-                if (!string.IsNullOrEmpty(selectedProvider))
-                {
-                    Console.WriteLine($"DEBUG - Selected MOOC Provider: {selectedProvider}");
-                }
-                else
-                {
-                    Console.WriteLine("DEBUG - No MOOC provider selected");
-                }
-            }
-            catch (Exception ex)
-            {
-                Console.WriteLine($"DEBUG - Error capturing MOOC providers: {ex.Message}");
-            }
-        }
-
         // Helper method to get master domain JSON based on selected product (legacy support)
         private string GetMasterDomainJson(string selectedProduct)
         {
@@ -794,9 +615,9 @@ namespace SubdomainPlatform.Controllers.User
                 var fileName = GetFormStepsFileName();
                 var filePath = Path.Combine(_env.WebRootPath, fileName);
                 
-                if (File.Exists(filePath))
+                if (System.IO.File.Exists(filePath))
                 {
-                    var jsonContent = File.ReadAllText(filePath);
+                    var jsonContent = System.IO.File.ReadAllText(filePath);
                     // Each element deserializes as a JsonElement, so the dynamic call resolves to
                     // JsonElement.GetProperty; an element without "StepId" throws and drops the
                     // whole mapping to the static fallback below.

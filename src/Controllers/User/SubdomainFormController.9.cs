@@ -1,4 +1,3 @@
-using DataAccess.SqlServer;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
@@ -6,7 +5,6 @@ using SubdomainPlatform.Models;
 using SubdomainPlatform.Models.User;
 using SubdomainPlatform.Services.User;
 using SubdomainPlatform.Services.Utilities;
-using Violet.API.DataAccessLayer.Hubspot;
 using SubdomainPlatform.Controllers.Base;
 using Microsoft.Extensions.Hosting;
 
@@ -20,7 +18,6 @@ using System.Text.Json;
 using System.Text;
 using System.Diagnostics;
 
-using SlackNotifier;
 namespace SubdomainPlatform.Controllers.User
 {
     public partial class SubdomainFormController : BaseController
@@ -95,7 +92,7 @@ namespace SubdomainPlatform.Controllers.User
         {
             var visited = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
-            bool success = await ati(url, visited);
+            bool success = await IsUrlReachableAsync(url, visited);
             return success;
 
 
@@ -162,7 +159,7 @@ namespace SubdomainPlatform.Controllers.User
             client.Timeout = TimeSpan.FromSeconds(10);
 
             string encodedUrl = Uri.EscapeDataString(OrgUrl);
-            string apiUrl = $"https://branding-api.example/api/v1/branding?websiteUrl={encodedUrl}";
+            string apiUrl = $"{_configuration["Branding:ApiUrl"]}?websiteUrl={encodedUrl}";
             Console.WriteLine($"[BRANDING] Calling API with URL: {apiUrl}");
             Console.WriteLine($"[BRANDING] Original OrgUrl: {OrgUrl}");
 
@@ -609,7 +606,7 @@ namespace SubdomainPlatform.Controllers.User
                 await ApplyDatabaseValuesForEmptyStepsAsync(step, formData, domainStepDetails);
 
                 // Save step to session
-                await SaveStepToSessionAsync(step, formData);
+                await SaveStepDataToSessionAsync(step, formData, "MultiStepForm_UserData");
 
                 return step;
             }

@@ -13,7 +13,6 @@ using System.Threading.Tasks;
 using SubdomainPlatform.Controllers.Base;
 using SubdomainPlatform.Data;
 using SubdomainPlatform.Models;
-using SubdomainPlatform.Models.DataModels;
 
 namespace SubdomainPlatform.Controllers.User
 {

@@ -22,16 +22,8 @@ using Violet.API.DataHelper;
 using Violet.API.DataAccessLayer;
 using System.Text.RegularExpressions;
 using System.Text.Json.Serialization;
-using SixLabors.ImageSharp;
-using SixLabors.ImageSharp.PixelFormats;
-using SixLabors.ImageSharp.Processing;
-using OfficeOpenXml;
 using System.Threading;
 using System.Threading.Tasks;
-using Google.Apis.Auth.OAuth2;
-using Google.Apis.Services;
-using Google.Apis.Sheets.v4;
-using Google.Apis.Sheets.v4.Data;
 using Microsoft.AspNetCore.WebUtilities;
 using System.Security.Cryptography;
 

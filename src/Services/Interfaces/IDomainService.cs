@@ -79,5 +79,10 @@ namespace SubdomainPlatform.Services.Interfaces
         /// </summary>
         /// <returns>Deduplicated list of domain names (no https://) from Development/Staging only</returns>
         Task<List<string>> GetAllDomainListFromAllEnvironmentsAsync();
+    
+        /// <summary>
+        /// Background work after the OTP is validated: caches the existing domain names for the session's platform-name generation
+        /// </summary>
+        Task SimulateDomainSignup(string sessionId, string openAIKey, SubdomainPlatform.Models.User.DynamicStepModel[]? formData);
     }
 }

@@ -1,0 +1,120 @@
+using System.Net.Http.Headers;
+using System.Text;
+using System.Text.Json;
+using SubdomainPlatform.Controllers.User;
+using SubdomainPlatform.Models.User;
+using SubdomainPlatform.Services;
+using SubdomainPlatform.Services.Interfaces;
+
+namespace SubdomainPlatform.BackgroundServices
+{
+    /// <summary>
+    /// Background MOOC course fetching: asks the chat service for each selected provider's courses
+    /// (with a short outline as content) and caches them for the session
+    /// </summary>
+    public struct DynamicFormService
+    {
+        public Task InitializeAsync()
+        {
+            if (string.IsNullOrWhiteSpace(ChatCompletionClient.ChatCompletionsUrl))
+                throw new InvalidOperationException("OpenAI:ChatCompletionsUrl is not configured.");
+            return Task.CompletedTask;
+        }
+
+        public static async Task<CourseFetchResult> FetchCoursesAndContent(Dictionary<string, object> tempData, string sessionId, string? selectedProvidersJson,
+            object? coursePreviews, DynamicFormService service, IDomainService domainService, string openAIApiKey, DynamicStepModel[]? formData,
+            string baseUri, string cookieHeader, string userEmail, string sessionIdForDb, IServiceScopeFactory scopeFactory,
+            IOpenAIFailureNotificationService? notification)
+        {
+            var providersJson = tempData.TryGetValue($"temp_{sessionId}_SelectedMOOCProviders", out var stored) ? stored?.ToString() : selectedProvidersJson;
+            var providers = string.IsNullOrWhiteSpace(providersJson) ? new List<string>() : JsonSerializer.Deserialize<List<string>>(providersJson) ?? new List<string>();
+            providers = providers.Where(p => !string.IsNullOrWhiteSpace(p)).Select(p => p.Trim()).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+            if (providers.Count == 0)
+                providers.Add("MOOC");
+
+            string Field(string stepId, string name) => formData?.FirstOrDefault(s => s?.StepId == stepId)?.Fields?.FirstOrDefault(f => f.Name == name)?.Value ?? string.Empty;
+            var industry = Field("stp_industrydetails", "Industry");
+            var organization = Field("stp_organizationdetails", "Organization");
+
+            var result = new CourseFetchResult();
+            var byProvider = new Dictionary<string, List<MOOCCourseRecommendation>>(StringComparer.OrdinalIgnoreCase);
+            foreach (var provider in providers)
+            {
+                var courses = await RequestCoursesAsync(openAIApiKey, provider, industry, organization);
+                byProvider[provider] = courses.Select(c => new MOOCCourseRecommendation
+                {
+                    CourseName = c.CourseName, CourseDescription = c.CourseDescription, CourseCategory = c.CourseCategory, TopicName = c.TopicName, LaunchUrl = c.LaunchUrl
+                }).ToList();
+                for (var i = 0; i < courses.Count; i++)
+                {
+                    var c = courses[i];
+                    var id = $"{provider.ToLowerInvariant().Replace(' ', '-')}-{i + 1}";
+                    result.CourseLinks[id] = new CourseLinkContent
+                    {
+                        CourseId = id, CourseTitle = c.CourseName, ProviderName = provider, EstimatedHours = c.EstimatedHours.ValueKind is JsonValueKind.String or JsonValueKind.Number ? c.EstimatedHours.ToString() : null,
+                        CourseLink = c.LaunchUrl, ImageAlt = c.CourseName,
+                        Content = string.IsNullOrWhiteSpace(c.Outline) ? c.CourseDescription : $"{c.CourseDescription}\n{c.Outline}"
+                    };
+                }
+            }
+            if (byProvider.Values.Any(v => v.Count > 0))
+                PlatformNameCache.StoreMOOCRecommendations(sessionId, byProvider);
+            return result;
+        }
+
+        private static async Task<List<FetchedCourse>> RequestCoursesAsync(string apiKey, string provider, string industry, string organization)
+        {
+            var system = "You are an expert in MOOC (Massive Open Online Course) platforms and course recommendations. Return ONLY a JSON array of course objects. " +
+                         "Each course object must have these exact keys: 'CourseName', 'CourseDescription', 'CourseCategory', 'TopicName', 'LaunchUrl', 'EstimatedHours', 'Outline'. Provide 3-5 course recommendations.";
+            var user = $"Content provider: {provider}\nIndustry: {(string.IsNullOrWhiteSpace(industry) ? "Technology" : industry)}\nOrganization: {organization}";
+            var body = new { model = "gpt-4o", messages = new[] { new { role = "system", content = system }, new { role = "user", content = user } } };
+            using var client = new HttpClient { Timeout = TimeSpan.FromSeconds(120) };
+            using var request = new HttpRequestMessage(HttpMethod.Post, ChatCompletionClient.ChatCompletionsUrl)
+            {
+                Content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json")
+            };
+            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", apiKey);
+            using var response = await client.SendAsync(request);
+            var text = await response.Content.ReadAsStringAsync();
+            if (!response.IsSuccessStatusCode)
+                throw new HttpRequestException($"MOOC course request for {provider} failed ({(int)response.StatusCode}): {text}");
+            var message = JsonSerializer.Deserialize<OpenAIResponse>(text)?.Choices?.FirstOrDefault()?.Message?.Content ?? "[]";
+            message = message.Replace("```json", "").Replace("```", "").Trim();
+            var options = new JsonSerializerOptions { PropertyNameCaseInsensitive = true };
+            return (JsonSerializer.Deserialize<List<FetchedCourse>>(message, options) ?? new List<FetchedCourse>())
+                .Where(c => !string.IsNullOrWhiteSpace(c.CourseName)).ToList();
+        }
+
+        private sealed class FetchedCourse
+        {
+            public string? CourseName { get; set; }
+            public string? CourseDescription { get; set; }
+            public string? CourseCategory { get; set; }
+            public string? TopicName { get; set; }
+            public string? LaunchUrl { get; set; }
+            public JsonElement EstimatedHours { get; set; }
+            public string? Outline { get; set; }
+        }
+    }
+
+    public class CourseFetchResult
+    {
+        public Dictionary<string, CourseLinkContent> CourseLinks { get; } = new();
+    }
+
+    public class CourseLinkContent
+    {
+        public string? CourseId { get; set; }
+        public string? CourseTitle { get; set; }
+        public string? ProviderName { get; set; }
+        public string? EstimatedHours { get; set; }
+        public string? CourseLink { get; set; }
+        public string? ImageUrl { get; set; }
+        public string? ImageAlt { get; set; }
+        public string? Content { get; set; }
+        public string? CourseSource => ProviderName;
+        public string? CourseEstimatedHours => EstimatedHours;
+        public string? CourseURL => CourseLink;
+        public string? ImageURL => ImageUrl;
+    }
+}
