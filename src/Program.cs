@@ -8,9 +8,11 @@ builder.Services.AddControllersWithViews();
 builder.Services.AddDistributedMemoryCache();
 builder.Services.AddSession();
 builder.Services.AddHttpClient();
+builder.Services.AddHttpContextAccessor();
 builder.Services.AddSingleton<IOpenAIFailureNotificationService, OpenAIFailureNotificationService>();
 builder.Services.AddScoped<IFormService, FormService>();
 builder.Services.AddSingleton<IDynamicConfigurationService, DynamicConfigurationService>();
+builder.Services.AddScoped<ISSOService, SSOService>();
 
 var app = builder.Build();
 
