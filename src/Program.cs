@@ -1,3 +1,6 @@
+using Microsoft.Data.SqlClient;
+using Microsoft.EntityFrameworkCore;
+using SubdomainPlatform.Data;
 using SubdomainPlatform.Services.Admin;
 using SubdomainPlatform.Services.Interfaces;
 using SubdomainPlatform.Services.User;
@@ -9,8 +12,11 @@ builder.Services.AddDistributedMemoryCache();
 builder.Services.AddSession();
 builder.Services.AddHttpClient();
 builder.Services.AddHttpContextAccessor();
+builder.Services.AddDbContext<AppDbContext>(options => options.UseNpgsql(new SqlConnection(builder.Configuration.GetConnectionString("DefaultConnection")), contextOwnsConnection: true));
 builder.Services.AddSingleton<IOpenAIFailureNotificationService, OpenAIFailureNotificationService>();
 builder.Services.AddScoped<IFormService, FormService>();
+builder.Services.AddScoped<IUserService, UserService>();
+builder.Services.AddScoped<IDomainService, DomainService>();
 builder.Services.AddSingleton<IDynamicConfigurationService, DynamicConfigurationService>();
 builder.Services.AddScoped<ISSOService, SSOService>();
 
