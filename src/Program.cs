@@ -19,6 +19,8 @@ builder.Services.AddScoped<IUserService, UserService>();
 builder.Services.AddScoped<IDomainService, DomainService>();
 builder.Services.AddSingleton<IDynamicConfigurationService, DynamicConfigurationService>();
 builder.Services.AddScoped<ISSOService, SSOService>();
+builder.Services.AddScoped<IAdminService, AdminService>();
+builder.Services.AddSingleton<IDomainProvisioningFailureNotificationService, DomainProvisioningFailureNotificationService>();
 
 var app = builder.Build();
 
