@@ -1,9 +1,11 @@
 using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;
 using SubdomainPlatform.Data;
+using SubdomainPlatform.Services;
 using SubdomainPlatform.Services.Admin;
 using SubdomainPlatform.Services.Interfaces;
 using SubdomainPlatform.Services.User;
+using SubdomainPlatform.Services.Utilities;
 
 var builder = WebApplication.CreateBuilder(args);
 
@@ -21,6 +23,10 @@ builder.Services.AddSingleton<IDynamicConfigurationService, DynamicConfiguration
 builder.Services.AddScoped<ISSOService, SSOService>();
 builder.Services.AddScoped<IAdminService, AdminService>();
 builder.Services.AddSingleton<IDomainProvisioningFailureNotificationService, DomainProvisioningFailureNotificationService>();
+builder.Services.AddScoped<IReplicateImageService, ReplicateImageService>();
+builder.Services.AddScoped<BrandingService>();
+builder.Services.AddSingleton<IErrorLogService, ErrorLogService>();
+ChatCompletionClient.ChatCompletionsUrl = builder.Configuration["OpenAI:ChatCompletionsUrl"] ?? string.Empty;
 
 var app = builder.Build();
 

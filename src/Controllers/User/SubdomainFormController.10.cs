@@ -33,7 +33,7 @@ namespace SubdomainPlatform.Controllers.User
         Console.WriteLine($"Session UserEmail: {HttpContext.Session.GetString("UserEmail")}");
         Console.WriteLine($"Session UserEmailID: {HttpContext.Session.GetString("UserEmailID")}");
         
-        return !string.IsNullOrEmpty(sessionUserEmailID) || !string.IsNullOrEmpty(adminEmail) || !string.IsNullOrEmpty(addAdminEmail) || !string.IsNullOrEmpty(editingEmail);
+        return !string.IsNullOrEmpty(adminEmail) || !string.IsNullOrEmpty(addAdminEmail) || !string.IsNullOrEmpty(editingEmail);
     }
     
     private async Task<string> HandleAdminActionAsync(string stepId, Dictionary<string, DynamicStepModel> formData, string userEmail)
@@ -162,7 +162,7 @@ namespace SubdomainPlatform.Controllers.User
         return domainStepDetails;
     }
     
-    private async Task ApplySessionDataToStepAsync(DynamicStepModel step, Dictionary<string, DynamicStepModel> formData)
+    private async Task<DynamicStepModel> ApplySessionDataToStepAsync(DynamicStepModel step, Dictionary<string, DynamicStepModel> formData)
     {
         var sessionStep = GetFormDataByStepId(formData, step.StepId);
         if (sessionStep != null)
@@ -192,6 +192,7 @@ namespace SubdomainPlatform.Controllers.User
                 step = sessionStep;
             }
         }
+        return step;
     }
     
     private async Task ApplyDatabaseDataToStepAsync(DynamicStepModel step, List<DomainStepDetail> domainStepDetails)
@@ -277,7 +278,7 @@ namespace SubdomainPlatform.Controllers.User
             })
             .ToList();
         
-        foreach (var memberGroup in memberGroups.OrderBy(g => g.MemberIndex))
+        foreach (var memberGroup in memberGroups.OrderBy(g => int.TryParse(g.MemberIndex, out var memberIndex) ? memberIndex : 0))
         {
             var member = new TeamMember();
             bool hasValue = false;

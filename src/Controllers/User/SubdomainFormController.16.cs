@@ -775,7 +775,7 @@ namespace SubdomainPlatform.Controllers.User
 
             // A non-null result from validation short-circuits both the modal and the normal
             // navigation responses.
-            var sideResult = await HandleStepValidationsAsync(model, navigation, organizationLogoBase64);
+            var sideResult = await HandleStepValidationsAsync(model, navigation, email);
             IActionResult result;
             if (sideResult != null)
             {
@@ -794,7 +794,7 @@ namespace SubdomainPlatform.Controllers.User
 
                 // Handle navigation and response
                 result = await HandleNavigationAsync(
-                    nextStepId, email, organizationName, organizationLogoBase64
+                    nextStepId, organizationName, "", email
                 );
             }
             // Returns before any background job finishes; its results appear later in the database

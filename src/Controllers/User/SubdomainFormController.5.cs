@@ -202,7 +202,6 @@ namespace SubdomainPlatform.Controllers.User
         [HttpGet]
         public async Task<IActionResult> GetDomainStepDetails(string email, string sessionId = null)
         {
-            email = System.Net.WebUtility.UrlDecode(email);
             var result = new List<Models.DomainStepDetail>();
 
             string SessionID =
@@ -340,7 +339,7 @@ namespace SubdomainPlatform.Controllers.User
             try
             {
                 bool alreadyRegistered = await CheckIfUserAlreadyRegistered(email);
-                return Json(new { success = true, alreadyRegistered = false, message = alreadyRegistered ? "You have already registered with us. Please check your email for the domain login details." : "" });
+                return Json(new { success = true, alreadyRegistered = alreadyRegistered, message = alreadyRegistered ? "You have already registered with us. Please check your email for the domain login details." : "" });
             }
             catch (Exception ex)
             {

@@ -545,12 +545,12 @@ namespace SubdomainPlatform.Controllers.User
                 // This assumes a "stp_personneldetails" definition exists. Back from OTP always
                 // goes to that page no matter what PreviousStep says.
                 var previousStep = _steps.Find(s => s.StepId == "stp_personneldetails");
-                object routeValues = new { step = previousStep.StepId };
+                object routeValues = new { id = previousStep.StepId };
                 // "appname" is carried through the redirect so the app context in the query string
                 // is kept.
                 if (Request.Query.ContainsKey("appname"))
                 {
-                    routeValues = new { step = previousStep.StepId, appname = Request.Query["appname"].ToString() };
+                    routeValues = new { id = previousStep.StepId, appname = Request.Query["appname"].ToString() };
                 }
                 return RedirectToAction("Step", routeValues);
             }
@@ -568,10 +568,10 @@ namespace SubdomainPlatform.Controllers.User
             if (model?.StepId == "stp_organizationdetails" && navigation == "back")
             {
                 // Go back to personnel details step if user clicks back from organization details step
-                object routeValues = new { step = "stp_personneldetails" };
+                object routeValues = new { id = "stp_personneldetails" };
                 if (Request.Query.ContainsKey("appname"))
                 {
-                    routeValues = new { step = "stp_personneldetails", appname = Request.Query["appname"].ToString() };
+                    routeValues = new { id = "stp_personneldetails", appname = Request.Query["appname"].ToString() };
                 }
                 return RedirectToAction("Step", routeValues);
             }

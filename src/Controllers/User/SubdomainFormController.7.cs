@@ -34,6 +34,10 @@ namespace SubdomainPlatform.Controllers.User
                 ObjUser.IsOTPRequired = false;
 
                 var (userId, result) = await _userService.UserSignUpAsync(ObjUser);
+                HttpContext.Session.SetString("FirstName", ObjUser.FirstName ?? "");
+                HttpContext.Session.SetString("LastName", ObjUser.LastName ?? "");
+                HttpContext.Session.SetString("MobileNumber", ObjUser.MobileNumber ?? "");
+                HttpContext.Session.SetString("UserId", userId.ToString());
 
                 if (result == "UserAdded" || result == "UserExists")
                 {
@@ -68,6 +72,7 @@ namespace SubdomainPlatform.Controllers.User
                 bool otpGenerated =
                     responseFlag.IndexOf("otp", StringComparison.OrdinalIgnoreCase) >= 0 ||
                     responseFlag.IndexOf("success", StringComparison.OrdinalIgnoreCase) >= 0;
+                otpGenerated = otpGenerated && !responseFlag.StartsWith("Error:", StringComparison.OrdinalIgnoreCase);
 
                 if (otpGenerated)
                 {
@@ -155,7 +160,7 @@ namespace SubdomainPlatform.Controllers.User
         private async Task<IActionResult?> HandleOTPValidationAsync(DynamicStepModel model, string userEmail)
         {
             // Check if admin mode - skip OTP validation for admins
-            var isAdminMode = !string.IsNullOrEmpty(HttpContext.Session.GetString("UserEmailID")) || 
+            var isAdminMode = !string.IsNullOrEmpty(HttpContext.Session.GetString("AdminEmail")) || 
                              !string.IsNullOrEmpty(HttpContext.Session.GetString("loggedInUserEmail"));
             
             if (isAdminMode)

@@ -135,7 +135,7 @@ namespace SubdomainPlatform.Controllers.User
         }
         public bool isAdmin()
         {
-            var isSessionAdmin = !string.IsNullOrEmpty(HttpContext.Session.GetString("UserEmailID")) ||
+            var isSessionAdmin =
                         !string.IsNullOrEmpty(HttpContext.Session.GetString("loggedInUserEmail")) ||
                         !string.IsNullOrEmpty(HttpContext.Session.GetString("EditingEmail")) ||
                         !string.IsNullOrEmpty(HttpContext.Session.GetString("AdminEmail"));
@@ -594,7 +594,7 @@ namespace SubdomainPlatform.Controllers.User
                 var domainStepDetails = await RetrieveDatabaseDataAsync(userEmail, sessionId);
 
                 // Apply session data to step
-                await ApplySessionDataToStepAsync(step, formData);
+                step = await ApplySessionDataToStepAsync(step, formData);
 
                 // Apply database data to step
                 await ApplyDatabaseDataToStepAsync(step, domainStepDetails);

@@ -38,7 +38,8 @@ namespace Violet.API.DataAccessLayer.Communication
             return true;
         }
 
-        private const string LatestOtpQuery = "SELECT TOP 1 PlainOTP FROM API.UserOTP WHERE Ref_Domain_ID = @Ref_Domain_ID AND UserEmail = @UserEmail ORDER BY CreatedDate DESC";
+        private const string LatestOtpQuery = "SELECT TOP 1 o.PlainOTP FROM API.UserOTP o JOIN API.Users u ON u.Ref_User_ID = o.Ref_User_ID " +
+            "WHERE u.Ref_Domain_ID = @Ref_Domain_ID AND lower(u.UserEmail) = lower(@UserEmail) ORDER BY o.Id DESC";
 
         public void Dispose() => _smtp.Dispose();
     }

@@ -58,5 +58,10 @@ namespace SubdomainPlatform.Services.Interfaces
         /// Detects whether the current mode is compliance (infra / governance) rather than catalog.
         /// </summary>
         bool IsComplianceMode();
+    
+        /// <summary>
+        /// The stored user with this e-mail and the session of their latest step row, or null
+        /// </summary>
+        Task<FormUser?> GetUserByEmailAsync(string email);
     }
 }

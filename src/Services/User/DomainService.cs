@@ -1,4 +1,6 @@
+using SubdomainPlatform.Controllers.User;
 using SubdomainPlatform.Models;
+using SubdomainPlatform.Models.User;
 using SubdomainPlatform.Data;
 using SubdomainPlatform.Services.Base;
 using SubdomainPlatform.Services.Interfaces;
@@ -647,5 +649,14 @@ namespace SubdomainPlatform.Services.User
             }
         }
 
+        /// <summary>
+        /// After the OTP: caches the existing domain names for the session, so platform-name generation can leave them out
+        /// </summary>
+        public async Task SimulateDomainSignup(string sessionId, string openAIKey, DynamicStepModel[]? formData)
+        {
+            var domains = await GetAllDomainListFromAllEnvironmentsAsync();
+            PlatformNameCache.StoreDomains(sessionId, domains);
+            await LogInformationAsync("Existing domains cached after OTP", new { sessionId, count = domains.Count, steps = formData?.Count(s => s != null) ?? 0 });
+        }
     }
 }

@@ -1,5 +1,7 @@
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.Logging;
+using Microsoft.EntityFrameworkCore;
+using SubdomainPlatform.Data;
 using SubdomainPlatform.Models.User;
 using SubdomainPlatform.Services.Base;
 using SubdomainPlatform.Services.Interfaces;
@@ -19,6 +21,7 @@ namespace SubdomainPlatform.Services.User
         private List<DynamicStepModel> _steps;
         private Dictionary<string, int> _stepIdToIndexMapping;
         private string _currentFileName = "formsteps.json";
+        private readonly AppDbContext? _context;
 
         #endregion
 
@@ -30,6 +33,11 @@ namespace SubdomainPlatform.Services.User
             // The default steps are read synchronously while the service is being constructed.
             _steps = LoadSteps("formsteps.json");
             _stepIdToIndexMapping = GetStepIdToIndexMapping();
+        }
+
+        public FormService(IWebHostEnvironment env, ILogger<FormService> logger, AppDbContext context) : this(env, logger)
+        {
+            _context = context;
         }
 
         #endregion
@@ -396,6 +404,20 @@ namespace SubdomainPlatform.Services.User
                 await LogErrorAsync(ex, "Error getting previous step ID", new { currentStepId });
                 return null;
             }
+        }
+
+        /// <summary>
+        /// User with this e-mail from the stored step rows, with the session of the latest row
+        /// </summary>
+        public async Task<FormUser?> GetUserByEmailAsync(string email)
+        {
+            if (_context == null || string.IsNullOrWhiteSpace(email))
+                return null;
+            var latest = await _context.DomainStepDetails
+                .Where(d => d.UserEmailID == email)
+                .OrderByDescending(d => d.CreateDateTime)
+                .FirstOrDefaultAsync();
+            return latest == null ? null : new FormUser { Email = email, SessionID = latest.UserSessionID };
         }
 
         #endregion
