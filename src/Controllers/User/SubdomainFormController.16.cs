@@ -220,7 +220,7 @@ namespace SubdomainPlatform.Controllers.User
                                 // "SelectedMOOCProviders" property is a list of provider objects;
                                 // any other shape leaves tempData empty and the providers reach
                                 // the worker only through selectedProvidersJson.
-                                var selectedProviders = JsonSerializer.Deserialize<Dictionary<string, List<Dictionary<string, object>>>>(selectedProvidersJson);
+                                var selectedProviders = new Dictionary<string, List<string>> { ["SelectedMOOCProviders"] = JsonSerializer.Deserialize<List<string>>(selectedProvidersJson) ?? new List<string>() };
                                 
                                 // A missing key or a JSON null value is tolerated here and simply
                                 // adds nothing to tempData.
@@ -401,7 +401,7 @@ namespace SubdomainPlatform.Controllers.User
                                 // We need to manually restore the selected providers in the background context
                                 // because HttpContext.Session is unavailable
                                 System.Console.WriteLine("[Background] Restoring selected MOOC providers from session data...");
-                                var selectedProviders = JsonSerializer.Deserialize<Dictionary<string, List<Dictionary<string, object>>>>(selectedProvidersJson);
+                                var selectedProviders = new Dictionary<string, List<string>> { ["SelectedMOOCProviders"] = JsonSerializer.Deserialize<List<string>>(selectedProvidersJson) ?? new List<string>() };
                                 
                                 if (selectedProviders != null && selectedProviders.ContainsKey("SelectedMOOCProviders"))
                                 {

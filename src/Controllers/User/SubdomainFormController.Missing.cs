@@ -46,11 +46,13 @@ namespace SubdomainPlatform.Controllers.User
             sessionId = string.IsNullOrWhiteSpace(sessionId) ? HttpContext.Session.GetString("SessionID") : sessionId;
             userEmail = string.IsNullOrWhiteSpace(userEmail) ? (string.IsNullOrWhiteSpace(info.userEmail) ? ResolveUserEmailFromSession("complete") : info.userEmail) : userEmail;
             var details = await RetrieveDatabaseDataAsync(userEmail, sessionId);
-            NormalizeDomainStepDetailsForCompletePage(details);
+            var setupSteps = details.Where(d => d.Sequence >= 1 && d.Sequence <= 8).ToList();
+            NormalizeDomainStepDetailsForCompletePage(setupSteps);
+            ViewBag.Answers = details.Except(setupSteps).ToList();
             ViewBag.UserName = string.IsNullOrWhiteSpace(userName) ? info.userFullName : userName;
             ViewBag.UserEmail = userEmail;
             ViewBag.SessionId = sessionId;
-            return View("Complete", details);
+            return View("Complete", setupSteps);
         }
 
         private void LoadSteps()
@@ -339,7 +341,7 @@ namespace SubdomainPlatform.Controllers.User
         /// <summary>Stores each answer of the posted step as a step row and keeps per-step session keys.</summary>
         private async Task HandleDynamicSessionStorage(DynamicStepModel model)
         {
-            if (model?.Fields == null || string.IsNullOrEmpty(model.StepId))
+            if (model?.Fields == null || string.IsNullOrEmpty(model.StepId) || model.StepId == "stp_otpdetails")
                 return;
             var sessionId = HttpContext.Session.GetString("SessionID") ?? GetCacheSessionId();
             if (model.StepId == "stp_contentlibrarydetails")
