@@ -23,6 +23,8 @@ builder.Services.AddSingleton<IDynamicConfigurationService, DynamicConfiguration
 builder.Services.AddScoped<ISSOService, SSOService>();
 builder.Services.AddScoped<IAdminService, AdminService>();
 builder.Services.AddSingleton<IDomainProvisioningFailureNotificationService, DomainProvisioningFailureNotificationService>();
+builder.Services.AddScoped<IAIRecommendationService, AIRecommendationService>();
+builder.Services.AddScoped<VersionControlService>();
 builder.Services.AddScoped<IReplicateImageService, ReplicateImageService>();
 builder.Services.AddScoped<BrandingService>();
 builder.Services.AddSingleton<IErrorLogService, ErrorLogService>();

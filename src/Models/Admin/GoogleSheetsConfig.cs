@@ -1,9 +1,11 @@
-namespace SubdomainPlatform.Models.Admin;
-
-public class GoogleSheetsConfig
+namespace SubdomainPlatform.Models.Admin
 {
-    public string ServiceAccountEmail { get; set; } = "";
-    public string PrivateKey { get; set; } = "";
-    public string SpreadsheetId { get; set; } = "";
-    public string SheetName { get; set; } = "DomainStepDetails";
+    /// <summary>Google Sheets export settings named by IAdminService.</summary>
+    public class GoogleSheetsConfig
+    {
+        public string ServiceAccountEmail { get; set; } = string.Empty;
+        public string PrivateKey { get; set; } = string.Empty;
+        public string SpreadsheetId { get; set; } = string.Empty;
+        public string SheetName { get; set; } = "DomainStepDetails";
+    }
 }
