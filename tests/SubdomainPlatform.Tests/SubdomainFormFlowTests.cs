@@ -1,0 +1,206 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.RegularExpressions;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Npgsql;
+
+namespace SubdomainPlatform.Tests;
+
+/// <summary>
+/// The onboarding form through the HTTP pipeline (needs PostgreSQL from db/setup.sh); OTP mails go to an in-test SMTP sink.
+/// </summary>
+public class SubdomainFormFlowTests : IClassFixture<SubdomainFormFlowTests.FlowFactory>
+{
+    private readonly FlowFactory _factory;
+    public SubdomainFormFlowTests(FlowFactory factory) => _factory = factory;
+
+    public class FlowFactory : WebApplicationFactory<Program>
+    {
+        public SmtpSink Mail { get; } = new();
+        protected override void ConfigureWebHost(Microsoft.AspNetCore.Hosting.IWebHostBuilder builder) =>
+            builder.UseSetting("Smtp:Port", Mail.Port.ToString());
+    }
+
+    /// <summary>Minimal SMTP server keeping each message's recipients and text.</summary>
+    public sealed class SmtpSink
+    {
+        private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
+        public List<(string To, string Body)> Messages { get; } = new();
+        public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
+
+        public SmtpSink()
+        {
+            _listener.Start();
+            _ = Task.Run(async () => { while (true) _ = Serve(await _listener.AcceptTcpClientAsync()); });
+        }
+
+        private async Task Serve(TcpClient client)
+        {
+            using var _ = client;
+            using var reader = new StreamReader(client.GetStream());
+            using var writer = new StreamWriter(client.GetStream()) { AutoFlush = true, NewLine = "\r\n" };
+            await writer.WriteLineAsync("220 sink");
+            var to = "";
+            while (true)
+            {
+                var line = await reader.ReadLineAsync() ?? "QUIT";
+                if (line.StartsWith("RCPT", StringComparison.OrdinalIgnoreCase)) to += line;
+                if (line.StartsWith("DATA", StringComparison.OrdinalIgnoreCase))
+                {
+                    await writer.WriteLineAsync("354 go");
+                    var body = new StringBuilder();
+                    while ((line = await reader.ReadLineAsync() ?? ".") != ".") body.AppendLine(line);
+                    lock (Messages) Messages.Add((to, body.ToString().Replace("=\n", "")));
+                }
+                if (line.StartsWith("QUIT", StringComparison.OrdinalIgnoreCase)) { await writer.WriteLineAsync("221 bye"); return; }
+                await writer.WriteLineAsync("250 ok");
+            }
+        }
+    }
+
+    private HttpClient Client() => _factory.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
+
+    private static async Task<HttpResponseMessage> Post(HttpClient client, string stepId, string navigation, params (string Name, string? Value)[] fields)
+    {
+        var form = new List<KeyValuePair<string, string>> { new("StepId", stepId), new("navigation", navigation) };
+        for (var i = 0; i < fields.Length; i++)
+        {
+            form.Add(new($"Fields[{i}].Name", fields[i].Name));
+            if (fields[i].Value != null) form.Add(new($"Fields[{i}].Value", fields[i].Value!));
+        }
+        return await client.PostAsync("/SubdomainForm/MultiStepForm", new FormUrlEncodedContent(form));
+    }
+
+    private static string Target(HttpResponseMessage response) => response.Headers.Location?.OriginalString ?? $"({(int)response.StatusCode})";
+
+    private async Task<string?> WaitForOtp(string email)
+    {
+        for (var i = 0; i < 50; i++)
+        {
+            lock (_factory.Mail.Messages)
+            {
+                var mail = _factory.Mail.Messages.LastOrDefault(m => m.To.Contains(email));
+                if (mail.Body != null) return Regex.Match(mail.Body, @"\b\d{6}\b").Value;
+            }
+            await Task.Delay(100);
+        }
+        return null;
+    }
+
+    private async Task<(HttpClient Client, string Email)> SignUpAndValidate()
+    {
+        var client = Client();
+        var email = $"flow{Guid.NewGuid():N}@example.org";
+        await client.GetAsync("/");
+        await Post(client, "stp_personneldetails", "next", ("FirstName", "Ada"), ("LastName", "Lovelace"), ("Email", email), ("MobileNumber", "5551234567"));
+        var otp = await WaitForOtp(email);
+        var response = await Post(client, "stp_otpdetails", "next", ("OTP", otp));
+        Assert.EndsWith("/SubdomainForm/Step/stp_organizationdetails", Target(response));
+        return (client, email);
+    }
+
+    private async Task<long> CountRows(string sql, string email)
+    {
+        var config = _factory.Services.GetRequiredService<IConfiguration>();
+        await using var connection = new NpgsqlConnection(config.GetConnectionString("DefaultConnection"));
+        await connection.OpenAsync();
+        await using var command = new NpgsqlCommand(sql, connection);
+        command.Parameters.AddWithValue("email", email);
+        return (long)(await command.ExecuteScalarAsync())!;
+    }
+
+    [Fact]
+    public async Task PersonnelStep_StoresUser_MailsOtp_AndMovesToOtpStep()
+    {
+        var client = Client();
+        var email = $"signup{Guid.NewGuid():N}@example.org";
+        var response = await Post(client, "stp_personneldetails", "next", ("FirstName", "Ada"), ("LastName", "Lovelace"), ("Email", email), ("MobileNumber", "5551234567"));
+
+        Assert.EndsWith("/SubdomainForm/Step/stp_otpdetails", Target(response));
+        Assert.Matches(@"^\d{6}$", await WaitForOtp(email));
+        Assert.Equal(1, await CountRows("SELECT count(*) FROM api.users WHERE useremail = @email", email));
+    }
+
+    [Fact]
+    public async Task WrongOtp_CountsAttempts_AndLocksAfterFive()
+    {
+        var client = Client();
+        var email = $"otp{Guid.NewGuid():N}@example.org";
+        await Post(client, "stp_personneldetails", "next", ("FirstName", "Bo"), ("LastName", "Byte"), ("Email", email), ("MobileNumber", "5551234567"));
+        var otp = await WaitForOtp(email);
+
+        await Post(client, "stp_otpdetails", "next", ("OTP", "000000"));
+        Assert.Contains("Invalid OTP. Please try again. (1/5)", await client.GetStringAsync("/SubdomainForm/Step/stp_otpdetails"));
+        for (var i = 2; i <= 5; i++)
+            await Post(client, "stp_otpdetails", "next", ("OTP", "000000"));
+        Assert.Contains("Too many incorrect OTP attempts", await client.GetStringAsync("/SubdomainForm/Step/stp_otpdetails"));
+
+        var locked = await Post(client, "stp_otpdetails", "next", ("OTP", otp));
+        Assert.EndsWith("/SubdomainForm/Step/stp_otpdetails", Target(locked));
+    }
+
+    [Fact]
+    public async Task StepsAfterOtp_RedirectToStepOne_UntilOtpIsValidated()
+    {
+        var client = Client();
+        var blocked = await client.GetAsync("/SubdomainForm/Step/stp_industrydetails");
+        Assert.Contains("stp_personneldetails", Target(blocked));
+        Assert.Contains("OTP Authentication is required", await client.GetStringAsync(Target(blocked)));
+
+        var (validated, _) = await SignUpAndValidate();
+        var open = await validated.GetAsync("/SubdomainForm/Step/stp_industrydetails");
+        Assert.Equal(HttpStatusCode.OK, open.StatusCode);
+    }
+
+    [Fact]
+    public async Task EveryStep_Renders_AndComplianceAppUsesItsSteps()
+    {
+        var (client, _) = await SignUpAndValidate();
+        var steps = System.Text.Json.JsonDocument.Parse(await File.ReadAllTextAsync(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..", "src", "wwwroot", "formsteps.json")))
+            .RootElement.EnumerateArray().Select(s => s.GetProperty("StepId").GetString()!).ToList();
+        Assert.Equal(23, steps.Count);
+        foreach (var step in steps)
+            Assert.Contains($"data-step=\"{step}\"", await client.GetStringAsync($"/SubdomainForm/Step/{step}"));
+
+        var compliance = await Client().GetStringAsync("/SubdomainForm/Step?appname=violet_compliance");
+        Assert.Contains("action=\"/SubdomainForm/MultiStepForm?appname=violet_compliance\"", compliance);
+    }
+
+    [Fact]
+    public async Task NextAndBack_FollowNavigationConditions_StoreAnswers_AndShowThemAgain()
+    {
+        var (client, email) = await SignUpAndValidate();
+        await Post(client, "stp_organizationdetails", "next", ("Organization", "Analytical Engines"), ("Organizationwebsiteurl", null));
+
+        Assert.EndsWith("stp_lmsproviderdetails", Target(await Post(client, "stp_currentlmsdetails", "next", ("UsingLMS", "Yes"))));
+        Assert.EndsWith("stp_currentlmsdetails", Target(await Post(client, "stp_lmsproviderdetails", "back", ("LMSProvider", null))));
+        Assert.Contains("value=\"Yes\" checked=\"checked\"", await client.GetStringAsync("/SubdomainForm/Step/stp_currentlmsdetails"));
+        Assert.EndsWith("stp_expectedusercountdetails", Target(await Post(client, "stp_currentlmsdetails", "next", ("UsingLMS", "No"))));
+        Assert.EndsWith("stp_expectedusercountdetails", Target(await Post(client, "stp_currentlmsdetails", "next", ("UsingLMS", null))));
+        Assert.EndsWith("stp_currentlmsdetails", Target(await Post(client, "stp_expectedusercountdetails", "back", ("ExpectedUserCount", null))));
+
+        Assert.Contains("value=\"Analytical Engines\"", await client.GetStringAsync("/SubdomainForm/Step/stp_organizationdetails"));
+        Assert.Equal(1, await CountRows("SELECT count(*) FROM api.domainstepdetails WHERE useremailid = @email AND labelname = 'Organization' AND labelvalues = 'Analytical Engines'", email));
+    }
+
+    [Fact]
+    public async Task LastStep_LeadsToComplete_WithVisitorsNameAndSteps_AndPostStepActsAsMultiStepForm()
+    {
+        var (client, _) = await SignUpAndValidate();
+        var viaStep = await client.PostAsync("/SubdomainForm/Step", new FormUrlEncodedContent(new Dictionary<string, string>
+        {
+            ["StepId"] = "stp_industrydetails", ["navigation"] = "next", ["Fields[0].Name"] = "Industry", ["Fields[0].Value"] = "Retail"
+        }));
+        Assert.EndsWith("/SubdomainForm/Step/stp_usecasesdetails", Target(viaStep));
+
+        var last = await Post(client, "stp_productplandetails", "next", ("selectedSuiteName", "Pro"));
+        Assert.Contains("/SubdomainForm/Complete", Target(last));
+        var complete = await client.GetStringAsync(Target(last));
+        Assert.Contains("Thank you, Ada Lovelace", complete);
+        Assert.Contains("<td>Industry</td><td>Retail</td>", complete);
+        Assert.Contains("<td>selectedSuiteName</td><td>Pro</td>", complete);
+    }
+}
