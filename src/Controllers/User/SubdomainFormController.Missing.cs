@@ -1,10 +1,8 @@
 using System.Collections.Concurrent;
-using System.Data;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Data.SqlClient;
-using Microsoft.EntityFrameworkCore;
 using SubdomainPlatform.Controllers.Base;
 using SubdomainPlatform.Models;
 using SubdomainPlatform.Models.User;
