@@ -14,6 +14,7 @@ using SubdomainPlatform.Models.User;
 using SubdomainPlatform.Services.Interfaces;
 using SubdomainPlatform.Services.Utilities;
 using System.Data;
+using Dapper;
 using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
@@ -33,7 +34,7 @@ namespace SubdomainPlatform.Controllers.User
     /// Handles POSTs of the multi-step onboarding form: saves the submitted step to session, starts
     /// background content jobs for certain steps, then picks the next step and the response.
     /// </summary>
-    public class SubdomainFormController : BaseController
+    public partial class SubdomainFormController : BaseController
     {
         /// <summary>
         /// Order matters: the session cache is restored and the steps loaded before any form data
@@ -219,7 +220,7 @@ namespace SubdomainPlatform.Controllers.User
                                 // "SelectedMOOCProviders" property is a list of provider objects;
                                 // any other shape leaves tempData empty and the providers reach
                                 // the worker only through selectedProvidersJson.
-                                var selectedProviders = JsonSerializer.Deserialize<Dictionary<string, List<Dictionary<string, object>>>>(selectedProvidersJson);
+                                var selectedProviders = new Dictionary<string, List<string>> { ["SelectedMOOCProviders"] = JsonSerializer.Deserialize<List<string>>(selectedProvidersJson) ?? new List<string>() };
                                 
                                 // A missing key or a JSON null value is tolerated here and simply
                                 // adds nothing to tempData.
@@ -302,7 +303,7 @@ namespace SubdomainPlatform.Controllers.User
                                     taskType: "MOOC Content Generation",
                                     errorMessage: $"OpenAI course content generation failed during provider selection: {ex.Message}",
                                     email: bgUserEmail,
-                                    organizationName: userOrgInfo.organizationName);
+                                    organizationName: userOrgInfo.orgName);
                                 
                                 System.Console.WriteLine($"[Background] ✓ Failure notification emails sent to admin, platform support, and user");
                             }
@@ -400,7 +401,7 @@ namespace SubdomainPlatform.Controllers.User
                                 // We need to manually restore the selected providers in the background context
                                 // because HttpContext.Session is unavailable
                                 System.Console.WriteLine("[Background] Restoring selected MOOC providers from session data...");
-                                var selectedProviders = JsonSerializer.Deserialize<Dictionary<string, List<Dictionary<string, object>>>>(selectedProvidersJson);
+                                var selectedProviders = new Dictionary<string, List<string>> { ["SelectedMOOCProviders"] = JsonSerializer.Deserialize<List<string>>(selectedProvidersJson) ?? new List<string>() };
                                 
                                 if (selectedProviders != null && selectedProviders.ContainsKey("SelectedMOOCProviders"))
                                 {
@@ -677,7 +678,7 @@ namespace SubdomainPlatform.Controllers.User
                                     taskType: "Virtual Classroom Content Setup",
                                     errorMessage: $"OpenAI course content setup failed: {ex.Message}",
                                     email: bgUserEmail,
-                                    organizationName: notificationUserInfoVc.organizationName);
+                                    organizationName: notificationUserInfoVc.orgName);
                                 
                                 Console.WriteLine($"[Background] ✓ Failure notification emails sent to admin, platform support, and user");
                             }
@@ -774,7 +775,7 @@ namespace SubdomainPlatform.Controllers.User
 
             // A non-null result from validation short-circuits both the modal and the normal
             // navigation responses.
-            var sideResult = await HandleStepValidationsAsync(model, navigation, organizationLogoBase64);
+            var sideResult = await HandleStepValidationsAsync(model, navigation, email);
             IActionResult result;
             if (sideResult != null)
             {
@@ -793,7 +794,7 @@ namespace SubdomainPlatform.Controllers.User
 
                 // Handle navigation and response
                 result = await HandleNavigationAsync(
-                    nextStepId, email, organizationName, organizationLogoBase64
+                    nextStepId, organizationName, "", email
                 );
             }
             // Returns before any background job finishes; its results appear later in the database
