@@ -24,7 +24,6 @@ namespace SubdomainPlatform.Controllers.User
             {
                 return false;
             }
-            var sessionId = HttpContext.Session.GetString("SessionID");
 
             try
             {
@@ -52,9 +51,6 @@ namespace SubdomainPlatform.Controllers.User
                     command.CommandText = "[API].[GetDomainStepDetails]";
                     command.CommandType = System.Data.CommandType.StoredProcedure;
                     command.Parameters.Add(new SqlParameter("@UserEmailID", email));
-                    // Both parameters go to the procedure; a missing "SessionID" in session leaves
-                    // the session parameter null.
-                    command.Parameters.Add(new SqlParameter("@UserSessionID", sessionId));
 
                     using var result = await command.ExecuteReaderAsync();
 
@@ -68,7 +64,7 @@ namespace SubdomainPlatform.Controllers.User
                             // GetInt32 requires an integer "Sequence" column; a missing column or
                             // a non-integer value throws and lands in the catch below.
                             var sequence = result.GetInt32(result.GetOrdinal("Sequence"));
-                            if (sequence == 16)
+                            if (sequence == 16 && result["LabelName"]?.ToString() == "SubmComplete")
                             {
                                 // SubmComplete field found - user already completed form
                                 return true;

@@ -276,7 +276,7 @@ namespace SubdomainPlatform.Controllers.User
                 return Json(new { success = true, message = "No step timings to log." });
 
             // Only log and write once per onboarding session
-            if (_stepTimingsReportedSessions.ContainsKey(sessionKey))
+            if (sessionKey.Length > 0 && _stepTimingsReportedSessions.ContainsKey(sessionKey))
                 return Json(new { success = true, message = "Already reported." });
 
             _stepTimingsReportedSessions.TryAdd(sessionKey, 0);

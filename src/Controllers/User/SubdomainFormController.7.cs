@@ -285,6 +285,7 @@ namespace SubdomainPlatform.Controllers.User
             {
                 string userName = firstName + " " + lastName;
                 var sessionId = HttpContext.Session?.GetString("SessionID");
+                await MarkFormCompletedAsync(userEmail, sessionId);
                 // Form completed - redirect to completion
                 return RedirectToAction("Complete", new { userName = userName, userEmail = userEmail, sessionId = sessionId });
             }

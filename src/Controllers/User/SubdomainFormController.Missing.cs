@@ -46,11 +46,22 @@ namespace SubdomainPlatform.Controllers.User
             var details = await RetrieveDatabaseDataAsync(userEmail, sessionId);
             var setupSteps = details.Where(d => d.Sequence >= 1 && d.Sequence <= 8).ToList();
             NormalizeDomainStepDetailsForCompletePage(setupSteps);
-            ViewBag.Answers = details.Except(setupSteps).ToList();
+            ViewBag.Answers = details.Except(setupSteps).Where(d => d.LabelName != "SubmComplete").ToList();
             ViewBag.UserName = string.IsNullOrWhiteSpace(userName) ? info.userFullName : userName;
             ViewBag.UserEmail = userEmail;
             ViewBag.SessionId = sessionId;
             return View("Complete", setupSteps);
+        }
+
+        /// <summary>Stores the completion row (Sequence 16, SubmComplete) that CheckIfUserAlreadyRegistered looks for.</summary>
+        private async Task MarkFormCompletedAsync(string userEmail, string? sessionId)
+        {
+            if (string.IsNullOrWhiteSpace(userEmail))
+                return;
+            await new StoredProcedureExecutor(_context).ExecuteNonQueryAsync("[API].[AddModifyDomainStep]",
+                new SqlParameter("@UserEmailID", userEmail), new SqlParameter("@StepName", "SubmComplete"),
+                new SqlParameter("@Sequence", 16), new SqlParameter("@LabelName", "SubmComplete"),
+                new SqlParameter("@LabelValues", "1"), new SqlParameter("@UserSessionID", sessionId));
         }
 
         private void LoadSteps()
