@@ -31,19 +31,26 @@ public static class MailSink
     private static string LogPath => Environment.GetEnvironmentVariable("SMTP_SINK_LOG")
         ?? Path.Combine(AppContext.BaseDirectory, "../../../../../.run/smtp.log");
 
+    private static string ReadLog()
+    {
+        if (!File.Exists(LogPath)) return "";
+        using var stream = new FileStream(LogPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+        return new StreamReader(stream).ReadToEnd();
+    }
+
     /// <summary>True once a line of the log equals <paramref name="line"/>, such as a mail's Subject header.</summary>
     public static async Task<bool> WaitForLineAsync(string line, int seconds = 10)
     {
         for (var i = 0; i < seconds * 5; i++)
         {
-            if (File.Exists(LogPath))
-            {
-                using var stream = new FileStream(LogPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-                var log = await new StreamReader(stream).ReadToEndAsync();
-                if (log.Split('\n').Any(l => l.Trim() == line)) return true;
-            }
+            if (ReadLog().Split('\n').Any(l => l.Trim() == line)) return true;
             await Task.Delay(200);
         }
         return false;
     }
+
+    /// <summary>Body of the last message whose To header names <paramref name="recipient"/> (quoted-printable soft line breaks joined), or null.</summary>
+    public static string? LastMessageTo(string recipient) => ReadLog().Split("---------- MESSAGE FOLLOWS ----------")
+        .LastOrDefault(m => m.Split('\n').Any(l => l.StartsWith("To: ") && l.Contains(recipient, StringComparison.OrdinalIgnoreCase)))
+        ?.Split("\n\n", 2).Last().Replace("=\n", "");
 }

@@ -1,6 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.Configuration;
@@ -10,60 +8,17 @@ using Npgsql;
 namespace SubdomainPlatform.Tests;
 
 /// <summary>
-/// The onboarding form through the HTTP pipeline (needs PostgreSQL from db/setup.sh); OTP mails go to an in-test SMTP sink.
+/// The onboarding form through the HTTP pipeline (needs PostgreSQL from db/setup.sh); OTP mails are read from the SMTP sink's log.
 /// </summary>
-public class SubdomainFormFlowTests : IClassFixture<SubdomainFormFlowTests.FlowFactory>
+public class SubdomainFormFlowTests : IClassFixture<WebApplicationFactory<Program>>
 {
-    private readonly FlowFactory _factory;
-    public SubdomainFormFlowTests(FlowFactory factory) => _factory = factory;
+    private readonly WebApplicationFactory<Program> _factory;
+    public SubdomainFormFlowTests(WebApplicationFactory<Program> factory) => _factory = factory;
 
-    public class FlowFactory : WebApplicationFactory<Program>
-    {
-        public SmtpSink Mail { get; } = new();
-        protected override void ConfigureWebHost(Microsoft.AspNetCore.Hosting.IWebHostBuilder builder) =>
-            builder.UseSetting("Smtp:Port", Mail.Port.ToString());
-    }
+    private HttpClient Client() => NoRedirects(_factory);
+    internal static HttpClient NoRedirects(WebApplicationFactory<Program> factory) => factory.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
 
-    /// <summary>Minimal SMTP server keeping each message's recipients and text.</summary>
-    public sealed class SmtpSink
-    {
-        private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
-        public List<(string To, string Body)> Messages { get; } = new();
-        public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
-
-        public SmtpSink()
-        {
-            _listener.Start();
-            _ = Task.Run(async () => { while (true) _ = Serve(await _listener.AcceptTcpClientAsync()); });
-        }
-
-        private async Task Serve(TcpClient client)
-        {
-            using var _ = client;
-            using var reader = new StreamReader(client.GetStream());
-            using var writer = new StreamWriter(client.GetStream()) { AutoFlush = true, NewLine = "\r\n" };
-            await writer.WriteLineAsync("220 sink");
-            var to = "";
-            while (true)
-            {
-                var line = await reader.ReadLineAsync() ?? "QUIT";
-                if (line.StartsWith("RCPT", StringComparison.OrdinalIgnoreCase)) to += line;
-                if (line.StartsWith("DATA", StringComparison.OrdinalIgnoreCase))
-                {
-                    await writer.WriteLineAsync("354 go");
-                    var body = new StringBuilder();
-                    while ((line = await reader.ReadLineAsync() ?? ".") != ".") body.AppendLine(line);
-                    lock (Messages) Messages.Add((to, body.ToString().Replace("=\n", "")));
-                }
-                if (line.StartsWith("QUIT", StringComparison.OrdinalIgnoreCase)) { await writer.WriteLineAsync("221 bye"); return; }
-                await writer.WriteLineAsync("250 ok");
-            }
-        }
-    }
-
-    private HttpClient Client() => _factory.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
-
-    private static async Task<HttpResponseMessage> Post(HttpClient client, string stepId, string navigation, params (string Name, string? Value)[] fields)
+    internal static async Task<HttpResponseMessage> Post(HttpClient client, string stepId, string navigation, params (string Name, string? Value)[] fields)
     {
         var form = new List<KeyValuePair<string, string>> { new("StepId", stepId), new("navigation", navigation) };
         for (var i = 0; i < fields.Length; i++)
@@ -74,25 +29,23 @@ public class SubdomainFormFlowTests : IClassFixture<SubdomainFormFlowTests.FlowF
         return await client.PostAsync("/SubdomainForm/MultiStepForm", new FormUrlEncodedContent(form));
     }
 
-    private static string Target(HttpResponseMessage response) => response.Headers.Location?.OriginalString ?? $"({(int)response.StatusCode})";
+    internal static string Target(HttpResponseMessage response) => response.Headers.Location?.OriginalString ?? $"({(int)response.StatusCode})";
 
-    private async Task<string?> WaitForOtp(string email)
+    internal static async Task<string?> WaitForOtp(string email)
     {
         for (var i = 0; i < 50; i++)
         {
-            lock (_factory.Mail.Messages)
-            {
-                var mail = _factory.Mail.Messages.LastOrDefault(m => m.To.Contains(email));
-                if (mail.Body != null) return Regex.Match(mail.Body, @"\b\d{6}\b").Value;
-            }
+            var mail = MailSink.LastMessageTo(email);
+            if (mail != null) return Regex.Match(mail, @"\b\d{6}\b").Value;
             await Task.Delay(100);
         }
         return null;
     }
 
-    private async Task<(HttpClient Client, string Email)> SignUpAndValidate()
+    private Task<(HttpClient Client, string Email)> SignUpAndValidate() => SignUpAndValidate(NoRedirects(_factory));
+
+    internal static async Task<(HttpClient Client, string Email)> SignUpAndValidate(HttpClient client)
     {
-        var client = Client();
         var email = $"flow{Guid.NewGuid():N}@example.org";
         await client.GetAsync("/");
         await Post(client, "stp_personneldetails", "next", ("FirstName", "Ada"), ("LastName", "Lovelace"), ("Email", email), ("MobileNumber", "5551234567"));
