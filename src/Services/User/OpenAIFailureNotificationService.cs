@@ -75,29 +75,39 @@ public class OpenAIFailureNotificationService : IOpenAIFailureNotificationServic
         if (!string.IsNullOrEmpty(stackTrace)) body.AppendLine($"Stack trace: {stackTrace}");
     }
 
-    private List<string> AdminEmails(params string?[] extra)
+    private List<string> AdminEmails(params string?[] extra) => AdminMail.Recipients(_configuration, extra);
+
+    private Task SendAsync(string subject, string body, List<string> recipients) => AdminMail.SendAsync(_configuration, _logger, subject, body, recipients);
+}
+
+/// <summary>
+/// Plain-text mail to the admin list (setting Notifications:AdminEmails) over the SMTP server in the Smtp settings.
+/// </summary>
+public static class AdminMail
+{
+    public static List<string> Recipients(IConfiguration configuration, params string?[] extra)
     {
-        var admins = _configuration.GetSection("Notifications:AdminEmails").Get<List<string>>() ?? new List<string>();
+        var admins = configuration.GetSection("Notifications:AdminEmails").Get<List<string>>() ?? new List<string>();
         return admins.Concat(extra).Where(a => !string.IsNullOrWhiteSpace(a)).Select(a => a!).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
     }
 
-    private async Task SendAsync(string subject, string body, List<string> recipients)
+    public static async Task SendAsync(IConfiguration configuration, ILogger logger, string subject, string body, List<string> recipients)
     {
         if (recipients.Count == 0)
         {
-            _logger.LogWarning("No recipients for notification {Subject}", subject);
+            logger.LogWarning("No recipients for notification {Subject}", subject);
             return;
         }
         try
         {
-            using var message = new MailMessage { From = new MailAddress(_configuration["Smtp:From"]!), Subject = subject, Body = body };
+            using var message = new MailMessage { From = new MailAddress(configuration["Smtp:From"]!), Subject = subject, Body = body };
             recipients.ForEach(message.To.Add);
-            using var client = new SmtpClient(_configuration["Smtp:Host"], _configuration.GetValue("Smtp:Port", 25));
+            using var client = new SmtpClient(configuration["Smtp:Host"], configuration.GetValue("Smtp:Port", 25));
             await client.SendMailAsync(message);
         }
         catch (Exception ex)
         {
-            _logger.LogError(ex, "Sending notification {Subject} failed", subject);
+            logger.LogError(ex, "Sending notification {Subject} failed", subject);
         }
     }
 }
