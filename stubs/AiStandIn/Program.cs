@@ -1,4 +1,4 @@
-// Stand-in for the OpenAI/Perplexity chat-completions API and image generation: replies built from each request's words.
+// Stand-in for the OpenAI/Perplexity chat-completions API, image generation and the branding API: replies built from each request's words.
 using System.Collections.Concurrent;
 using System.Text.Json;
 using AiStandIn;
@@ -63,6 +63,8 @@ app.MapPost("/v1/images/generations", async (HttpRequest req) =>
     }).ToList();
     return Results.Json(new { created = DateTimeOffset.UtcNow.ToUnixTimeSeconds(), data });
 });
+
+app.MapGet("/api/v1/branding", (string? websiteUrl) => Branding.For(websiteUrl));
 
 app.MapGet("/images/{file}", (string file) =>
     file.EndsWith(".png") && images.TryGetValue(file[..^4], out var png) ? Results.File(png, "image/png") : Results.NotFound());
