@@ -524,6 +524,10 @@ namespace SubdomainPlatform.Controllers.User
             {
                 await HandleProductRecommendationTransitionAsync(formData, true, model);
             }
+            else if (model?.StepId == "stp_expectedusercountdetails" && nextStepId == "stp_aisuggestproductdetails")
+            {
+                TryStartPlatformNameBackgroundJob();
+            }
             else if (model?.StepId == "stp_addfeaturedetails" && nextStepId == "stp_nameforyourplatformdetails")
             {
                 await HandlePlatformNameTransition();

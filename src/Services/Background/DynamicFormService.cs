@@ -66,7 +66,7 @@ namespace SubdomainPlatform.BackgroundServices
         {
             var system = "You are an expert in MOOC (Massive Open Online Course) platforms and course recommendations. Return ONLY a JSON array of course objects. " +
                          "Each course object must have these exact keys: 'CourseName', 'CourseDescription', 'CourseCategory', 'TopicName', 'LaunchUrl', 'EstimatedHours', 'Outline'. Provide 3-5 course recommendations.";
-            var user = $"Content provider: {provider}\nIndustry: {(string.IsNullOrWhiteSpace(industry) ? "Technology" : industry)}\nOrganization: {organization}";
+            var user = $"Content Provider: {provider}\nIndustry: {(string.IsNullOrWhiteSpace(industry) ? "Technology" : industry)}\nOrganization: {organization}";
             var body = new { model = "gpt-4o", messages = new[] { new { role = "system", content = system }, new { role = "user", content = user } } };
             using var client = new HttpClient { Timeout = TimeSpan.FromSeconds(120) };
             using var request = new HttpRequestMessage(HttpMethod.Post, ChatCompletionClient.ChatCompletionsUrl)
