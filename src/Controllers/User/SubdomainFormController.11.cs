@@ -304,49 +304,36 @@ namespace SubdomainPlatform.Controllers.User
                 foreach (var category in processedRecommendations)
                 {
                     var structuredItems = new List<object>();
-                    // Items with fewer than five " ~ "-separated parts are dropped from
+                    // Items with fewer than four " ~ "-separated parts are dropped from
                     // structuredData, yet they stay in processedRecommendations and in the session
                     // copies written above.
                     foreach (var rawItem in category.Value)
                     {
-                        // Raw format: Name + " ~ " + Description + " ~ " + BasedOn + " ~ " + LearningObjectives + " ~ " + ThumbnailPath
+                        // Raw format: Topic ~ Name ~ Category ~ Thumbnail ~ Description ~ LaunchUrl;
+                        // classroom: Topic ~ Category ~ TrainingName ~ Description ~ URL
                         var parts = rawItem.Split(new[] { " ~ " }, StringSplitOptions.None);
-                        // Since the guard requires at least five parts, the "Length > n" checks
-                        // for indexes 1 to 4 always pass inside this block. Only the launch link
-                        // at index 5 can actually be missing.
-                        if (parts.Length >= 5)
+                        if (parts.Length >= 4)
                         {
-                            var desc = parts.Length > 1 ? parts[1] : "";
+                            var desc = parts.Length > 4 ? parts[4] : "";
                             var basedOn = parts.Length > 2 ? parts[2] : "";
-                            var objectives = parts.Length > 3 ? parts[3] : "";
-                            var thumb = parts.Length > 4 ? parts[4] : "";
+                            var objectives = parts[0];
+                            var thumb = parts[3];
                             var link = parts.Length > 5 ? parts[5] : "";
                             
                             // For ClassroomTraining, the actual part order changes due to swap
                             if (category.Key == "ClassroomTraining") {
-                                desc = parts.ElementAtOrDefault(2) ?? "";
+                                desc = parts.ElementAtOrDefault(3) ?? "";
                                 basedOn = parts.ElementAtOrDefault(1) ?? "";
                                 objectives = "";
-                                thumb = parts.ElementAtOrDefault(3) ?? "";
+                                thumb = "";
                                 link = "";
                             }
-                            else if (category.Key == "LP" || category.Key == "Course") {
-                                desc = parts.ElementAtOrDefault(1) ?? "";
-                                basedOn = parts.ElementAtOrDefault(2) ?? "";
-                                objectives = parts.ElementAtOrDefault(3) ?? "";
-                                thumb = parts.ElementAtOrDefault(4) ?? "";
-                                link = parts.ElementAtOrDefault(5) ?? "";
-                            }
                             else if (category.Key == "Library" || category.Key == "Assessment") {
-                                desc = parts.ElementAtOrDefault(1) ?? "";
-                                basedOn = parts.ElementAtOrDefault(2) ?? "";
-                                objectives = parts.ElementAtOrDefault(3) ?? "";
-                                thumb = parts.ElementAtOrDefault(4) ?? "";
                                 link = "";
                             }
                             
                             structuredItems.Add(new {
-                                Name = parts.ElementAtOrDefault(0) ?? "",
+                                Name = parts.ElementAtOrDefault(category.Key == "ClassroomTraining" ? 2 : 1) ?? "",
                                 Description = desc,
                                 ThumbnailPath = thumb,
                                 LearningObjectives = objectives,
@@ -369,10 +356,11 @@ namespace SubdomainPlatform.Controllers.User
 
                 // Persist recommendations to database
                 bool recommendationsAlreadyPersisted = PlatformNameCache.AreObjectRecommendationsPersisted(sessionId);
+                var recommendationsSaved = recommendationsAlreadyPersisted;
                 if (!recommendationsAlreadyPersisted)
                 {
                     Console.WriteLine("[GenerateImagesAndStoreData] Saving fresh recommendations to database for new session (new Ref_Step_ID will be created)");
-                    await PersistContentRecommendationsAsync(processedRecommendations);
+                    recommendationsSaved = await PersistContentRecommendationsAsync(processedRecommendations);
                 }
                 else
                 {
@@ -411,10 +399,11 @@ namespace SubdomainPlatform.Controllers.User
                     Console.WriteLine("[GenerateImagesAndStoreData] Low credits detected - flag set in session");
                 }
 
-                // "completed" is set last on the success path. The finally block clears
-                // "in_progress" and "failed" but keeps "completed", so that later calls return the
-                // cached response.
-                HttpContext.Session.SetString(AIContentGenerationStatusKey, "completed");
+                // "completed" is set last, and only once the records are saved. The finally block
+                // clears "in_progress" and "failed" but keeps "completed", so that later calls
+                // return the cached response.
+                if (recommendationsSaved)
+                    HttpContext.Session.SetString(AIContentGenerationStatusKey, "completed");
                 CancelBackgroundJobToken(jobToken, "Image generation completed");
 
                 return Json(new

@@ -180,7 +180,7 @@ namespace SubdomainPlatform.Controllers.User
                         {
                             new SqlParameter("@UserSessionID", sessionIdForDb),
                             new SqlParameter("@StepName", AiContentStepName),
-                            new SqlParameter("@ObjectType", objectType),
+                            new SqlParameter("@ObjectType", NormalizeSlotType(objectType)),
                             new SqlParameter("@TopicName", topicName),
                             new SqlParameter("@CategoryName", ""),
                             new SqlParameter("@TrainingName", ""), // Not applicable for non-ClassroomTraining objects
@@ -582,8 +582,8 @@ namespace SubdomainPlatform.Controllers.User
 
         /// <summary>
         /// Asks the chat-completions API for courses from the given provider and industry, and
-        /// caches the parsed list in both the session and the memory cache. Responses use either
-        /// "succeeded" or "success" (success only on the happy path), so clients must check both.
+        /// caches the parsed list in both the session and the memory cache. Every response carries
+        /// "succeeded".
         /// </summary>
         [HttpPost("GenerateMOOCCourseRecommendations")]
         public async Task<IActionResult> GenerateMOOCCourseRecommendations([FromBody] SubdomainPlatform.Models.User.MOOCCourseRecommendationRequest request)
@@ -780,7 +780,7 @@ Return the response as a JSON array with this exact format:
                             CacheMoocRecommendations(GetCacheSessionId(), request.Provider, courseRecommendations);
 
                             Console.WriteLine($"[GenerateMOOCCourseRecommendations] Successfully generated {courseRecommendations.Count} course recommendations");
-                            return Json(new { success = true, data = courseRecommendations, provider = request.Provider });
+                            return Json(new { succeeded = true, data = courseRecommendations, provider = request.Provider });
                         }
                     }
                     catch (JsonException ex)

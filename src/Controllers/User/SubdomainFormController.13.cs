@@ -282,11 +282,11 @@ namespace SubdomainPlatform.Controllers.User
 
                     try
                     {
-                        var storedData = HttpContext.Session.GetObjectFromJson<Dictionary<string, DynamicStepModel>>("MultiStepForm_UserData");
+                        var storedData = HttpContext.Session.GetObjectFromJson<DynamicStepModel[]>("MultiStepForm_UserData");
 
                         if (storedData != null)
                         {
-                            foreach (var stepData in storedData.Values)
+                            foreach (var stepData in storedData)
                             {
                                 if (stepData?.Fields != null)
                                 {
@@ -632,13 +632,12 @@ namespace SubdomainPlatform.Controllers.User
             try
             {
                 // First try to get from session
-                var storedData = HttpContext.Session.GetObjectFromJson<Dictionary<string, DynamicStepModel>>("MultiStepForm_UserData");
+                var storedData = HttpContext.Session.GetObjectFromJson<DynamicStepModel[]>("MultiStepForm_UserData");
 
                 if (storedData != null)
                 {
-                    // The first step with a non-empty "Industry" field wins, in dictionary
-                    // enumeration order. The field name match is exact and case-sensitive.
-                    foreach (var stepData in storedData.Values)
+                    // The first step with a non-empty "Industry" field wins, in step order. The field name match is exact and case-sensitive.
+                    foreach (var stepData in storedData)
                     {
                         if (stepData?.Fields != null)
                         {

@@ -216,10 +216,6 @@ namespace SubdomainPlatform.Controllers.User
                                 // because HttpContext.Session is unavailable
                                 
                                 System.Console.WriteLine("[Background] Restoring selected MOOC providers from session data...");
-                                // The stored JSON is expected to be an object whose
-                                // "SelectedMOOCProviders" property is a list of provider objects;
-                                // any other shape leaves tempData empty and the providers reach
-                                // the worker only through selectedProvidersJson.
                                 var selectedProviders = new Dictionary<string, List<string>> { ["SelectedMOOCProviders"] = JsonSerializer.Deserialize<List<string>>(selectedProvidersJson) ?? new List<string>() };
                                 
                                 // A missing key or a JSON null value is tolerated here and simply
@@ -540,32 +536,6 @@ namespace SubdomainPlatform.Controllers.User
                             {
                                 // NO ROW EXISTS - CREATE NEW
 
-                                bool hasRows;
-                                // This check uses sessionIdForDb, which may differ from the cache
-                                // id used for the insert below.
-                                using (var conn = new SqlConnection(_sqlConn))
-                                {
-                                    var query = @"
-                                        SELECT TOP 1 1
-                                        FROM [dbo].[virtual_classroom_course_details]
-                                        WHERE SessionId = @SessionId";
-
-                                    var result1 = await conn.QueryFirstOrDefaultAsync<int?>(
-                                        query,
-                                        new { SessionId = sessionIdForDb });
-
-                                    // QueryFirstOrDefaultAsync<int?> returns null when no row
-                                    // matches, so HasValue means at least one row exists.
-                                    hasRows = result1.HasValue;
-                                }
-
-
-                                    Console.WriteLine(
-                                        hasRows
-                                        ? $"[Background] ✅ CONFIRMED: {bgSessionId} HAS course recommendations - proceeding with DB write"
-                                        : $"[Background] ⏭️ SKIPPING: {bgSessionId} has NO course recommendations from DB - not creating junk records");
-                                 
-                                
                                 // FirstOrDefault keeps this path going when no course came back;
                                 // every field then falls back to the defaults below.
                                 var firstCourse = result.CourseLinks.Values.FirstOrDefault();
@@ -589,10 +559,6 @@ namespace SubdomainPlatform.Controllers.User
 
                                 Console.WriteLine($"[Background] CREATING new virtual_classroom_course_details record for SessionID: {bgSessionId}");
                                 CourseDetails query_result = null;
-                                // The insert and the metadata write both happen only when the
-                                // existence check found a row; otherwise nothing is written on
-                                // this path.
-                                if (hasRows)
                                 {
                                     await ExceptionLoggingService.ExecuteWithExceptionLogging(async () =>
                                     {

@@ -69,7 +69,7 @@ namespace SubdomainPlatform.Controllers.User
                         {
                             Organization = organizationName,
                             Industry = industryStep?.Fields?.FirstOrDefault(f => f.Name == "Industry")?.Value ?? string.Empty,
-                            UseCases = new List<string> { expectedUsersStep?.Fields?.FirstOrDefault(f => f.Name == "ExpectedUserCount")?.Value ?? string.Empty },
+                            UseCases = GetUseCasesFromFormData(GetFormDataByStepId(stepLookup, "stp_usecasesdetails")).Split(',').Select(s => s.Trim()).Where(s => !string.IsNullOrWhiteSpace(s)).ToList(),
                             SelectedProduct = "VioletLMS",
                             SelectedFeatures = new List<string>(),
                             ExpectedUserCount = int.TryParse(expectedUsersStep?.Fields?.FirstOrDefault(f => f.Name == "ExpectedUserCount")?.Value, out var count) ? count : 1000
@@ -154,7 +154,7 @@ namespace SubdomainPlatform.Controllers.User
                 var organizationStep = GetFormDataByStepId(stepLookup, "stp_organizationdetails") ?? model;
                 var industryStep = GetFormDataByStepId(stepLookup, "stp_industrydetails");
                 var useCasesStep = GetFormDataByStepId(stepLookup, "stp_usecasesdetails");
-                var productStep = GetFormDataByStepId(stepLookup, "stp_aisuggestproductdetails");
+                var productStep = GetFormDataByStepId(stepLookup, "stp_solutionwouldexploredetails");
                 var featuresStep = GetFormDataByStepId(stepLookup, "stp_addfeaturedetails");
                 var expectedUsersStep = GetFormDataByStepId(stepLookup, "stp_expectedusercountdetails");
 
@@ -162,7 +162,7 @@ namespace SubdomainPlatform.Controllers.User
                 {
                     Organization = organizationStep?.Fields?.FirstOrDefault(f => f.Name == "Organization")?.Value ?? "",
                     Industry = industryStep?.Fields?.FirstOrDefault(f => f.Name == "Industry")?.Value ?? "",
-                    UseCases = GetUseCasesFromFormData(useCasesStep).Split(',').Select(s => s.Trim()).ToList(),
+                    UseCases = GetUseCasesFromFormData(useCasesStep).Split(',').Select(s => s.Trim()).Where(s => !string.IsNullOrWhiteSpace(s)).ToList(),
                     SelectedProduct = productStep?.Fields?.FirstOrDefault(f => f.Name == "selectedproduct")?.Value ?? "VioletLMS",
                     SelectedFeatures = GetSelectedFeaturesFromFormData(featuresStep),
                     ExpectedUserCount = int.TryParse(expectedUsersStep?.Fields?.FirstOrDefault(f => f.Name == "ExpectedUserCount")?.Value, out var count) ? count : 1000

@@ -765,11 +765,11 @@ namespace SubdomainPlatform.Controllers.User
                 {
                     context.Organization = ResolveFieldValue(formSteps, 2, "Organization");
                     context.Industry = ResolveFieldValue(formSteps, 3, "Industry");
-                    context.PlatformName = ResolveFieldValue(formSteps, 10, "PlatformName");
-                    context.SelectedProduct = ResolveFieldValue(formSteps, 8, "selectedproduct");
-                    context.SelectedSuite = ResolveFieldValue(formSteps, 11, "selectedSuiteName");
+                    context.PlatformName = ResolveFieldValue(formSteps, 11, "PlatformName");
+                    context.SelectedProduct = ResolveFieldValue(formSteps, 9, "selectedproduct");
+                    context.SelectedSuite = ResolveFieldValue(formSteps, 22, "selectedSuiteName");
                     PopulateUseCasesFromStep(formSteps.ElementAtOrDefault(4), context.UseCases);
-                    PopulateSelectedFeatures(formSteps.ElementAtOrDefault(9), context.SelectedFeatures);
+                    PopulateSelectedFeatures(formSteps.ElementAtOrDefault(10), context.SelectedFeatures);
                 }
             }
             catch (Exception ex)

@@ -87,7 +87,7 @@ namespace SubdomainPlatform.Controllers.User
                 var orgDetails = GetFormDataByStepId(formDataDict, "stp_organizationdetails");
                 var industryDetails = GetFormDataByStepId(formDataDict, "stp_industrydetails");
                 var usecasesDetails = GetFormDataByStepId(formDataDict, "stp_usecasesdetails");
-                var aiSuggestProductDetails = GetFormDataByStepId(formDataDict, "stp_aisuggestproductdetails");
+                var aiSuggestProductDetails = GetFormDataByStepId(formDataDict, "stp_solutionwouldexploredetails");
                 var addFeatureDetails = GetFormDataByStepId(formDataDict, "stp_addfeaturedetails");
                 var expectedUserCountDetails = GetFormDataByStepId(formDataDict, "stp_expectedusercountdetails");
 
@@ -168,8 +168,6 @@ namespace SubdomainPlatform.Controllers.User
             }
             finally
             {
-                // The job is ended with the session id from sessionId, not the
-                // sessionId parameter, so the end call matches only when the two values agree.
                 PlatformNameCache.EndPlatformNameJob(sessionId, jobToken);
                 CancelBackgroundJobToken(jobToken, "Platform name background task completed");
             }

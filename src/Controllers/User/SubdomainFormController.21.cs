@@ -238,7 +238,7 @@ namespace SubdomainPlatform.Controllers.User
                 }
 
                 // First try standard form value handling
-                foreach (var key in form.Keys)
+                foreach (var key in form.Keys.Where(k => k != "moocproviders_all"))
                 {
                     foreach (var value in form[key])
                     {
@@ -266,7 +266,7 @@ namespace SubdomainPlatform.Controllers.User
                 foreach (var key in form.Keys)
                 {
                     // Check for special field names that might contain MOOC providers
-                    if (key != null && (key.Contains("mooc") || key.Contains("provider") || key.Contains("content")))
+                    if (key != null && key != "moocproviders_all" && (key.Contains("mooc") || key.Contains("provider") || key.Contains("content")))
                     {
                         var value = form[key].ToString();
                         if (!string.IsNullOrEmpty(value) && !capturedProviders.Contains(value))

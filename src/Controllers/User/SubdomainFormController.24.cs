@@ -390,7 +390,8 @@ Return the response in the specified JSON format with exactly 50 unique platform
                 var request = new PlatformNameRequest
                 {
                     Industry = industryData?.Fields?.FirstOrDefault(f => f.Name == "Industry")?.Value ?? "",
-                    UseCases = new List<string> { userCountData?.Fields?.FirstOrDefault(f => f.Name == "ExpectedUserCount")?.Value ?? "" },
+                    UseCases = GetUseCasesFromFormData(GetFormDataByStepId(formDataDict, "stp_usecasesdetails")).Split(',').Select(s => s.Trim()).Where(s => s.Length > 0).ToList(),
+                    ExpectedUserCount = int.TryParse(userCountData?.Fields?.FirstOrDefault(f => f.Name == "ExpectedUserCount")?.Value, out var userCount) ? userCount : 0,
                     Organization = organizationData?.Fields?.FirstOrDefault(f => f.Name == "Organization")?.Value ?? "",
                     OrganizationWebsiteUrl = organizationData?.Fields?.FirstOrDefault(f => f.Name == "Organizationwebsiteurl")?.Value ?? ""
                 };
@@ -402,11 +403,7 @@ Return the response in the specified JSON format with exactly 50 unique platform
                 
                 // Store the generated platform names in session
                 HttpContext.Session.SetString("PlatformNames", System.Text.Json.JsonSerializer.Serialize(platformNameResponse.PlatformNames));
-                // GeneratePlatformNames never throws and always returns a response, but
-                // RecommendedName can be null if the model leaves it out. Session SetString on a
-                // null value throws, which sends this to the catch below and replaces the
-                // generated names with the defaults.
-                HttpContext.Session.SetString("RecommendedPlatformName", platformNameResponse.RecommendedName);
+                HttpContext.Session.SetString("RecommendedPlatformName", platformNameResponse.RecommendedName ?? platformNameResponse.PlatformNames.FirstOrDefault() ?? "");
                 
                 Console.WriteLine($"Step 12 - Generated {platformNameResponse.PlatformNames.Count} fresh platform names");
             }

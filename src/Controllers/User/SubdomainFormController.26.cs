@@ -51,7 +51,7 @@ namespace SubdomainPlatform.Controllers.User
                 if (string.IsNullOrEmpty(userEmail))
                 {
                     Console.WriteLine("DEBUG - No email found in form data, checking session");
-                    userEmail = HttpContext.Session.GetString("UserEmailID");
+                    userEmail = ResolveUserEmailFromSession("recommended-names");
                 }
                 
                 // If still no email, return error
@@ -101,15 +101,15 @@ namespace SubdomainPlatform.Controllers.User
                         Console.WriteLine($"DEBUG - Industry from Session: {industry}");
                     }
                     
-                    if (sessionData.Length > 4)
+                    if (sessionData.Length > 2)
                     {
-                        organizationWebsiteUrl = GetFieldValue(sessionData[4], "Organizationwebsiteurl");
+                        organizationWebsiteUrl = GetFieldValue(sessionData[2], "Organizationwebsiteurl");
                         Console.WriteLine($"DEBUG - Website URL from Session: {organizationWebsiteUrl}");
                     }
                     
                     if (sessionData.Length > 6) // LMS usage step
                     {
-                        usingLMS = GetFieldValue(sessionData[6], "UsingLMS");
+                        usingLMS = GetFieldValue(sessionData[5], "UsingLMS");
                         Console.WriteLine($"DEBUG - Using LMS from Session: {usingLMS}");
                         
                         if (usingLMS == "Yes")
@@ -119,17 +119,17 @@ namespace SubdomainPlatform.Controllers.User
                         }
                     }
                     
-                    if (sessionData.Length > 8) // Product selection step
+                    if (sessionData.Length > 9) // Product selection step
                     {
-                        productType = GetFieldValue(sessionData[8], "selectedproduct");
+                        productType = GetFieldValue(sessionData[9], "selectedproduct");
                         Console.WriteLine($"DEBUG - Selected Product from Session: {productType}");
                     }
                     
-                    if (sessionData.Length > 9) // Features selection step
+                    if (sessionData.Length > 10) // Features selection step
                     {
-                        if (sessionData[9]?.Fields != null)
+                        if (sessionData[10]?.Fields != null)
                         {
-                            selectedFeatures = sessionData[9].Fields
+                            selectedFeatures = sessionData[10].Fields
                                 .Where(f => f.Value == "true")
                                 .Select(f => f.Label)
                                 .ToList();
@@ -141,15 +141,15 @@ namespace SubdomainPlatform.Controllers.User
                         }
                     }
                     
-                    if (sessionData.Length > 10)
+                    if (sessionData.Length > 11)
                     {
-                        platformName = GetFieldValue(sessionData[10], "PlatformName");
+                        platformName = GetFieldValue(sessionData[11], "PlatformName");
                         Console.WriteLine($"DEBUG - Platform Name from Session: {platformName}");
                     }
                     
-                    if (sessionData.Length > 11) // Make Your Pick step
+                    if (sessionData.Length > 22) // Make Your Pick step
                     {
-                        selectedSuite = GetFieldValue(sessionData[11], "selectedSuiteName");
+                        selectedSuite = GetFieldValue(sessionData[22], "selectedSuiteName");
                         Console.WriteLine($"DEBUG - Selected Suite from Session: {selectedSuite}");
                     }
                     
@@ -241,7 +241,7 @@ namespace SubdomainPlatform.Controllers.User
                     }
                 }
                 
-                if (formData.ContainsKey("Others") && !string.IsNullOrEmpty(formData["Others"]))
+                if (formData.ContainsKey("Others") && !string.IsNullOrEmpty(formData["Others"]) && !useCases.Contains($"Other: {formData["Others"]}"))
                 {
                     useCases.Add($"Other: {formData["Others"]}");
                 }
@@ -603,7 +603,7 @@ Return ONLY the JSON array with the keys 'Library', 'Course', 'LP', 'Assessment'
                         // Clear cached platform name so next fetch reflects the updated one
                         if (!string.IsNullOrWhiteSpace(sessionID))
                         {
-                            PlatformNameCache.Clear(sessionID);
+                            PlatformNameCache.StorePlatformNames(sessionID, new PlatformNameResponse());
                         }
 
                         // Save to database

@@ -191,7 +191,7 @@ namespace SubdomainPlatform.Controllers.User
                 // Form steps are read by position, so reordering the wizard steps changes which
                 // data feeds the request. A missing user count defaults to "1000".
                 var expectedUserCountStr = GetFormDataByArrayIndex(formData, 7)?.Fields?.FirstOrDefault(f => f.Name == "ExpectedUserCount")?.Value ?? "1000";
-                var selectedMOOCProvider = GetFormDataByArrayIndex(formData, 14)?.Fields?.FirstOrDefault(f => f.Name == "mooccontentprovider")?.Value ?? "";
+                var selectedMOOCProvider = HttpContext.Session.GetString("SelectedMOOCProvider") ?? "";
                 // The virtual-classroom choice comes from the step being submitted, not from
                 // formData, because it has not been stored there yet.
                 var virtualClassroomIntegration = model?.Fields?.FirstOrDefault(f => f.Name == "virtualclassroomintegration")?.Value ?? "";

@@ -19,14 +19,14 @@ namespace SubdomainPlatform.Controllers.User
         {
             try
             {
-                // Form steps are read by fixed array index 2 to 5; absent steps or fields become
-                // empty strings. Course and user counts are fixed at 200 and 1000.
+                // Form steps are read by fixed array index 2 to 4 and by StepId; absent steps or
+                // fields become empty strings. Course and user counts are fixed at 200 and 1000.
                 var request = new ProductRecommendationRequest
                 {
                     OrganizationName = GetFormDataByArrayIndex(formData, 2)?.Fields?.FirstOrDefault(f => f.Name == "Organization")?.Value ?? "",
                     Industry = GetFormDataByArrayIndex(formData, 3)?.Fields?.FirstOrDefault(f => f.Name == "Industry")?.Value ?? "",
                     UseCases = GetUseCasesFromFormData(GetFormDataByArrayIndex(formData, 4)),
-                    OrgURL = GetFormDataByArrayIndex(formData, 5)?.Fields?.FirstOrDefault(f => f.Name == "Organizationwebsiteurl")?.Value ?? "",
+                    OrgURL = GetFormDataByStepId(formData, "stp_organizationdetails")?.Fields?.FirstOrDefault(f => f.Name == "Organizationwebsiteurl")?.Value ?? "",
                     CurrentLMS = hasCurrentLMS ? "Yes" : "No",
                     LMSProvider = hasCurrentLMS ? (model?.Fields?.FirstOrDefault(f => f.Name == "LMSProvider")?.Value ?? "") : "",
                     ExpectedCourses = 200,

@@ -318,6 +318,7 @@ namespace SubdomainPlatform.Controllers.User
                         record.ObjectImage = parts.Skip(3).FirstOrDefault(IsUsableImageUrl) ?? string.Empty;
                         Console.WriteLine($"[BuildContentItemRecord] Library '{record.ObjectName}': Image from index 3 was invalid ('{libraryImage}'), found alternative: '{record.ObjectImage}'");
                     }
+                    if (LooksLikeUrl(libraryImage)) normalizedParts.Remove(libraryImage);
                     // Index 4 is used as the description only when it is non-blank and not a URL.
                     // Otherwise the next unconsumed text part is taken.
                     var libraryDescCandidate = OriginalPart(4);
@@ -331,9 +332,6 @@ namespace SubdomainPlatform.Controllers.User
                     }
                     record.Extra1Value = "normalLibrary";
                     record.MappedObjectType = "Library";
-                    // TakeMedia returns the first URL left in the compacted list. When the
-                    // thumbnail was read by position, it was never removed, so that same thumbnail
-                    // URL can come back here.
                     record.ExtraValue = TakeMedia();
                     break;
                 case "Course":
@@ -350,6 +348,7 @@ namespace SubdomainPlatform.Controllers.User
                         record.ObjectImage = parts.Skip(3).FirstOrDefault(IsUsableImageUrl) ?? string.Empty;
                         Console.WriteLine($"[BuildContentItemRecord] Course '{record.ObjectName}': Image from index 3 was invalid ('{courseImage}'), found alternative: '{record.ObjectImage}'");
                     }
+                    if (LooksLikeUrl(courseImage)) normalizedParts.Remove(courseImage);
                     var courseDescCandidate = OriginalPart(4);
                     if (!string.IsNullOrWhiteSpace(courseDescCandidate) && !LooksLikeUrl(courseDescCandidate))
                     {
@@ -431,14 +430,14 @@ namespace SubdomainPlatform.Controllers.User
                     if (!string.IsNullOrWhiteSpace(classroomProviderToken))
                     {
                         record.CategoryName = classroomProviderToken;
+                        normalizedParts.Remove(classroomProviderToken);
                     }
                     else
                     {
                         record.CategoryName = TakeText();
                     }
-                    // TopicName has already consumed the first text part, so TakeText below
-                    // returns the next unconsumed text. With a non-empty index 1, that is the
-                    // category text again, because reading by position did not remove it.
+                    // TopicName has already consumed the first text part and the category is
+                    // removed above, so TakeText below returns the training name.
                     record.TrainingName = string.IsNullOrWhiteSpace(record.TopicName) ? OriginalPart(2) ?? string.Empty : record.TopicName;
                     var classroomName = TakeText();
                     if (!string.IsNullOrWhiteSpace(classroomName))

@@ -37,7 +37,7 @@ namespace SubdomainPlatform.Controllers.User
                     // any other value, or a missing field, sends an empty provider.
                     if (currentLms == "Yes")
                     {
-                        lmsProvider = currentLmsData?.Fields?.FirstOrDefault(f => f.Name == "LMSProvider")?.Value ?? "";
+                        lmsProvider = GetFormDataByStepId(formData, "stp_lmsproviderdetails")?.Fields?.FirstOrDefault(f => f.Name == "LMSProvider")?.Value ?? "";
                     }
 
                     // ExpectedCourses and NoOfUser are fixed at 200 and 1000 for every request,

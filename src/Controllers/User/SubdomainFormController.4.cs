@@ -149,7 +149,7 @@ namespace SubdomainPlatform.Controllers.User
                 // Get recommended products from session
                 string productRecommendationsJson = HttpContext.Session.GetString("AIRecommendedProducts");
                 string recommendedContentNamesJson = HttpContext.Session.GetString("RecommendedContentNames");
-                string selectedContentLibrariesJson = HttpContext.Session.GetString("SelectedContentLibraries");
+                string selectedContentLibrariesJson = HttpContext.Session.GetString("ContentLibraryDomains");
 
                 List<string> productRecommendations = new List<string>();
                 Dictionary<string, List<string>> contentRecommendations = new Dictionary<string, List<string>>();

@@ -309,7 +309,7 @@ namespace SubdomainPlatform.Controllers.User
                     (lowerPath.EndsWith(".svg") || lowerPath.EndsWith(".png") || lowerPath.EndsWith(".jpg") || lowerPath.EndsWith(".jpeg") || lowerPath.EndsWith(".ico") || lowerPath.EndsWith(".webp"));
 
                 // Many CDNs serve logos as encoded/fetch URLs or without a file extension in the path
-                bool isLikelyLogoCdn = hasLogoExtension || isUploadsAsset || IsLikelyLogoCdnUrl(resolvedLogoUrl);
+                bool isLikelyLogoCdn = hasLogoExtension || isUploadsAsset || IsLikelyLogoCdnUrl(urlForExtraction);
 
                 BrandingResponse branding;
                 if (isLikelyLogoCdn)
@@ -336,7 +336,7 @@ namespace SubdomainPlatform.Controllers.User
                     Console.WriteLine("DEBUG - GetBranding_OpenAI - Organization URL detected, using GetBrandingAsync");
 
                     // GetBrandingAsync returns multiple colors
-                    branding = await brandingService.GetBrandingAsync(resolvedLogoUrl);
+                    branding = await brandingService.GetBrandingAsync(urlForExtraction);
                 }
                 var detectedPrimary = branding.PrimaryColor ?? "#007bff";
                 var detectedSecondary = branding.SecondaryColor ?? "#6c757d";

@@ -89,15 +89,11 @@ namespace SubdomainPlatform.Controllers.User
                 {
                     // Recommendations not yet processed - inject MOOC courses and apply limits
                     Console.WriteLine($"[SaveAllContentRecommendationsWithParams] Recommendations not yet processed - injecting MOOC courses and applying limits");
-                    // This is read before injection, so it reflects only the incoming courses. The
-                    // provider match is a case-sensitive substring test.
-                    var mustIncludeMoocCourses = contentRecommendations.ContainsKey("Course")
-                        && contentRecommendations["Course"]?.Any(c => c?.Contains("Udemy") == true || c?.Contains("LinkedIn") == true || c?.Contains("Coursera") == true) == true;
-
                     InjectMoocCoursesIntoContentRecommendations(
                         contentRecommendations,
                         sessionId,
                         false);
+                    var mustIncludeMoocCourses = contentRecommendations.GetValueOrDefault("Course")?.Any(IsMoocCourseEntry) == true;
 
                     // The dictionary is reassigned from here on. Later changes go to the returned
                     // instance, not necessarily the caller's.
@@ -109,8 +105,7 @@ namespace SubdomainPlatform.Controllers.User
                 {
                     // Recommendations already processed - just apply limits to ensure we don't exceed max items per type
                     Console.WriteLine($"[SaveAllContentRecommendationsWithParams] Recommendations already processed with images - only applying limits");
-                    var mustIncludeMoocCourses = contentRecommendations.ContainsKey("Course")
-                        && contentRecommendations["Course"]?.Any(c => c?.Contains("Udemy") == true || c?.Contains("LinkedIn") == true || c?.Contains("Coursera") == true) == true;
+                    var mustIncludeMoocCourses = contentRecommendations.GetValueOrDefault("Course")?.Any(IsMoocCourseEntry) == true;
 
                     contentRecommendations = ApplyContentSlotLimits(
                         contentRecommendations,

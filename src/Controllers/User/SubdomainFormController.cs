@@ -736,8 +736,8 @@ namespace SubdomainPlatform.Controllers.User
                 {
                     success = true,
                     message = statusMessage,
-                    structuredContentData = structuredContentData ?? new Dictionary<string, List<object>>(),
-                    contentRecommendations = contentRecommendations ?? new Dictionary<string, List<string>>(),
+                    structuredData = structuredContentData ?? new Dictionary<string, List<object>>(),
+                    processedRecommendations = contentRecommendations ?? new Dictionary<string, List<string>>(),
                     cached = true
                 });
             }
