@@ -99,7 +99,7 @@ public class AIWorkTests : IClassFixture<AIWorkTests.Live>
         await Post(client, "stp_organizationdetails", ("Organization", organization), ("Organizationwebsiteurl", website));
         await Post(client, "stp_industrydetails", ("Industry", "Manufacturing"));
         await Post(client, "stp_usecasesdetails", ("SalesTraning", "true"), ("Others", "Safety drills"));
-        return (client, (await Rows("SELECT usersessionid FROM api.domainstepdetails WHERE useremailid = @p0 AND usersessionid IS NOT NULL LIMIT 1", email)).Single());
+        return (client, (await Rows("SELECT usersessionid FROM api.domainstepdetails WHERE useremailid = @p0 AND usersessionid IS NOT NULL ORDER BY id DESC LIMIT 1", email)).Single());
     }
 
     private static string Org() => "Orea " + Guid.NewGuid().ToString("N")[..6];
