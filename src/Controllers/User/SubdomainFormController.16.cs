@@ -536,6 +536,32 @@ namespace SubdomainPlatform.Controllers.User
                             {
                                 // NO ROW EXISTS - CREATE NEW
 
+                                bool hasRows;
+                                // This check uses sessionIdForDb, which may differ from the cache
+                                // id used for the insert below.
+                                using (var conn = new SqlConnection(_sqlConn))
+                                {
+                                    var query = @"
+                                        SELECT TOP 1 1
+                                        FROM [dbo].[virtual_classroom_course_details]
+                                        WHERE SessionId = @SessionId";
+
+                                    var result1 = await conn.QueryFirstOrDefaultAsync<int?>(
+                                        query,
+                                        new { SessionId = sessionIdForDb });
+
+                                    // QueryFirstOrDefaultAsync<int?> returns null when no row
+                                    // matches, so HasValue means at least one row exists.
+                                    hasRows = result1.HasValue;
+                                }
+
+
+                                    Console.WriteLine(
+                                        hasRows
+                                        ? $"[Background] ⏭️ SKIPPING: {sessionIdForDb} already has a course record - not creating a duplicate"
+                                        : $"[Background] ✅ CONFIRMED: {sessionIdForDb} has no course record yet - proceeding with DB write");
+                                 
+                                
                                 // FirstOrDefault keeps this path going when no course came back;
                                 // every field then falls back to the defaults below.
                                 var firstCourse = result.CourseLinks.Values.FirstOrDefault();
@@ -559,6 +585,9 @@ namespace SubdomainPlatform.Controllers.User
 
                                 Console.WriteLine($"[Background] CREATING new virtual_classroom_course_details record for SessionID: {bgSessionId}");
                                 CourseDetails query_result = null;
+                                // The insert and the metadata write both happen only when the
+                                // existence check found no row for the DB session either.
+                                if (!hasRows)
                                 {
                                     await ExceptionLoggingService.ExecuteWithExceptionLogging(async () =>
                                     {
