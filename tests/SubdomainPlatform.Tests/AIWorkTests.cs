@@ -53,20 +53,6 @@ public class AIWorkTests : IClassFixture<AIWorkTests.Live>
         return await client.PostAsync("/SubdomainForm/MultiStepForm", new FormUrlEncodedContent(form));
     }
 
-    /// <summary>Text of the last mail in the sink's log that contains <paramref name="marker"/>.</summary>
-    private static async Task<string> Mail(string marker)
-    {
-        var path = Environment.GetEnvironmentVariable("SMTP_SINK_LOG") ?? Path.Combine(AppContext.BaseDirectory, "../../../../../.run/smtp.log");
-        for (var i = 0; i < 50; i++, await Task.Delay(200))
-        {
-            if (!File.Exists(path)) continue;
-            using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-            var mail = (await new StreamReader(stream).ReadToEndAsync()).Replace("=\n", "").Split("---------- MESSAGE FOLLOWS").LastOrDefault(m => m.Contains(marker));
-            if (mail != null) return mail;
-        }
-        return "";
-    }
-
     private async Task<List<string>> Rows(string sql, params object[] args)
     {
         await using var connection = new NpgsqlConnection(_app.Services.GetRequiredService<IConfiguration>().GetConnectionString("DefaultConnection"));
@@ -95,7 +81,7 @@ public class AIWorkTests : IClassFixture<AIWorkTests.Live>
         var email = $"aiwork{Guid.NewGuid():N}@example.org";
         await client.GetAsync("/");
         await Post(client, "stp_personneldetails", ("FirstName", "Ada"), ("LastName", "Byron"), ("Email", email), ("MobileNumber", "5551234567"));
-        await Post(client, "stp_otpdetails", ("OTP", Regex.Match(await Mail("To: " + email), @"password is (\d{6})").Groups[1].Value));
+        await Post(client, "stp_otpdetails", ("OTP", Regex.Match(await MailSink.WaitForMessageAsync("To: " + email), @"password is (\d{6})").Groups[1].Value));
         await Post(client, "stp_organizationdetails", ("Organization", organization), ("Organizationwebsiteurl", website));
         await Post(client, "stp_industrydetails", ("Industry", "Manufacturing"));
         await Post(client, "stp_usecasesdetails", ("SalesTraning", "true"), ("Others", "Safety drills"));
@@ -132,7 +118,7 @@ public class AIWorkTests : IClassFixture<AIWorkTests.Live>
 
             var names = await (await client.PostAsync("/SubdomainForm/GenerateRecommendedNames", new FormUrlEncodedContent(new Dictionary<string, string>()))).Content.ReadFromJsonAsync<JsonElement>();
             Assert.StartsWith(org, names.GetProperty("recommendedNames").GetProperty("Course")[0].GetString()!.Split(" ~ ")[1]);
-            Assert.Contains("Subject: AI Success: GenerateRecommendedNames", await Mail($"Organization: {org}"));
+            Assert.Contains("Subject: AI Success: GenerateRecommendedNames", await MailSink.WaitForMessageAsync($"Organization: {org}"));
         }
         finally
         {

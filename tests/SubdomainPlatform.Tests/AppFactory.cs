@@ -53,4 +53,15 @@ public static class MailSink
     public static string? LastMessageTo(string recipient) => ReadLog().Split("---------- MESSAGE FOLLOWS ----------")
         .LastOrDefault(m => m.Split('\n').Any(l => l.StartsWith("To: ") && l.Contains(recipient, StringComparison.OrdinalIgnoreCase)))
         ?.Split("\n\n", 2).Last().Replace("=\n", "");
+
+    /// <summary>Text of the last message containing <paramref name="marker"/>, waiting up to ten seconds; "" when none comes.</summary>
+    public static async Task<string> WaitForMessageAsync(string marker)
+    {
+        for (var i = 0; i < 50; i++, await Task.Delay(200))
+        {
+            var mail = ReadLog().Replace("=\n", "").Split("---------- MESSAGE FOLLOWS").LastOrDefault(m => m.Contains(marker));
+            if (mail != null) return mail;
+        }
+        return "";
+    }
 }

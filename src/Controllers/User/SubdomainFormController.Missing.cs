@@ -407,6 +407,9 @@ namespace SubdomainPlatform.Controllers.User
                     await HandleStep9Async(step);
                     break;
                 case "stp_nameforyourplatformdetails":
+                    // A running background job's names are waited for (up to 20 s) before generating them here.
+                    for (var i = 0; i < 100 && PlatformNameCache.IsPlatformNameJobActive(GetCacheSessionId()); i++)
+                        await Task.Delay(200, HttpContext.RequestAborted);
                     await HandlePlatformNameTransition();
                     if (string.IsNullOrEmpty(HttpContext.Session.GetString("PlatformNames")))
                         await AutoGeneratePlatformNamesFromFormData(GetFormDataAsArray(formData));
