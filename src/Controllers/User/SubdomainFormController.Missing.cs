@@ -17,7 +17,6 @@ namespace SubdomainPlatform.Controllers.User
     {
         private static readonly SessionFormDataManager _SessionFormDataManager = new();
         private static readonly ConcurrentDictionary<string, List<string>> _fixedThumbnailCache = new(StringComparer.OrdinalIgnoreCase);
-        private static readonly Regex HexColorRegex = new(@"#(?:[0-9a-fA-F]{6}|[0-9a-fA-F]{3})\b", RegexOptions.Compiled);
 
         private string _sqlConn => _configuration.GetConnectionString("DefaultConnection") ?? string.Empty;
 
@@ -314,17 +313,11 @@ namespace SubdomainPlatform.Controllers.User
             return HttpContext.RequestServices.GetRequiredService<IAIRecommendationService>().GetCommunicationMediumRecommendationAsync(request);
         }
 
-        private static string NormalizeHexColor(string color)
-        {
-            var hex = (color ?? string.Empty).Trim().TrimStart('#');
-            if (hex.Length == 3)
-                hex = string.Concat(hex.Select(ch => $"{ch}{ch}"));
-            return hex.Length == 6 && hex.All(Uri.IsHexDigit) ? "#" + hex.ToUpperInvariant() : string.Empty;
-        }
+        private static string NormalizeHexColor(string color) => BrandingService.NormalizeHexColor(color);
 
         private static List<string> ExtractColorsFromCSS(string css)
         {
-            return HexColorRegex.Matches(css ?? string.Empty).Select(m => NormalizeHexColor(m.Value))
+            return BrandingService.HexColor.Matches(css ?? string.Empty).Select(m => NormalizeHexColor(m.Value))
                 .Where(c => c.Length > 0).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
         }
 

@@ -9,7 +9,7 @@ namespace SubdomainPlatform.Services.User
     /// </summary>
     public class BrandingService
     {
-        private static readonly Regex HexColor = new(@"#(?:[0-9a-fA-F]{6}|[0-9a-fA-F]{3})\b", RegexOptions.Compiled);
+        internal static readonly Regex HexColor = new(@"#(?:[0-9a-fA-F]{6}|[0-9a-fA-F]{3})\b", RegexOptions.Compiled);
         private static readonly Regex Tag = new(@"<(?:link|img|meta)\b[^>]*>", RegexOptions.IgnoreCase | RegexOptions.Compiled);
         private static readonly Regex Attr = new(@"\b(href|src|content|rel|property|class|alt|id)\s*=\s*[""']([^""']*)[""']", RegexOptions.IgnoreCase | RegexOptions.Compiled);
         private readonly IHttpClientFactory _httpClientFactory;
@@ -68,10 +68,18 @@ namespace SubdomainPlatform.Services.User
         private static List<string> ExtractColors(string? text)
         {
             if (string.IsNullOrEmpty(text)) return new List<string>();
-            return HexColor.Matches(text).Select(m => m.Value.TrimStart('#'))
-                .Select(h => "#" + (h.Length == 3 ? string.Concat(h.Select(ch => $"{ch}{ch}")) : h).ToUpperInvariant())
+            return HexColor.Matches(text).Select(m => NormalizeHexColor(m.Value))
                 .GroupBy(c => c).OrderByDescending(g => g.Count()).Select(g => g.Key)
                 .Where(c => c is not "#FFFFFF" and not "#000000").ToList();
+        }
+
+        /// <summary>"#RRGGBB" in upper case, 3-digit forms expanded; "" when the value is no hex colour.</summary>
+        internal static string NormalizeHexColor(string color)
+        {
+            var hex = (color ?? string.Empty).Trim().TrimStart('#');
+            if (hex.Length == 3)
+                hex = string.Concat(hex.Select(ch => $"{ch}{ch}"));
+            return hex.Length == 6 && hex.All(Uri.IsHexDigit) ? "#" + hex.ToUpperInvariant() : string.Empty;
         }
 
         private static int Distance(string a, string b)
