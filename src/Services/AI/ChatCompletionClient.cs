@@ -27,15 +27,24 @@ namespace SubdomainPlatform.Services
         protected async Task<string> CompleteAsync(string model, string systemPrompt, string userPrompt)
         {
             using var client = CreateClient();
+            return (await SendAsync(client, _apiKey, model, systemPrompt, userPrompt, "Chat completion failed"))?.Trim() ?? string.Empty;
+        }
+
+        /// <summary>
+        /// Posts one system and one user message; returns the first choice's content (null when absent) and throws
+        /// an HttpRequestException starting with <paramref name="failure"/> on an error status.
+        /// </summary>
+        public static async Task<string?> SendAsync(HttpClient client, string apiKey, string model, string systemPrompt, string userPrompt, string failure)
+        {
             using var request = new HttpRequestMessage(HttpMethod.Post, ChatCompletionsUrl);
-            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _apiKey);
+            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", apiKey);
             var body = new { model, messages = new[] { new { role = "system", content = systemPrompt }, new { role = "user", content = userPrompt } } };
             request.Content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
             using var response = await client.SendAsync(request);
             var text = await response.Content.ReadAsStringAsync();
             if (!response.IsSuccessStatusCode)
-                throw new HttpRequestException($"Chat completion failed ({(int)response.StatusCode}): {text}");
-            return JsonSerializer.Deserialize<OpenAIResponse>(text)?.Choices?.FirstOrDefault()?.Message?.Content?.Trim() ?? string.Empty;
+                throw new HttpRequestException($"{failure} ({(int)response.StatusCode}): {text}");
+            return JsonSerializer.Deserialize<OpenAIResponse>(text)?.Choices?.FirstOrDefault()?.Message?.Content;
         }
     }
 

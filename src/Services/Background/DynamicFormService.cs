@@ -1,5 +1,3 @@
-using System.Net.Http.Headers;
-using System.Text;
 using System.Text.Json;
 using SubdomainPlatform.Controllers.User;
 using SubdomainPlatform.Models.User;
@@ -67,18 +65,8 @@ namespace SubdomainPlatform.BackgroundServices
             var system = "You are an expert in MOOC (Massive Open Online Course) platforms and course recommendations. Return ONLY a JSON array of course objects. " +
                          "Each course object must have these exact keys: 'CourseName', 'CourseDescription', 'CourseCategory', 'TopicName', 'LaunchUrl', 'EstimatedHours', 'Outline'. Provide 3-5 course recommendations.";
             var user = $"Content Provider: {provider}\nIndustry: {(string.IsNullOrWhiteSpace(industry) ? "Technology" : industry)}\nOrganization: {organization}";
-            var body = new { model = "gpt-4o", messages = new[] { new { role = "system", content = system }, new { role = "user", content = user } } };
             using var client = new HttpClient { Timeout = TimeSpan.FromSeconds(120) };
-            using var request = new HttpRequestMessage(HttpMethod.Post, ChatCompletionClient.ChatCompletionsUrl)
-            {
-                Content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json")
-            };
-            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", apiKey);
-            using var response = await client.SendAsync(request);
-            var text = await response.Content.ReadAsStringAsync();
-            if (!response.IsSuccessStatusCode)
-                throw new HttpRequestException($"MOOC course request for {provider} failed ({(int)response.StatusCode}): {text}");
-            var message = JsonSerializer.Deserialize<OpenAIResponse>(text)?.Choices?.FirstOrDefault()?.Message?.Content ?? "[]";
+            var message = await ChatCompletionClient.SendAsync(client, apiKey, "gpt-4o", system, user, $"MOOC course request for {provider} failed") ?? "[]";
             message = message.Replace("```json", "").Replace("```", "").Trim();
             var options = new JsonSerializerOptions { PropertyNameCaseInsensitive = true };
             return (JsonSerializer.Deserialize<List<FetchedCourse>>(message, options) ?? new List<FetchedCourse>())
