@@ -37,10 +37,12 @@ public class AIRecommendationServiceTests : IClassFixture<WebApplicationFactory<
     }
 
     [Fact]
-    public async Task Platform_names_are_single_words()
+    public async Task Platform_names_are_single_words_and_the_first_is_recommended()
     {
-        var names = (await Service().GeneratePlatformNamesAsync(new PlatformNameRequest { Organization = "Acme", Industry = "Retail", UseCases = new() { "Sales Training" } })).PlatformNames;
+        var response = await Service().GeneratePlatformNamesAsync(new PlatformNameRequest { Organization = "Acme", Industry = "Retail", UseCases = new() { "Sales Training" } });
+        var names = response.PlatformNames;
         Assert.NotEmpty(names);
+        Assert.Equal(names[0], response.RecommendedName);
         Assert.All(names, n => Assert.DoesNotContain(' ', n));
         Assert.Contains(names, n => n.StartsWith("Acme"));
     }

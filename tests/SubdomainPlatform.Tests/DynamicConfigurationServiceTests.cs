@@ -1,4 +1,3 @@
-using System.Text;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
 using SubdomainPlatform.Models.Admin;
@@ -26,8 +25,10 @@ public class DynamicConfigurationServiceTests : IClassFixture<WebApplicationFact
         Assert.Contains("sheet-1", File.ReadAllText(path));
 
         await Task.Delay(1500); // the watcher ignores changes within a second of the last load
-        var changed = Encoding.UTF8.GetBytes(File.ReadAllText(path).Replace("sheet-1", "sheet-2"));
-        using (var stream = new FileStream(path, FileMode.Open, FileAccess.Write, FileShare.ReadWrite)) stream.Write(changed);
+        var changed = File.ReadAllText(path).Replace("sheet-1", "sheet-2");
+        File.WriteAllText(path, ""); // saved whole: truncated first, then written
+        await Task.Delay(300);
+        File.WriteAllText(path, changed);
         for (var i = 0; i < 50 && config.GetConfiguration<GoogleSheetsConfig>("GoogleSheets").SpreadsheetId != "sheet-2"; i++)
             await Task.Delay(100);
         Assert.Equal("sheet-2", config.GetConfiguration<GoogleSheetsConfig>("GoogleSheets").SpreadsheetId);

@@ -110,7 +110,6 @@ namespace SubdomainPlatform.Services.Admin
                 // Debounce file change events (avoid multiple rapid changes)
                 if (currentFileTime > _lastFileChange.AddSeconds(1))
                 {
-                    _lastFileChange = currentFileTime;
                     LoadConfiguration();
                     _logger.LogInformation("Configuration reloaded due to file change: {ConfigPath}", _configFilePath);
                 }

@@ -179,7 +179,7 @@ namespace SubdomainPlatform.Services.User
                 Console.WriteLine($"[GeneratePlatformNamesAsync] Final platform names being returned: {string.Join(", ", platformNames)}");
                 
                 await LogInformationAsync("AI platform names generated successfully", new { Count = platformNames.Count });
-                return new PlatformNameResponse { PlatformNames = platformNames };
+                return new PlatformNameResponse { PlatformNames = platformNames, RecommendedName = platformNames.FirstOrDefault() };
             }
             catch (Exception ex)
             {
