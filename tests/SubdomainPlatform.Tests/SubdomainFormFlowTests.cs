@@ -18,7 +18,10 @@ public class SubdomainFormFlowTests : IClassFixture<WebApplicationFactory<Progra
     private HttpClient Client() => NoRedirects(_factory);
     internal static HttpClient NoRedirects(WebApplicationFactory<Program> factory) => factory.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
 
-    internal static async Task<HttpResponseMessage> Post(HttpClient client, string stepId, string navigation, params (string Name, string? Value)[] fields)
+    internal static Task<HttpResponseMessage> Post(HttpClient client, string stepId, string navigation, params (string Name, string? Value)[] fields)
+        => PostTo(client, "/SubdomainForm/MultiStepForm", stepId, navigation, fields);
+
+    internal static async Task<HttpResponseMessage> PostTo(HttpClient client, string url, string stepId, string navigation, params (string Name, string? Value)[] fields)
     {
         var form = new List<KeyValuePair<string, string>> { new("StepId", stepId), new("navigation", navigation) };
         for (var i = 0; i < fields.Length; i++)
@@ -26,7 +29,7 @@ public class SubdomainFormFlowTests : IClassFixture<WebApplicationFactory<Progra
             form.Add(new($"Fields[{i}].Name", fields[i].Name));
             if (fields[i].Value != null) form.Add(new($"Fields[{i}].Value", fields[i].Value!));
         }
-        return await client.PostAsync("/SubdomainForm/MultiStepForm", new FormUrlEncodedContent(form));
+        return await client.PostAsync(url, new FormUrlEncodedContent(form));
     }
 
     internal static string Target(HttpResponseMessage response) => response.Headers.Location?.OriginalString ?? $"({(int)response.StatusCode})";
@@ -155,5 +158,21 @@ public class SubdomainFormFlowTests : IClassFixture<WebApplicationFactory<Progra
         Assert.Contains("Thank you, Ada Lovelace", complete);
         Assert.Contains("<td>Industry</td><td>Retail</td>", complete);
         Assert.Contains("<td>selectedSuiteName</td><td>Pro</td>", complete);
+    }
+
+    [Fact]
+    public async Task VisitorsOnBothFormsAtOnce_EachMoveThroughTheirOwnSteps()
+    {
+        var visitors = await Task.WhenAll(Enumerable.Range(0, 20).Select(_ => SignUpAndValidate()));
+        var moves = await Task.WhenAll(visitors.Select(async (visitor, i) =>
+        {
+            var compliance = i % 2 == 0;
+            var targets = new List<string>();
+            for (var move = 0; move < 3; move++)
+                targets.Add(Target(await PostTo(visitor.Client, compliance ? "/SubdomainForm/MultiStepForm?appname=violet_compliance" : "/SubdomainForm/MultiStepForm", "stp_usecasesdetails", "next")));
+            return (Compliance: compliance, Targets: targets);
+        }));
+        foreach (var (compliance, targets) in moves)
+            Assert.All(targets, target => Assert.Contains(compliance ? "/Step/stp_nameforyourplatformdetails" : "/Step/stp_currentlmsdetails", target));
     }
 }

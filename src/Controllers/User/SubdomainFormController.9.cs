@@ -129,7 +129,8 @@ namespace SubdomainPlatform.Controllers.User
             }
         }
 
-        public static void ResetSteps()
+        [NonAction]
+        public void ResetSteps()
         {
             _steps = null;
         }

@@ -39,7 +39,7 @@ namespace SubdomainPlatform.Controllers.User
         private readonly ILoggerFactory _loggerFactory;
         private readonly IServiceScopeFactory _scopeFactory;
         private readonly IOpenAIFailureNotificationService _openAIFailureNotification;
-        private static List<DynamicStepModel> _steps;
+        private List<DynamicStepModel> _steps;
         private string _Ref_Domain_ID;
         private readonly string _openAI_API_KEY; // Initialized in constructor from IConfiguration
         private readonly string _preferredDomainSuffix;
