@@ -163,6 +163,21 @@ public class AIWorkTests : IClassFixture<AIWorkTests.Live>
     }
 
     [Fact]
+    public async Task ContentNoticeDeferredForMoocProviders_IsSentMergedWithTheCoursesWhenTheMoocJobEnds()
+    {
+        var org = Org();
+        var (client, sessionId) = await Visitor(org);
+        // What GenerateRecommendedNames leaves when MOOC providers are chosen and their job still runs
+        PlatformNameCache.SetPendingUnifiedNotification(sessionId, new PendingUnifiedNotificationState { MainGeneratedData = new() { ["Course"] = new() { "Safety ~ Deferred Drill" } }, OrganizationName = org });
+        await Post(client, "stp_mooccontentprovider", ("mooccontentprovider", "Udemy|Coursera"));
+        var mail = await MailSink.WaitForMessageAsync($"Organization: {org}");
+        Assert.Contains("Subject: AI Success: GenerateRecommendedNames", mail);
+        Assert.Contains("Deferred Drill", mail);
+        Assert.Contains("MOOC: Coursera", mail);
+        Assert.Null(PlatformNameCache.GetAndRemovePendingUnifiedNotification(sessionId));
+    }
+
+    [Fact]
     public async Task TrialImageJob_StoresFallbackContentWithThumbnails_AndTwoBanners()
     {
         var (client, sessionId) = await Visitor(Org());

@@ -189,50 +189,9 @@ namespace SubdomainPlatform.Controllers.User
                     }
                 }
 
-                // Fetch and remove pending unified notification
-                var pendingUnified = PlatformNameCache.GetAndRemovePendingUnifiedNotification(bgSessionId);
-                // The pending entry has already been removed at this point. If the main data is
-                // null, the entry is dropped, and the standalone MOOC notice is used only when
-                // there are MOOC results.
-                if (pendingUnified != null && pendingUnified.MainGeneratedData != null && openAINotification != null)
-                {
-                    // Merge MOOC data
-                    var mergedData = new Dictionary<string, List<string>>(pendingUnified.MainGeneratedData, StringComparer.OrdinalIgnoreCase);
-                    if (moocForNotification != null && moocForNotification.Count > 0)
-                    {
-                        foreach (var kvp in moocForNotification)
-                        {
-                            if (kvp.Value != null && kvp.Value.Count > 0)
-                                mergedData[kvp.Key] = kvp.Value;
-                        }
-                    }
-                    // Null lists count as zero. Summary counts are taken after the merge, so
-                    // replaced categories are not counted twice.
-                    var mergedCount = mergedData.Values.Sum(l => l?.Count ?? 0);
-                    // This call is not awaited. Failures inside it are not caught by this method,
-                    // and the job may finish before the send completes.
-                    openAINotification.NotifyOpenAIResultAsync(new OpenAINotificationPayload
-                    {
-                        Context = "GenerateRecommendedNames",
-                        Status = OpenAINotificationStatus.Success,
-                        Summary = $"Generated {mergedData.Count} content categories, {mergedCount} course/content names total.",
-                        GeneratedData = mergedData,
-                        RawAIResponse = pendingUnified.MainRawResponse,
-                        UserName = pendingUnified.UserName,
-                        UserEmail = pendingUnified.UserEmail ?? notificationUserInfo.Item2,
-                        UserPhone = pendingUnified.UserPhone,
-                        OrganizationName = pendingUnified.OrganizationName,
-                        OrganizationUrl = pendingUnified.OrganizationUrl,
-                        DomainName = pendingUnified.DomainName ?? notificationUserInfo.Item6,
-                        SenderEmail = pendingUnified.SenderEmail ?? notificationUserInfo.Item7,
-                        SupportEmail = pendingUnified.SupportEmail ?? notificationUserInfo.Rest.Item1,
-                        MainContentGenerationTimeMs = pendingUnified.MainContentGenerationTimeMs,
-                        CourseGenerationTimesMs = courseGenTimes.Count > 0 ? courseGenTimes : null,
-                        AIStepTimingsMs = pendingUnified.AIStepTimingsMs,
-                    });
-                    Console.WriteLine("[Background] Sent unified AI + MOOC notification.");
-                }
-                else if (moocForNotification.Count > 0 && openAINotification != null)
+                // The deferred notice, when one is pending, goes out merged with the MOOC courses
+                if (!SendPendingUnifiedNotification(bgSessionId, moocForNotification, courseGenTimes, openAINotification, notificationUserInfo)
+                    && moocForNotification.Count > 0 && openAINotification != null)
                 {
                     // Fallback: if no merged notification was found, send standalone MOOC notification
                     var moocCount = moocForNotification.Values.Sum(l => l.Count);
@@ -277,6 +236,64 @@ namespace SubdomainPlatform.Controllers.User
                 // so a new job for the session can start once this one is gone.
                 CancelBackgroundJobToken(moocJobToken, "MOOC content background task completed");
             }
+        }
+
+        /// <summary>
+        /// Takes the notice that GenerateRecommendedNames deferred for this session and sends it
+        /// merged with the MOOC courses. Returns false, sending nothing, when none is pending.
+        /// </summary>
+        internal static bool SendPendingUnifiedNotification(
+            string bgSessionId,
+            Dictionary<string, List<string>>? moocForNotification,
+            Dictionary<string, long> courseGenTimes,
+            IOpenAIFailureNotificationService? openAINotification,
+            (string?, string?, string?, string?, string?, string?, string?, string?) notificationUserInfo)
+        {
+            // Fetch and remove pending unified notification
+            var pendingUnified = PlatformNameCache.GetAndRemovePendingUnifiedNotification(bgSessionId);
+            // The pending entry has already been removed at this point. If the main data is
+            // null, the entry is dropped, and the standalone MOOC notice is used only when
+            // there are MOOC results.
+            if (pendingUnified != null && pendingUnified.MainGeneratedData != null && openAINotification != null)
+            {
+                // Merge MOOC data
+                var mergedData = new Dictionary<string, List<string>>(pendingUnified.MainGeneratedData, StringComparer.OrdinalIgnoreCase);
+                if (moocForNotification != null && moocForNotification.Count > 0)
+                {
+                    foreach (var kvp in moocForNotification)
+                    {
+                        if (kvp.Value != null && kvp.Value.Count > 0)
+                            mergedData[kvp.Key] = kvp.Value;
+                    }
+                }
+                // Null lists count as zero. Summary counts are taken after the merge, so
+                // replaced categories are not counted twice.
+                var mergedCount = mergedData.Values.Sum(l => l?.Count ?? 0);
+                // This call is not awaited. Failures inside it are not caught by this method,
+                // and the job may finish before the send completes.
+                openAINotification.NotifyOpenAIResultAsync(new OpenAINotificationPayload
+                {
+                    Context = "GenerateRecommendedNames",
+                    Status = OpenAINotificationStatus.Success,
+                    Summary = $"Generated {mergedData.Count} content categories, {mergedCount} course/content names total.",
+                    GeneratedData = mergedData,
+                    RawAIResponse = pendingUnified.MainRawResponse,
+                    UserName = pendingUnified.UserName,
+                    UserEmail = pendingUnified.UserEmail ?? notificationUserInfo.Item2,
+                    UserPhone = pendingUnified.UserPhone,
+                    OrganizationName = pendingUnified.OrganizationName,
+                    OrganizationUrl = pendingUnified.OrganizationUrl,
+                    DomainName = pendingUnified.DomainName ?? notificationUserInfo.Item6,
+                    SenderEmail = pendingUnified.SenderEmail ?? notificationUserInfo.Item7,
+                    SupportEmail = pendingUnified.SupportEmail ?? notificationUserInfo.Rest.Item1,
+                    MainContentGenerationTimeMs = pendingUnified.MainContentGenerationTimeMs,
+                    CourseGenerationTimesMs = courseGenTimes.Count > 0 ? courseGenTimes : null,
+                    AIStepTimingsMs = pendingUnified.AIStepTimingsMs,
+                });
+                Console.WriteLine("[Background] Sent unified AI + MOOC notification.");
+                return true;
+            }
+            return false;
         }
     }
 }

@@ -259,9 +259,11 @@ namespace SubdomainPlatform.Controllers.User
             }
         }
 
-        private Dictionary<string, List<string>>? GetMoocGeneratedDataForNotification()
+        private Dictionary<string, List<string>>? GetMoocGeneratedDataForNotification() => MoocNotificationData(PlatformNameCache.GetMOOCRecommendations(GetCacheSessionId()));
+
+        /// <summary>The courses as notice lines under "MOOC: provider"; null when no provider has any.</summary>
+        internal static Dictionary<string, List<string>>? MoocNotificationData(Dictionary<string, List<MOOCCourseRecommendation>>? byProvider)
         {
-            var byProvider = PlatformNameCache.GetMOOCRecommendations(GetCacheSessionId());
             if (byProvider == null || byProvider.Count == 0)
                 return null;
             var data = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);

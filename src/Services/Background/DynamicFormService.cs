@@ -8,7 +8,8 @@ namespace SubdomainPlatform.BackgroundServices
 {
     /// <summary>
     /// Background MOOC course fetching: asks the chat service for each selected provider's courses
-    /// (with a short outline as content) and caches them for the session
+    /// (with a short outline as content), caches them for the session and sends the AI notice
+    /// that waited for them
     /// </summary>
     public struct DynamicFormService
     {
@@ -36,9 +37,12 @@ namespace SubdomainPlatform.BackgroundServices
 
             var result = new CourseFetchResult();
             var byProvider = new Dictionary<string, List<MOOCCourseRecommendation>>(StringComparer.OrdinalIgnoreCase);
+            var courseGenTimes = new Dictionary<string, long>(StringComparer.OrdinalIgnoreCase);
             foreach (var provider in providers)
             {
+                var sw = System.Diagnostics.Stopwatch.StartNew();
                 var courses = await RequestCoursesAsync(openAIApiKey, provider, industry, organization);
+                courseGenTimes["MOOC: " + provider] = sw.ElapsedMilliseconds;
                 byProvider[provider] = courses.Select(c => new MOOCCourseRecommendation
                 {
                     CourseName = c.CourseName, CourseDescription = c.CourseDescription, CourseCategory = c.CourseCategory, TopicName = c.TopicName, LaunchUrl = c.LaunchUrl
@@ -57,6 +61,7 @@ namespace SubdomainPlatform.BackgroundServices
             }
             if (byProvider.Values.Any(v => v.Count > 0))
                 PlatformNameCache.StoreMOOCRecommendations(sessionId, byProvider);
+            SubdomainFormController.SendPendingUnifiedNotification(sessionId, SubdomainFormController.MoocNotificationData(byProvider), courseGenTimes, notification, default);
             return result;
         }
 
