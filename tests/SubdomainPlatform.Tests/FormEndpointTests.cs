@@ -88,15 +88,16 @@ public class FormEndpointTests : IClassFixture<WebApplicationFactory<Program>>
     {
         var (client, email) = await SignUpAndValidate(NoRedirects(_factory));
         var form = new Dictionary<string, string> { ["StepId"] = "stp_nameforyourplatformdetails", ["navigation"] = "next",
-            ["Fields[0].Name"] = "PlatformName", ["Fields[0].Value"] = "AcmeLearn", ["Fields[0].DomainName"] = "acmelearn.learnhub.example" };
+            ["modal"] = "false", ["Fields[0].Name"] = "PlatformName", ["Fields[0].Type"] = "text", ["Fields[0].Value"] = "oreasafety" }; // as the step renders it
         await client.PostAsync("/SubdomainForm/MultiStepForm", new FormUrlEncodedContent(form));
 
-        Assert.Equal("acmelearn.learnhub.example", Text(await Json(client.GetAsync("/SubdomainForm/GetDomainNameByStepId?stepId=stp_nameforyourplatformdetails")), "data"));
+        Assert.Equal("oreasafety.learnhub.example", Text(await Json(client.GetAsync("/SubdomainForm/GetDomainNameByStepId?stepId=stp_nameforyourplatformdetails")), "data"));
+        Assert.Contains("value=\"oreasafety.learnhub.example\"", await client.GetStringAsync("/SubdomainForm/Step/stp_nameforyourplatformdetails"));
         Assert.Equal("Domain not found for the specified step.", Text(await Json(client.GetAsync("/SubdomainForm/GetDomainNameByStepId?stepId=stp_industrydetails")), "message"));
         Assert.Equal("Step ID is required.", Text(await Json(client.GetAsync("/SubdomainForm/GetDomainNameByStepId")), "message"));
 
         var rows = (await Json(client.GetAsync($"/SubdomainForm/GetDomainStepDetails?email={email}"))).GetProperty("data").EnumerateArray().ToList();
-        Assert.Contains(rows, r => Text(r, "labelName") == "PlatformName" && Text(r, "labelValues") == "AcmeLearn");
+        Assert.Contains(rows, r => Text(r, "labelName") == "DomainName" && Text(r, "labelValues") == "oreasafety.learnhub.example");
         var sessionId = Text(rows[0], "userSessionID");
         var other = NoRedirects(_factory);
         Assert.Equal(rows.Count, (await Json(other.GetAsync($"/SubdomainForm/GetDomainStepDetails?email={email}&sessionId={sessionId}"))).GetProperty("data").GetArrayLength());

@@ -20,7 +20,7 @@ public class SSOServiceTests : IClassFixture<WebApplicationFactory<Program>>
             .Create(Guid.NewGuid().ToString(), TimeSpan.FromMinutes(5), TimeSpan.FromSeconds(5), () => true, true);
         if (sessionDomain != null)
             session.SetObjectAsJson("MultiStepForm_UserData", new[] { new DynamicStepModel { StepId = "stp_nameforyourplatformdetails",
-                Fields = new() { new FieldModel { Name = "PlatformName", Value = "Acme" }, new FieldModel { Name = "DomainName", DomainName = sessionDomain } } } });
+                Fields = new() { new FieldModel { Name = "PlatformName", Value = "acme", DomainName = sessionDomain } } } }); // as the platform-name step leaves it
         var context = new DefaultHttpContext();
         context.Features.Set<ISessionFeature>(new SessionFeature { Session = session });
         context.Request.QueryString = new QueryString(query);

@@ -90,6 +90,14 @@ namespace SubdomainPlatform.Controllers.User
             var (email, organizationName, organizationLogoBase64) = await ExtractUserInformationAsync(model, formData);
 
             await EnsureModelPropertiesAsync(model, formData);
+            // The platform's domain is the typed name with the suffix that the step shows beside it
+            var platformNameField = model?.StepId == "stp_nameforyourplatformdetails" ? model.Fields?.FirstOrDefault(f => f.Name == "PlatformName") : null;
+            if (!string.IsNullOrWhiteSpace(platformNameField?.Value) && string.IsNullOrWhiteSpace(platformNameField.DomainName))
+            {
+                var typedName = platformNameField.Value.Trim();
+                var suffix = _preferredDomainSuffix ?? ".learnhub.example";
+                platformNameField.DomainName = typedName.EndsWith(suffix, StringComparison.OrdinalIgnoreCase) ? typedName : typedName + suffix;
+            }
             // The step is saved to session before the step-specific blocks below, which read the
             // session copy "MultiStepForm_UserData" for the background jobs.
             await SaveStepDataToSessionAsync(model, formData, stepData);

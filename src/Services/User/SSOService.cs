@@ -68,10 +68,8 @@ namespace SubdomainPlatform.Services.User
 
                 _logger.LogInformation("Step data found with {Count} fields", platformStep.Fields.Count);
                 
-                // Matching is by substring on the lowercased field name. Any name containing
-                // "domain" qualifies, and the first such field in step order wins. For example,
-                // "SubDomain" matches before a later "DomainName".
-                var domainField = platformStep.Fields.FirstOrDefault(f => f != null && (f.Name?.ToLower().Contains("domainnname") == true || f.Name?.ToLower().Contains("domain") == true));
+                // The first field in step order that carries a DomainName (the PlatformName field)
+                var domainField = platformStep.Fields.FirstOrDefault(f => f != null && !string.IsNullOrEmpty(f.DomainName));
                 if (domainField == null || string.IsNullOrEmpty(domainField.DomainName))
                 {
                     _logger.LogWarning("No domain field found or domain name is empty. Available fields: {Fields}", 
