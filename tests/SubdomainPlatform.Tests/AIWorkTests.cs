@@ -206,11 +206,13 @@ public class AIWorkTests : IClassFixture<AIWorkTests.Live>
         var page = await client.GetStringAsync("/SubdomainForm/TrialWaitingPage");
         Assert.Contains("<li>VioletLXP</li>", page);
         Assert.Contains($"<li>{org} Sales Training Playbook</li>", page);
+        Assert.Contains("<option>Ultra</option>", page);
+        Assert.DoesNotContain("<option>VioletLXP</option>", page);
 
-        await client.PostAsJsonAsync("/SubdomainForm/StoreTrialSelection", JsonSerializer.Serialize(new { suiteName = "Pro", purchaseType = "Trial" }));
+        await client.PostAsJsonAsync("/SubdomainForm/StoreTrialSelection", JsonSerializer.Serialize(new { suiteName = "Ultra", purchaseType = "Trial" }));
         var next = await client.PostAsync("/SubdomainForm/ContinueFromWaitingPage", null);
         Assert.Equal("/SubdomainForm/Step/stp_productplandetails?navigation=next", next.RequestMessage!.RequestUri!.PathAndQuery);
-        Assert.Contains("data-step=\"stp_productplandetails\"", await next.Content.ReadAsStringAsync());
+        Assert.Contains("value=\"Ultra\" checked=\"checked\"", await next.Content.ReadAsStringAsync());
     }
 
     [Fact]
