@@ -142,8 +142,10 @@ public class AIWorkTests : IClassFixture<AIWorkTests.Live>
     public async Task CommunicationMedium_IsPreSelectedOnItsStep()
     {
         var (client, _) = await Visitor(Org());
-        await Post(client, "stp_virtualclassroomintegration", ("virtualclassroomintegration", "Zoom"));
-        Assert.Contains("value=\"Email\" checked=\"checked\"", await client.GetStringAsync("/SubdomainForm/Step/stp_communicationmediumintegration"));
+        await Post(client, "stp_virtualclassroomintegration", ("virtualclassroomintegration", "Microsoft Teams"));
+        var step = await client.GetStringAsync("/SubdomainForm/Step/stp_communicationmediumintegration");
+        Assert.Contains("value=\"Email\" checked=\"checked\"", step);
+        Assert.Contains("value=\"MS Teams Notification\" checked=\"checked\"", step);
     }
 
     [Fact]
