@@ -105,6 +105,14 @@ public class FormEndpointTests : IClassFixture<WebApplicationFactory<Program>>
     }
 
     [Fact]
+    public async Task PlaceholderImages_OfTheLogoAndCourseFallbacks_AreServed()
+    {
+        var client = NoRedirects(_factory);
+        foreach (var path in new[] { "/images/logo_placeholder.png", "/images/course.png" })
+            Assert.Equal("image/png", (await client.GetAsync(path)).EnsureSuccessStatusCode().Content.Headers.ContentType?.MediaType);
+    }
+
+    [Fact]
     public async Task ReportStepTimings_LogsOncePerSession_AndWritesTheFileForEightSteps()
     {
         var client = NoRedirects(_factory);
