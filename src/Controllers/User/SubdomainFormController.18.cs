@@ -259,47 +259,8 @@ namespace SubdomainPlatform.Controllers.User
                                 // single unified message is sent per session. If AI data was
                                 // queued earlier, the MOOC sections are merged into it; otherwise
                                 // a MOOC-only notification is sent below.
-                                var pendingUnified = PlatformNameCache.GetAndRemovePendingUnifiedNotification(bgSessionId);
-                                if (pendingUnified?.MainGeneratedData != null && openAINotificationClassroom != null)
-                                {
-                                    // The merged copy starts from the AI sections, and a MOOC
-                                    // section with the same key (case-insensitive) replaces it.
-                                    // Empty MOOC lists never overwrite AI data.
-                                    var merged = new Dictionary<string, List<string>>(pendingUnified.MainGeneratedData, StringComparer.OrdinalIgnoreCase);
-                                    if (moocSectionsPv.Count > 0)
-                                    {
-                                        foreach (var ms in moocSectionsPv)
-                                        {
-                                            if (ms.Value != null && ms.Value.Count > 0)
-                                                merged[ms.Key] = ms.Value;
-                                        }
-                                    }
-
-                                    var totalNames = merged.Values.Sum(l => l?.Count ?? 0);
-                                    // The call is not awaited, so sending the notification does
-                                    // not hold up the job and its errors are not caught here.
-                                    openAINotificationClassroom.NotifyOpenAIResultAsync(new OpenAINotificationPayload
-                                    {
-                                        Context = "GenerateRecommendedNames",
-                                        Status = OpenAINotificationStatus.Success,
-                                        Summary = $"Generated {merged.Count} content categories, {totalNames} course/content names total.",
-                                        GeneratedData = merged,
-                                        RawAIResponse = pendingUnified.MainRawResponse,
-                                        UserName = pendingUnified.UserName,
-                                        UserEmail = pendingUnified.UserEmail ?? notificationUserInfoVc.UserEmail,
-                                        UserPhone = pendingUnified.UserPhone,
-                                        OrganizationName = pendingUnified.OrganizationName,
-                                        OrganizationUrl = pendingUnified.OrganizationUrl,
-                                        DomainName = pendingUnified.DomainName ?? notificationUserInfoVc.DomainName,
-                                        SenderEmail = pendingUnified.SenderEmail ?? notificationUserInfoVc.SenderEmail,
-                                        SupportEmail = pendingUnified.SupportEmail ?? notificationUserInfoVc.SupportEmail,
-                                        MainContentGenerationTimeMs = pendingUnified.MainContentGenerationTimeMs,
-                                        CourseGenerationTimesMs = moocCourseTimingsMs.Count > 0 ? moocCourseTimingsMs : null,
-                                        AIStepTimingsMs = pendingUnified.AIStepTimingsMs
-                                    });
-                                    Console.WriteLine("[Background] Sent unified AI + MOOC notification (virtual classroom path).");
-                                }
-                                else if (moocSectionsPv.Count > 0 && openAINotificationClassroom != null)
+                                if (!SendPendingUnifiedNotification(bgSessionId, moocSectionsPv, moocCourseTimingsMs, openAINotificationClassroom, notificationUserInfoVc)
+                                    && moocSectionsPv.Count > 0 && openAINotificationClassroom != null)
                                 {
                                     var totalNames = moocSectionsPv.Values.Sum(l => l.Count);
                                     openAINotificationClassroom.NotifyOpenAIResultAsync(new OpenAINotificationPayload
