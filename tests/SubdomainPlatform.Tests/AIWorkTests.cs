@@ -127,6 +127,16 @@ public class AIWorkTests : IClassFixture<AIWorkTests.Live>
     }
 
     [Fact]
+    public async Task ContentNames_AreStoredUnderTheSessionsUser_NotAPostedEmail()
+    {
+        var (client, sessionId) = await Visitor(Org());
+        var other = $"other{Guid.NewGuid():N}@example.org";
+        await client.PostAsync("/SubdomainForm/GenerateRecommendedNames", new FormUrlEncodedContent(new Dictionary<string, string> { ["Email"] = other }));
+        Assert.Empty(await Rows("SELECT id FROM api.domainstepdetails WHERE useremailid = @p0", other));
+        Assert.NotEmpty(await Rows("SELECT id FROM api.domainstepdetails WHERE usersessionid = @p0 AND labelname = 'Library'", sessionId));
+    }
+
+    [Fact]
     public async Task Branding_ShowsTheSitesLogo_AndColoursTakenFromIt()
     {
         var (client, _) = await Visitor(Org(), _app.SiteUrl);

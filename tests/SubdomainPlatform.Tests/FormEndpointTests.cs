@@ -49,19 +49,22 @@ public class FormEndpointTests : IClassFixture<WebApplicationFactory<Program>>
     }
 
     [Fact]
-    public async Task CheckDomainStatus_TellsWhetherTheSiteAnswers()
+    public async Task CheckDomainStatus_TellsWhetherAPlatformSiteAnswers_AndChecksNoOtherHost()
     {
         await using var site = WebApplication.Create();
         site.Urls.Add("http://127.0.0.1:0");
         site.MapGet("/", () => Results.Content("<h1>Acme</h1>", "text/html"));
         await site.StartAsync();
-        var host = new Uri(site.Urls.First()).Authority;
-        var client = NoRedirects(_factory);
+        var port = new Uri(site.Urls.First()).Port;
+        // The platform's domains are those under DomainSuffix; here the suffix is this machine's name
+        var client = NoRedirects(_factory.WithWebHostBuilder(b => b.UseSetting("DomainSuffix", ".localhost")));
 
-        var up = await Json(client.GetAsync($"/SubdomainForm/CheckDomainStatus?domainName={host}"));
-        Assert.Equal($"True|https://{host}|Domain is responding", $"{Text(up, "isWorking")}|{Text(up, "domainUrl")}|{Text(up, "message")}");
-        var down = await Json(client.GetAsync("/SubdomainForm/CheckDomainStatus?domainName=127.0.0.1:9"));
+        var up = await Json(client.GetAsync($"/SubdomainForm/CheckDomainStatus?domainName=localhost:{port}"));
+        Assert.Equal($"True|https://localhost:{port}|Domain is responding", $"{Text(up, "isWorking")}|{Text(up, "domainUrl")}|{Text(up, "message")}");
+        var down = await Json(client.GetAsync("/SubdomainForm/CheckDomainStatus?domainName=localhost:9"));
         Assert.Equal("False|Domain is not responding", $"{Text(down, "isWorking")}|{Text(down, "message")}");
+        var other = await Json(client.GetAsync($"/SubdomainForm/CheckDomainStatus?domainName=127.0.0.1:{port}"));
+        Assert.Equal("False|Domain name is not a platform domain", $"{Text(other, "success")}|{Text(other, "message")}");
         Assert.Equal("Domain name is required", Text(await Json(client.GetAsync("/SubdomainForm/CheckDomainStatus")), "message"));
     }
 

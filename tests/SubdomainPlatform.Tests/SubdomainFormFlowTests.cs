@@ -58,14 +58,16 @@ public class SubdomainFormFlowTests : IClassFixture<WebApplicationFactory<Progra
         return (client, email);
     }
 
-    private async Task<long> CountRows(string sql, string email)
+    private async Task<long> CountRows(string sql, string email) => (long)(await Scalar(sql, email))!;
+
+    private async Task<object?> Scalar(string sql, string email)
     {
         var config = _factory.Services.GetRequiredService<IConfiguration>();
         await using var connection = new NpgsqlConnection(config.GetConnectionString("DefaultConnection"));
         await connection.OpenAsync();
         await using var command = new NpgsqlCommand(sql, connection);
         command.Parameters.AddWithValue("email", email);
-        return (long)(await command.ExecuteScalarAsync())!;
+        return await command.ExecuteScalarAsync();
     }
 
     [Fact]
@@ -96,6 +98,26 @@ public class SubdomainFormFlowTests : IClassFixture<WebApplicationFactory<Progra
 
         var locked = await Post(client, "stp_otpdetails", "next", ("OTP", otp));
         Assert.EndsWith("/SubdomainForm/Step/stp_otpdetails", Target(locked));
+
+        // A resend that stores no new code (the user is no longer found) fails and keeps the lock
+        await Scalar("UPDATE api.users SET useremail = 'gone-' || useremail, usercode = 'gone-' || usercode WHERE useremail = @email", email);
+        Assert.Contains("\"success\":false", await (await client.PostAsync("/SubdomainForm/ResendOTP", null)).Content.ReadAsStringAsync());
+        await Post(client, "stp_otpdetails", "next", ("OTP", otp));
+        Assert.Contains("You have reached the maximum OTP attempts", await client.GetStringAsync("/SubdomainForm/Step/stp_otpdetails"));
+    }
+
+    [Fact]
+    public async Task StepPage_ShowsStoredAnswersOfTheSessionsOwnUserOnly()
+    {
+        var (owner, ownerEmail) = await SignUpAndValidate();
+        await Post(owner, "stp_organizationdetails", "next", ("Organization", "Secret Engines"), ("Organizationwebsiteurl", null));
+        var ownerSession = await Scalar("SELECT usersessionid FROM api.domainstepdetails WHERE useremailid = @email AND labelname = 'Organization'", ownerEmail);
+        var (visitor, _) = await SignUpAndValidate();
+        Assert.DoesNotContain("Secret Engines", await visitor.GetStringAsync($"/SubdomainForm/Step/stp_organizationdetails?UserEmailID={ownerEmail}&sessionId={ownerSession}"));
+
+        // A visitor with no e-mail yet is given no fixed account's answers
+        var session = await Scalar("INSERT INTO api.domainstepdetails (labelname, labelvalues, stepname, useremailid, usersessionid) VALUES ('FirstName', 'Zed', 'Tell us about yourself', @email, gen_random_uuid()::text) RETURNING usersessionid", "test@example.com");
+        Assert.DoesNotContain("value=\"Zed\"", await Client().GetStringAsync($"/SubdomainForm/Step/stp_personneldetails?sessionId={session}"));
     }
 
     [Fact]

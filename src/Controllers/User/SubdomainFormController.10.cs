@@ -156,6 +156,7 @@ namespace SubdomainPlatform.Controllers.User
             catch (Exception ex)
             {
                 Console.WriteLine($"Error retrieving domain step details: {ex.Message}");
+                throw;
             }
         }
         

@@ -409,9 +409,9 @@ namespace SubdomainPlatform.Controllers.User
                 {
                     foreach (var item in sectionElement.EnumerateArray())
                     {
-                        // GetString throws if an array item is not a string or null.
+                        // Items that are not strings are skipped.
                         // Whitespace-only names are dropped and the rest are trimmed.
-                        var name = item.GetString();
+                        var name = item.ValueKind == JsonValueKind.String ? item.GetString() : null;
                         if (!string.IsNullOrWhiteSpace(name))
                         {
                             sectionValues.Add(name.Trim());

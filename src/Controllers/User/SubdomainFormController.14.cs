@@ -270,6 +270,7 @@ Return the response as a JSON array with the exact format specified in the syste
                 // The step is ensured once, before any course row is written for this session.
                 await EnsureAIContentStepExistsAsync(userEmail, sessionId, context);
 
+                int failedCount = 0;
                 for (int i = 0; i < recommendations.Count; i++)
                 {
                     var course = recommendations[i];
@@ -314,15 +315,21 @@ Return the response as a JSON array with the exact format specified in the syste
                     catch (Exception ex)
                     {
                         Console.WriteLine($"[SaveMOOCCourseRecommendationsWithParams] Error saving course {i + 1}: {ex.Message}");
+                        failedCount++;
                     }
                 }
 
-                // This is printed even when individual courses failed in the loop above.
+                // The caller learns of courses that were not saved
+                if (failedCount > 0)
+                {
+                    throw new InvalidOperationException($"{failedCount} of {recommendations.Count} MOOC course recommendations were not saved");
+                }
                 Console.WriteLine($"[SaveMOOCCourseRecommendationsWithParams] All MOOC course recommendations saved successfully");
             }
             catch (Exception ex)
             {
                 Console.WriteLine($"[SaveMOOCCourseRecommendationsWithParams] Error: {ex.Message}");
+                throw;
             }
         }
     }

@@ -79,12 +79,10 @@ namespace SubdomainPlatform.Controllers.User
                     apiLogoResponse.LogoDecisionLog.Add(reason!);
                 }
                 apiLogoResponse.LogoDecisionLog.Add("[Step12] Branding API response processed.");
-                // This check is case-sensitive while the Production skip check below ignores case,
-                // so a URL containing "Default" is logged as usable here yet still counts as
-                // unusable there.
+                // Case is ignored here as in the Production skip check below.
                 if (!string.IsNullOrWhiteSpace(apiLogoResponse.LogoUrl) &&
-                    !apiLogoResponse.LogoUrl.Contains("placeholder") &&
-                    !apiLogoResponse.LogoUrl.Contains("default"))
+                    !apiLogoResponse.LogoUrl.Contains("placeholder", StringComparison.OrdinalIgnoreCase) &&
+                    !apiLogoResponse.LogoUrl.Contains("default", StringComparison.OrdinalIgnoreCase))
                 {
                     Console.WriteLine($"[BRANDING] API logo fetched: {apiLogoResponse.LogoUrl}");
                     apiLogoResponse.LogoDecisionLog.Add($"[Step12] API returned logo: {apiLogoResponse.LogoUrl}");
@@ -245,12 +243,12 @@ namespace SubdomainPlatform.Controllers.User
                         var valueStr = value.ToString();
                         if (!string.IsNullOrEmpty(valueStr))
                         {
-                            // Check for provider names directly
-                            if (valueStr.Contains("LinkedIn Learning") || valueStr.Contains("LinkedIn") ||
-                                valueStr.Contains("Udemy") || valueStr.Contains("Coursera") ||
-                                valueStr.Contains("Go1") || valueStr.Contains("Pluralsight") ||
-                                valueStr.Contains("Zobble") || valueStr.Contains("HBR") ||
-                                valueStr.Contains("Percipio"))
+                            // Check for provider names directly (a value that is a provider's name, not one that mentions it)
+                            if (valueStr == "LinkedIn Learning" || valueStr == "LinkedIn" ||
+                                valueStr == "Udemy" || valueStr == "Coursera" ||
+                                valueStr == "Go1" || valueStr == "Pluralsight" ||
+                                valueStr == "Zobble" || valueStr == "HBR" ||
+                                valueStr == "Percipio")
                             {
                                 if (!capturedProviders.Contains(valueStr))
                                 {
@@ -266,7 +264,7 @@ namespace SubdomainPlatform.Controllers.User
                 foreach (var key in form.Keys)
                 {
                     // Check for special field names that might contain MOOC providers
-                    if (key != null && key != "moocproviders_all" && (key.Contains("mooc") || key.Contains("provider") || key.Contains("content")))
+                    if (key != null && key != "moocproviders_all" && (key.Contains("mooc") || key.Contains("provider")))
                     {
                         var value = form[key].ToString();
                         if (!string.IsNullOrEmpty(value) && !capturedProviders.Contains(value))

@@ -85,11 +85,9 @@ namespace SubdomainPlatform.Controllers.User
             }
             catch (Exception ex)
             {
-                // Log error but allow user to proceed if check fails
+                // Log the error and hand it on, so a failed check is not reported as "not registered"
                 Console.WriteLine($"Error in CheckIfUserAlreadyRegistered: {ex.Message}");
-                // Any failure, including opening the connection, reports "not registered", so an
-                // error lets the user continue the form.
-                return false;
+                throw;
             }
         }
 

@@ -224,17 +224,23 @@ Return the response in the specified JSON format with exactly 50 unique platform
                                 .Select(n => FormatPlatformName(n))
                                 .ToList();
 
-                            // RecommendedName is only reformatted, never checked against the
-                            // filtered list, so it can name something that was removed as an
-                            // existing domain or as a duplicate.
+                            // RecommendedName is reformatted and must be one of the filtered
+                            // names; otherwise the first of them is recommended.
                             if (!string.IsNullOrWhiteSpace(platformResponse.RecommendedName))
                             {
                                 platformResponse.RecommendedName = FormatPlatformName(platformResponse.RecommendedName);
                             }
+                            if (!platformResponse.PlatformNames.Contains(platformResponse.RecommendedName))
+                            {
+                                platformResponse.RecommendedName = platformResponse.PlatformNames.FirstOrDefault();
+                            }
 
                             Console.WriteLine($"[GeneratePlatformNamesWithCachedDomainsAsync] Final platform names returned: {string.Join(", ", platformResponse.PlatformNames)}");
 
-                            return platformResponse;
+                            if (platformResponse.PlatformNames.Count > 0)
+                            {
+                                return platformResponse;
+                            }
                         }
                     }
                     catch (JsonException jsonEx)

@@ -44,14 +44,14 @@ namespace SubdomainPlatform.Controllers.User
                     Console.WriteLine($"DEBUG - Key Present: {key}");
                 }
 
-                // Get email from form data
-                string userEmail = formData.ContainsKey("Email") ? formData["Email"] : "";
+                // Get email from the session; the form's email is used only when the session has none
+                string userEmail = ResolveUserEmailFromSession("recommended-names");
                 
-                // If no email in form data, try session
+                // If no email in session, try form data
                 if (string.IsNullOrEmpty(userEmail))
                 {
-                    Console.WriteLine("DEBUG - No email found in form data, checking session");
-                    userEmail = ResolveUserEmailFromSession("recommended-names");
+                    Console.WriteLine("DEBUG - No email found in session, checking form data");
+                    userEmail = formData.ContainsKey("Email") ? formData["Email"] : "";
                 }
                 
                 // If still no email, return error
@@ -660,7 +660,7 @@ Return ONLY the JSON array with the keys 'Library', 'Course', 'LP', 'Assessment'
                                 {
                                     foreach (var element in kvp.Value.EnumerateArray())
                                     {
-                                        var str = element.GetString();
+                                        var str = element.ValueKind == System.Text.Json.JsonValueKind.String ? element.GetString() : null;
                                         if (!string.IsNullOrWhiteSpace(str))
                                         {
                                             values.Add(str.Trim());

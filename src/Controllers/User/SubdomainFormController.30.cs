@@ -178,7 +178,7 @@ namespace SubdomainPlatform.Controllers.User
 
         /// <summary>
         /// Gathers providers from four sources in turn (model fields, form keys, form values,
-        /// session) and merges them, keeping first-seen order.
+        /// and the session's only when the others give none) and merges them, keeping first-seen order.
         /// </summary>
         private async Task ProcessMOOCProviderSelectionAsync(DynamicStepModel model)
         {
@@ -247,18 +247,18 @@ namespace SubdomainPlatform.Controllers.User
                 // Also check form values directly for provider names
                 foreach (var key in form.Keys)
                 {
-                    // Scans every form key, not only provider keys, so any posted value containing
-                    // one of these substrings is taken as a provider.
+                    // Scans every form key, not only provider keys; a value is taken only when it
+                    // is a provider's name.
                     var values = form[key];
                     foreach (var value in values)
                     {
                         var strValue = value.ToString();
                         // Check if this value looks like a provider name
                         if (!string.IsNullOrEmpty(strValue) && 
-                            (strValue.Contains("Learning") || strValue.Contains("Udemy") || 
-                             strValue.Contains("Coursera") || strValue.Contains("Go1") ||
-                             strValue.Contains("Pluralsight") || strValue.Contains("Zobble") ||
-                             strValue.Contains("HBR") || strValue.Contains("Percipio")))
+                            (strValue == "LinkedIn Learning" || strValue == "Udemy" || 
+                             strValue == "Coursera" || strValue == "Go1" ||
+                             strValue == "Pluralsight" || strValue == "Zobble" ||
+                             strValue == "HBR" || strValue == "Percipio"))
                         {
                             if (!selectedProviders.Contains(strValue))
                             {
@@ -269,9 +269,9 @@ namespace SubdomainPlatform.Controllers.User
                     }
                 }
                 
-                // Also check session for previously selected providers
+                // Previously selected providers are kept only when this request selects none
                 var sessionProviders = HttpContext.Session.GetString("SelectedMOOCProviders");
-                if (!string.IsNullOrEmpty(sessionProviders))
+                if (!string.IsNullOrEmpty(sessionProviders) && selectedProviders.Count == 0)
                 {
                     try
                     {
@@ -280,8 +280,6 @@ namespace SubdomainPlatform.Controllers.User
                         // catch below logs it and keeps the providers gathered so far.
                         foreach (var provider in sessionList)
                         {
-                            // Session entries are appended after this request's picks, so earlier
-                            // selections are never dropped, only added to.
                             if (!selectedProviders.Contains(provider))
                             {
                                 selectedProviders.Add(provider);

@@ -276,10 +276,8 @@ namespace SubdomainPlatform.Controllers.User
                 return Json(new { success = true, message = "No step timings to log." });
 
             // Only log and write once per onboarding session
-            if (sessionKey.Length > 0 && _stepTimingsReportedSessions.ContainsKey(sessionKey))
+            if (sessionKey.Length > 0 && !_stepTimingsReportedSessions.TryAdd(sessionKey, 0))
                 return Json(new { success = true, message = "Already reported." });
-
-            _stepTimingsReportedSessions.TryAdd(sessionKey, 0);
 
             var total = request.StepTimings.Sum(s => Math.Max(0, s.DurationSeconds));
             var sb = new StringBuilder();
@@ -440,11 +438,10 @@ namespace SubdomainPlatform.Controllers.User
             }
 
 
-            // Priority 5: Test fallback
+            // Priority 5: none found; the step is attributed to no one rather than to a fixed address
             if (string.IsNullOrEmpty(model.EmailID))
             {
-                model.EmailID = "test@example.com";
-                _logger?.LogWarning("Using temporary EmailID for testing: {EmailID}", model.EmailID);
+                _logger?.LogWarning("No EmailID found in session or form");
             }
 
             return model.EmailID;

@@ -44,7 +44,10 @@ namespace SubdomainPlatform.Controllers.User
                     _logger?.LogInformation("User signup result: {Result}, UserId: {UserId}", result, userId);
 
                     // Send OTP only at signup (not on every step submit)
-                    await SendOTPAsync(ObjUser, userId);
+                    if (!await SendOTPAsync(ObjUser, userId))
+                    {
+                        return HandleValidationError("Failed to send OTP");
+                    }
                 }
             }
             catch (Exception ex)
@@ -55,7 +58,8 @@ namespace SubdomainPlatform.Controllers.User
             return null;
         }
 
-        private async Task SendOTPAsync(UserProfile user, long userId)
+        /// <summary>True once a new OTP is stored and mailed; only then are the OTP attempts reset.</summary>
+        private async Task<bool> SendOTPAsync(UserProfile user, long userId)
         {
             try
             {
@@ -78,7 +82,7 @@ namespace SubdomainPlatform.Controllers.User
                 {
                     using (var commDAL = new CommunicationDataAccessLayer(_configuration))
                     {
-                        commDAL.SendCommunicationToUser(
+                        otpGenerated = commDAL.SendCommunicationToUser(
                             OTPRequest.EventIdentifier,
                             OTPRequest.Ref_User_ID.Value,
                             OTPRequest.Ref_Domain_ID,
@@ -86,17 +90,22 @@ namespace SubdomainPlatform.Controllers.User
                     }
 
                     // Reset OTP attempts when new OTP is sent
-                    HttpContext.Session.SetInt32("OtpAttemptCount", 0);
-                    HttpContext.Session.Remove("OtpLocked");
+                    if (otpGenerated)
+                    {
+                        HttpContext.Session.SetInt32("OtpAttemptCount", 0);
+                        HttpContext.Session.Remove("OtpLocked");
+                    }
                 }
                 else
                 {
                     _logger?.LogWarning("Unexpected OTP dispatch response: {Response}", otpResponse);
                 }
+                return otpGenerated;
             }
             catch (Exception ex)
             {
                 _logger?.LogError(ex, "Error sending OTP to user: {Email}", user.Email);
+                return false;
             }
         }
 
@@ -142,7 +151,10 @@ namespace SubdomainPlatform.Controllers.User
                     HttpContext.Session.SetString("UserId", userId.ToString());
                 }
 
-                await SendOTPAsync(user, userId);
+                if (!await SendOTPAsync(user, userId))
+                {
+                    return Json(new { success = false, message = "Failed to resend OTP. Please try again." });
+                }
 
                 // Reset OTP attempts when new OTP is sent
                 HttpContext.Session.SetInt32("OtpAttemptCount", 0);

@@ -112,6 +112,13 @@ namespace SubdomainPlatform.Controllers.User
                 // Construct domain URL
                 string domainUrl = domainName.StartsWith("http") ? domainName : "https://" + domainName;
 
+                // Only the platform's own domains (under the DomainSuffix setting) are checked
+                var suffix = _preferredDomainSuffix ?? ".learnhub.example";
+                if (!Uri.TryCreate(domainUrl, UriKind.Absolute, out var target) || !("." + target.Host).EndsWith(suffix, StringComparison.OrdinalIgnoreCase))
+                {
+                    return Json(new { success = false, message = "Domain name is not a platform domain" });
+                }
+
                 // Test webpage accessibility using the working ati function
                 bool isWorking = await IsUrlWorkingAsync(domainUrl);
 
@@ -615,7 +622,7 @@ namespace SubdomainPlatform.Controllers.User
             {
                 Console.WriteLine("Error in ProcessStepDataAsync: " + ex.Message);
                 Console.WriteLine("Stack trace: " + ex.StackTrace);
-                return new DynamicStepModel { StepId = id };
+                throw;
             }
         }
 
@@ -720,11 +727,6 @@ namespace SubdomainPlatform.Controllers.User
             // Try multiple sources in order of priority
             if (string.IsNullOrEmpty(userEmail))
             {
-                userEmail = Request.Query["UserEmailID"];
-            }
-
-            if (string.IsNullOrEmpty(userEmail))
-            {
                 userEmail = HttpContext.Session.GetString("EditingEmail");
             }
 
@@ -752,10 +754,10 @@ namespace SubdomainPlatform.Controllers.User
                 userEmail = HttpContext.Session.GetString("UserEmailID");
             }
 
-            // Set fallback email for testing if none is available
+            // The query's email is used only when the session names no user
             if (string.IsNullOrEmpty(userEmail))
             {
-                userEmail = "test@example.com";
+                userEmail = Request.Query["UserEmailID"];
             }
 
             return userEmail;
