@@ -634,7 +634,11 @@ You may recommend multiple mediums if they would work well together. Return only
 
             try
             {
-                // Parse the AI response and extract product recommendations
+                // The JSON the prompt asks for names each product in a "ProductName", "product_name" or "name" field
+                var jsonNames = Regex.Matches(content, @"""(?:product[ _]?name|name)""\s*:\s*""([^""]+)""", RegexOptions.IgnoreCase);
+                if (jsonNames.Count > 0) return jsonNames.Select(m => new ProductRecommendationResponse { ProductName = m.Groups[1].Value }).ToList();
+
+                // Otherwise extract product recommendations from the lines of the AI response
                 var lines = content.Split('\n', StringSplitOptions.RemoveEmptyEntries);
                 foreach (var line in lines)
                 {
@@ -662,9 +666,11 @@ You may recommend multiple mediums if they would work well together. Return only
 
             try
             {
-                // Parse the AI response and extract platform names
+                // Parse the AI response and extract platform names; in a numbered or bulleted answer
+                // only the items are names, not the lines that introduce or close the list
                 var lines = content.Split('\n', StringSplitOptions.RemoveEmptyEntries);
-                foreach (var line in lines)
+                var items = lines.Where(l => Regex.IsMatch(l, ListMarker)).ToArray();
+                foreach (var line in items.Length > 0 ? items : lines)
                 {
                     var name = ExtractPlatformName(line);
                     if (!string.IsNullOrWhiteSpace(name))
@@ -774,18 +780,22 @@ You may recommend multiple mediums if they would work well together. Return only
 
         private string ExtractProductName(string line)
         {
-            var words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-            if (words.Length > 0)
+            var name = ExtractPlatformName(line);
+            if (name.Length > 0)
             {
-                return words[0];
+                return name;
             }
             return "Unknown Product";
         }
 
+        private const string ListMarker = @"^\s*(\d+[.)]|[-*•])\s+";
+
+        // The whole name of a line such as "2. **Acme Academy** - description": no list marker, markdown
+        // or quotes, and nothing from a " - " or ": " that starts a description
         private string ExtractPlatformName(string line)
         {
-            var words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-            return words.Length > 0 ? words[0] : "";
+            var name = Regex.Split(Regex.Replace(line, ListMarker, ""), @"\s[-–—]\s|:\s")[0];
+            return name.Trim().Trim('*', '"', '\'').Trim();
         }
     }
 }
