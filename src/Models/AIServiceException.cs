@@ -16,11 +16,14 @@ public class AIServiceException : Exception
 
     public AIServiceException(string message, Exception innerException) : base(message, innerException)
     {
-        // Only cancellation, or an HttpRequestException wrapping a timeout or cancellation, counts
-        // as transient. Any other inner exception does not.
+        // Cancellation, or an HttpRequestException for a failed connection, a 429 rate-limit
+        // response or a wrapped timeout or cancellation, counts as transient. Any other inner
+        // exception does not.
         var transient = innerException is OperationCanceledException
             || (innerException is HttpRequestException http &&
-                (http.InnerException is TimeoutException || http.InnerException is OperationCanceledException));
+                (http.HttpRequestError == HttpRequestError.ConnectionError
+                 || http.StatusCode == System.Net.HttpStatusCode.TooManyRequests
+                 || http.InnerException is TimeoutException || http.InnerException is OperationCanceledException));
         IsTransient = transient;
     }
 

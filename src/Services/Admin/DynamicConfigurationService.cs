@@ -107,11 +107,15 @@ namespace SubdomainPlatform.Services.Admin
             {
                 var currentFileTime = File.GetLastWriteTime(_configFilePath);
                 
-                // Debounce file change events (avoid multiple rapid changes)
-                if (currentFileTime > _lastFileChange.AddSeconds(1))
+                // Debounce file change events (avoid multiple rapid changes); the time a save or load
+                // records is read under the same lock that writes it
+                lock (_lockObject)
                 {
-                    LoadConfiguration();
-                    _logger.LogInformation("Configuration reloaded due to file change: {ConfigPath}", _configFilePath);
+                    if (currentFileTime > _lastFileChange.AddSeconds(1))
+                    {
+                        LoadConfiguration();
+                        _logger.LogInformation("Configuration reloaded due to file change: {ConfigPath}", _configFilePath);
+                    }
                 }
             }
             catch (Exception ex)

@@ -96,7 +96,7 @@ public class VersionControlService
             var fileNameWithoutExt = Path.GetFileNameWithoutExtension(fileName);
             // The pattern also matches .meta.json files, hence the filter.
             var versionFiles = Directory.GetFiles(_versionsDirectory, $"{fileNameWithoutExt}_v*.json")
-                .Where(f => !f.EndsWith(".meta.json"))
+                .Where(f => !f.EndsWith(".meta.json") && BaseNameOf(f) == fileNameWithoutExt)
                 .OrderByDescending(VersionOf)
                 .ToList();
 
@@ -183,7 +183,7 @@ public class VersionControlService
             // The "_v{n}_" anchor keeps v1 from matching v12 files. If several timestamps share a
             // number, the first path the file system returns is used.
             var versionFiles = Directory.GetFiles(_versionsDirectory, $"{fileNameWithoutExt}_v{versionNumber}_*.json")
-                .Where(f => !f.EndsWith(".meta.json"))
+                .Where(f => !f.EndsWith(".meta.json") && BaseNameOf(f) == fileNameWithoutExt)
                 .ToArray();
 
             if (versionFiles.Length > 0)
@@ -237,7 +237,8 @@ public class VersionControlService
             var fileNameWithoutExt = Path.GetFileNameWithoutExtension(fileName);
             // Metadata files match too. "x_v3_ts.meta" still yields "v3" as its second-to-last
             // segment.
-            var versionFiles = Directory.GetFiles(_versionsDirectory, $"{fileNameWithoutExt}_v*.json");
+            var versionFiles = Directory.GetFiles(_versionsDirectory, $"{fileNameWithoutExt}_v*.json")
+                .Where(f => BaseNameOf(f) == fileNameWithoutExt).ToArray();
 
             // Numbering starts at 1 when no files exist, and also on errors.
             if (versionFiles.Length == 0)
@@ -270,6 +271,9 @@ public class VersionControlService
     private static int VersionOf(string path) =>
         int.TryParse(Path.GetFileNameWithoutExtension(path).Split('_').SkipLast(1).LastOrDefault()?.Replace("v", ""), out var n) ? n : 0;
 
+    // The name before "_v{n}_{timestamp}", so another file whose name starts with this one's plus "_v" is not taken for it.
+    private static string BaseNameOf(string path) => string.Join('_', Path.GetFileName(path).Split('_').SkipLast(2));
+
     /// <summary>
     /// Clean old versions (keep last N versions)
     /// </summary>
@@ -279,7 +283,7 @@ public class VersionControlService
         {
             var fileNameWithoutExt = Path.GetFileNameWithoutExtension(fileName);
             var versionFiles = Directory.GetFiles(_versionsDirectory, $"{fileNameWithoutExt}_v*.json")
-                .Where(f => !f.EndsWith(".meta.json"))
+                .Where(f => !f.EndsWith(".meta.json") && BaseNameOf(f) == fileNameWithoutExt)
                 .OrderByDescending(VersionOf)
                 .ToList();
 

@@ -26,7 +26,7 @@ namespace SubdomainPlatform.Services.Interfaces
         /// Check if domain name exists by calling stored procedure
         /// </summary>
         /// <param name="domainName">Domain name to check</param>
-        /// <returns>True if domain exists, false otherwise</returns>
+        /// <returns>True if domain exists, false if it does not; a check that fails throws</returns>
         Task<bool> CheckDomainExistsAsync(string domainName);
 
         /// <summary>

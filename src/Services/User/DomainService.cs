@@ -123,11 +123,9 @@ namespace SubdomainPlatform.Services.User
             catch (Exception ex)
             {
                 // A missing connection string, a failed connection and a procedure error all end
-                // here. Each returns false, which callers cannot tell apart from "not taken".
+                // here. Each is rethrown, so callers never take a failed check for "not taken".
                 await LogErrorAsync(ex, "Error calling GetDomainID stored procedure for domain", new { domainName = domainName });
-                
-                // In case of error, assume domain doesn't exist to be safe
-                return false;
+                throw;
             }
             finally
             {

@@ -62,7 +62,7 @@ namespace SubdomainPlatform.Services.User
         {
             try
             {
-                var objCommon = new ClsCommon(_configuration);
+                using var objCommon = new ClsCommon(_configuration);
 
                 var ObJParameterCOl = new DataHelper.DBParameterCollection();
                 ObJParameterCOl.Add(new DataHelper.DBParameter("@Ref_Domain_ID", userProfile.Ref_Domain_ID, DbType.Int64, ParameterDirection.Input));
@@ -126,7 +126,7 @@ namespace SubdomainPlatform.Services.User
         {
             try
             {
-                var objCommon = new ClsCommon(_configuration);
+                using var objCommon = new ClsCommon(_configuration);
                 var paramCol = new DataHelper.DBParameterCollection();
                 paramCol.Add(new DataHelper.DBParameter("@Ref_Domain_ID", ObjRequest.Ref_Domain_ID, DbType.Int64));
                 paramCol.Add(new DataHelper.DBParameter("@UserEmail", ObjRequest.UserEmail, DbType.String));
