@@ -101,7 +101,17 @@ public class ProductRecommendationApiTests
         var response = await client.GetAsync("/api/ProductRecommendation/test");
 
         Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
-        Assert.Contains("Error getting recommendations", await response.Content.ReadAsStringAsync());
+        Assert.Equal("Error getting recommendations", await response.Content.ReadAsStringAsync());
         Assert.True(await MailSink.WaitForLineAsync("Subject: AI failure: ProductRecommendationController_Test"));
+    }
+
+    [Fact]
+    public async Task RecommendFailureKeepsTheErrorFromTheCaller()
+    {
+        var client = AppFactory.Client(("OpenAI:ChatCompletionsUrl", AppFactory.UnreachableUrl));
+        var response = await client.PostAsJsonAsync("/api/ProductRecommendation/recommend", new { OrganizationName = "Acme", UseCases = "Sales Training" });
+
+        Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
+        Assert.Equal("Error getting recommendations", await response.Content.ReadAsStringAsync());
     }
 }

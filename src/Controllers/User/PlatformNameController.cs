@@ -113,7 +113,7 @@ namespace SubdomainPlatform.Controllers.User
             _httpClient.DefaultRequestHeaders.Clear();
             _httpClient.DefaultRequestHeaders.Add("Authorization", $"Bearer {_openAiApiKey}");
 
-            var response = await _httpClient.PostAsync(_openAiApiUrl, content);
+            using var response = await _httpClient.PostAsync(_openAiApiUrl, content);
             var responseContent = await response.Content.ReadAsStringAsync();
 
             // The failure notice is started without being awaited, so the defaults are returned

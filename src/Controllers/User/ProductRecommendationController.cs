@@ -42,10 +42,10 @@ namespace SubdomainPlatform.Controllers.User
             }
             catch (Exception ex)
             {
-                // Unlike the name endpoint, this one turns failures into a 500 response whose body
-                // includes the exception message.
+                // Unlike the name endpoint, this one turns failures into a 500 response. The
+                // exception message goes only to the admins' notice, not to the caller.
                 _openAIFailureNotification.NotifyOpenAIFailureAsync("ProductRecommendationController_Recommend", ex.Message, ex);
-                return StatusCode(500, $"Error getting recommendations: {ex.Message}");
+                return StatusCode(500, "Error getting recommendations");
             }
         }
 
@@ -77,7 +77,7 @@ namespace SubdomainPlatform.Controllers.User
             catch (Exception ex)
             {
                 _openAIFailureNotification.NotifyOpenAIFailureAsync("ProductRecommendationController_Test", ex.Message, ex);
-                return StatusCode(500, $"Error getting recommendations: {ex.Message}");
+                return StatusCode(500, "Error getting recommendations");
             }
         }
 
@@ -168,15 +168,15 @@ Return the recommendation in the specified JSON format.";
             _httpClient.DefaultRequestHeaders.Clear();
             _httpClient.DefaultRequestHeaders.Add("Authorization", $"Bearer {_openAI_API_KEY}");
 
-            var response = await _httpClient.PostAsync(OPENAI_API_URL, content);
+            using var response = await _httpClient.PostAsync(OPENAI_API_URL, content);
             Console.WriteLine($"DEBUG - OpenAI API Status Code: {response.StatusCode}");
             
             if (!response.IsSuccessStatusCode)
             {
                 var errorContent = await response.Content.ReadAsStringAsync();
                 Console.WriteLine($"DEBUG - OpenAI API Error: {errorContent}");
-                // The exception message contains the service's error body, which is then passed on
-                // to the caller in the 500 response.
+                // The exception message contains the service's error body, which the action passes
+                // on to the admins' failure notice.
                 throw new Exception($"OpenAI API error: {response.StatusCode} - {errorContent}");
             }
 
