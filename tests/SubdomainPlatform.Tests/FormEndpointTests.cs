@@ -66,6 +66,25 @@ public class FormEndpointTests : IClassFixture<WebApplicationFactory<Program>>
     }
 
     [Fact]
+    public async Task ImageJob_UserCallsWhileItRuns_GetTheCachedAnswer_AndLeaveTheJobRunning()
+    {
+        await using var site = WebApplication.Create();
+        site.Urls.Add("http://127.0.0.1:0");
+        var held = new TaskCompletionSource();
+        site.MapPost("/SubdomainForm/GenerateImagesAndStoreData", () => held.Task); // the job's call back, held while it "runs"
+        await site.StartAsync();
+        var (client, _) = await SignUpAndValidate(_factory.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false, BaseAddress = new Uri(site.Urls.First()) }));
+        var session = Guid.NewGuid().ToString();
+        await client.GetAsync($"/SubdomainForm/Step/stp_industrydetails?sessionId={session}");
+        Assert.Equal("started", Text(await Json(client.PostAsync("/SubdomainForm/StartTrialImageGeneration", null)), "status"));
+
+        for (var call = 0; call < 2; call++)
+            Assert.StartsWith("Image generation already in progress", Text(await Json(client.PostAsync("/SubdomainForm/GenerateImagesAndStoreData", null)), "message"));
+        Assert.True(PlatformNameCache.IsImageJobActive(session));
+        held.SetResult();
+    }
+
+    [Fact]
     public async Task CheckEmailRegistration_IsTrueOnlyAfterTheLastStep_FromAnySession()
     {
         var (client, email) = await SignUpAndValidate(NoRedirects(_factory));

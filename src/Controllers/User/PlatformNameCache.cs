@@ -227,7 +227,7 @@ namespace SubdomainPlatform.Controllers.User
             {
                 if (string.IsNullOrWhiteSpace(jobToken) || string.Equals(existingToken, jobToken, StringComparison.OrdinalIgnoreCase))
                 {
-                    _activeImageJobs.TryRemove(sessionId, out _);
+                    _activeImageJobs.TryRemove(new KeyValuePair<string, string>(sessionId, existingToken));
                 }
             }
         }
@@ -273,7 +273,7 @@ namespace SubdomainPlatform.Controllers.User
             {
                 if (string.IsNullOrWhiteSpace(jobToken) || string.Equals(existingToken, jobToken, StringComparison.OrdinalIgnoreCase))
                 {
-                    _activeMoocJobs.TryRemove(sessionId, out _);
+                    _activeMoocJobs.TryRemove(new KeyValuePair<string, string>(sessionId, existingToken));
                 }
             }
         }
@@ -315,7 +315,7 @@ namespace SubdomainPlatform.Controllers.User
             {
                 if (string.IsNullOrWhiteSpace(jobToken) || string.Equals(existingToken, jobToken, StringComparison.OrdinalIgnoreCase))
                 {
-                    _activeContentJobs.TryRemove(sessionId, out _);
+                    _activeContentJobs.TryRemove(new KeyValuePair<string, string>(sessionId, existingToken));
                 }
             }
         }
@@ -357,7 +357,7 @@ namespace SubdomainPlatform.Controllers.User
             {
                 if (string.IsNullOrWhiteSpace(jobToken) || string.Equals(existingToken, jobToken, StringComparison.OrdinalIgnoreCase))
                 {
-                    _activePlatformNameJobs.TryRemove(sessionId, out _);
+                    _activePlatformNameJobs.TryRemove(new KeyValuePair<string, string>(sessionId, existingToken));
                 }
             }
         }

@@ -38,6 +38,7 @@ namespace SubdomainPlatform.Controllers.User
         public async Task<IActionResult> GenerateImagesAndStoreData([FromQuery] string? jobToken = null)
         {
             string cacheSessionId = string.Empty;
+            var generationStarted = false;
 
             try
             {
@@ -108,6 +109,7 @@ namespace SubdomainPlatform.Controllers.User
                 // concurrent request from the same session sees it and takes the early return.
                 HttpContext.Session.SetString("ContentRecommendationsPersisted", "pending");
                 HttpContext.Session.SetString(AIContentGenerationStatusKey, "in_progress");
+                generationStarted = true;
 
                 Console.WriteLine("[GenerateImagesAndStoreData] Not in compliance mode - proceeding with content generation");
 
@@ -428,20 +430,18 @@ namespace SubdomainPlatform.Controllers.User
             }
             finally
             {
-                // An "in_progress" status left behind here means the call exited early. Clearing
-                // it, along with "failed", lets the next request start again instead of being
-                // blocked for good.
+                // An "in_progress" status left behind by a generation this call started means it
+                // exited early. Clearing it, along with "failed", lets the next request start
+                // again instead of being blocked for good. A call that returned before starting a
+                // generation leaves the running one's status and image job alone.
                 var generationStatus = HttpContext.Session.GetString(AIContentGenerationStatusKey);
-                if (string.Equals(generationStatus, "in_progress", StringComparison.OrdinalIgnoreCase) ||
+                if ((generationStarted && string.Equals(generationStatus, "in_progress", StringComparison.OrdinalIgnoreCase)) ||
                     string.Equals(generationStatus, "failed", StringComparison.OrdinalIgnoreCase))
                 {
                     HttpContext.Session.Remove(AIContentGenerationStatusKey);
                 }
                 
-                // cacheSessionId is still empty if the method returned before the session ID was
-                // read, for example in compliance mode or on a GET without a token. In that case
-                // no image job is ended.
-                if (!string.IsNullOrEmpty(cacheSessionId))
+                if (generationStarted && !string.IsNullOrEmpty(cacheSessionId))
                 {
                     PlatformNameCache.EndImageJob(cacheSessionId);
                 }
