@@ -104,11 +104,10 @@ namespace SubdomainPlatform.Controllers.User
                                 if (!rawImagePart.Contains("default-content-thumbnail", StringComparison.OrdinalIgnoreCase) &&
                                     !rawImagePart.Contains("placeholder", StringComparison.OrdinalIgnoreCase))
                                 {
-                                    // The key joins type, object and topic with '|' so the update
-                                    // loop can split it back into three parts. A '|' inside an
-                                    // object or topic name would shift the parts and store the
-                                    // wrong values.
-                                    var cacheKey = $"{key}|{objectName}|{topicName}";
+                                    // The key joins type, object and topic with the unit
+                                    // separator (U+001F), which names do not carry, so the update
+                                    // loop can split it back into the same three parts.
+                                    var cacheKey = $"{key}\u001f{objectName}\u001f{topicName}";
                                     // The first image seen for a type/object/topic wins. Later
                                     // duplicates, even with a different image, are ignored.
                                     if (!objectToAiImageMap.ContainsKey(cacheKey))
@@ -137,7 +136,7 @@ namespace SubdomainPlatform.Controllers.User
 
                 foreach (var kvp in objectToAiImageMap)
                 {
-                    var parts = kvp.Key.Split('|');
+                    var parts = kvp.Key.Split('\u001f');
                     if (parts.Length >= 3)
                     {
                         var objectType = parts[0];

@@ -56,9 +56,9 @@ namespace SubdomainPlatform.Controllers.User
                 Console.WriteLine($"[SaveMOOCCourseRecommendations] Saving {recommendations.Count} MOOC recommendations for provider: {provider}, user: {userEmail}");
 
                 var spExecutor = new StoredProcedureExecutor(_context);
-                // The session ID is read straight from the session with no cache fallback. If it
-                // is missing, an empty @UserSessionID is sent.
-                var SessionID = HttpContext.Session.GetString("SessionID");
+                // The session's SessionID is used, or the cache session ID when it is missing, as
+                // the caller does for its cache lookup and step creation.
+                var SessionID = GetCacheSessionId();
                 Console.WriteLine($"[SaveMOOCCourseRecommendations] SessionID being sent to SP: '{SessionID}'");
 
                 // Ensure the parent step row exists before calling [API].[AddModifyDomainObjectRecommendation].

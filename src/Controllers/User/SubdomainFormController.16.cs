@@ -480,8 +480,12 @@ namespace SubdomainPlatform.Controllers.User
 
                             // When a row exists, it is overwritten with the first course in
                             // result.CourseLinks; only one course per session is kept in this
-                            // table.
-                            if (existingCourseDetails != null)
+                            // table. When no course came back, the existing row is kept.
+                            if (existingCourseDetails != null && result.CourseLinks.Count == 0)
+                            {
+                                Console.WriteLine($"[Background] ⚠️ FetchCoursesAndContent returned 0 courses - keeping the existing record for SessionID: {bgSessionId}");
+                            }
+                            else if (existingCourseDetails != null)
                             {
                                 // RECORD EXISTS - UPDATE IT with the FIRST course's content
                                 int existingId = existingCourseDetails.Id;

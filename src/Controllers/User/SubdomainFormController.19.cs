@@ -147,6 +147,8 @@ namespace SubdomainPlatform.Controllers.User
 
                 var stepLookup = formData
                     .Where(x => x != null && !string.IsNullOrEmpty(x.StepId))
+                    .GroupBy(x => x.StepId)
+                    .Select(g => g.First())
                     .ToDictionary(x => x.StepId, x => x);
 
                 // When the form has no organisation step, the current step model is used instead;

@@ -138,7 +138,7 @@ namespace SubdomainPlatform.Controllers.User
                     model.EmailID = email;
                 }
                 // If email not found in formData, try to get from session or other sources
-                model.EmailID = await GetEmailFromMultipleSourcesAsync(model, email);
+                email = model.EmailID = await GetEmailFromMultipleSourcesAsync(model, email);
             }
 
             _logger?.LogDebug("Extracted user info - FirstName: {FirstName}, LastName: {LastName}, Email: {Email}",

@@ -113,11 +113,11 @@ namespace SubdomainPlatform.Controllers.User
 
                 // Banner 1 prompt
                 bannerPrompt1 = BuildBannerPrompt(userContext,
-                    "Banner version A: emphasize the heavy equipment on the left with dramatic lighting and crisp metallic reflections.");
+                    $"Banner version A: emphasize {industryName} imagery on the left with dramatic lighting and crisp reflections.");
 
                 // Banner 2 prompt
                 bannerPrompt2 = BuildBannerPrompt(userContext,
-                    "Banner version B: highlight the mining operation on the right with a wider cinematic frame and cooler lighting accents.");
+                    $"Banner version B: highlight a {industryName} scene on the right with a wider cinematic frame and cooler lighting accents.");
 
                 // Generate 2 banners using Replicate API with retry logic
                 string? banner1ImageUrl = null;

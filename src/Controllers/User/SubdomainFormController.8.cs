@@ -639,10 +639,14 @@ namespace SubdomainPlatform.Controllers.User
                         }
                     }
                 }
+                else
+                {
+                    throw new FileNotFoundException("Form steps file not found.", filePath);
+                }
             }
             catch (Exception)
             {
-                // Fallback to static mapping if dynamic loading fails
+                // Fallback to static mapping if the file is missing or dynamic loading fails
                 mapping = new Dictionary<string, int>
                 {
                     { "stp_personneldetails", 0 },
