@@ -92,11 +92,15 @@ BEGIN
 END $$;
 
 -- The latest stored (encrypted) OTP, counting one attempt; after 5 attempts a "Maximum" message instead.
-CREATE FUNCTION api.validateuserotp(ref_domain_id bigint, useremail text, usercode text DEFAULT NULL) RETURNS text LANGUAGE plpgsql AS $$
+-- The user is found by e-mail, by user code, or by the value of one of their user fields (usermastermapping).
+CREATE FUNCTION api.validateuserotp(ref_domain_id bigint, useremail text, usercode text DEFAULT NULL,
+  userfieldvalue text DEFAULT NULL, userfieldcode text DEFAULT NULL) RETURNS text LANGUAGE plpgsql AS $$
 DECLARE r api.userotp;
 BEGIN
   SELECT o.* INTO r FROM api.userotp o JOIN api.users u ON u.ref_user_id = o.ref_user_id
-   WHERE u.ref_domain_id = $1 AND (lower(u.useremail) = lower($2) OR lower(u.usercode) = lower($3)) ORDER BY o.id DESC LIMIT 1;
+   WHERE u.ref_domain_id = $1 AND (lower(u.useremail) = lower($2) OR lower(u.usercode) = lower($3)
+     OR EXISTS (SELECT 1 FROM api.usermastermapping m WHERE m.ref_user_id = u.ref_user_id
+                 AND lower(m.usermaster) = lower($5) AND lower(m.usermasterdata) = lower($4))) ORDER BY o.id DESC LIMIT 1;
   IF r.id IS NULL THEN RETURN NULL; END IF;
   IF r.attempts >= 5 THEN RETURN 'Maximum OTP attempts reached. Please request a new OTP.'; END IF;
   UPDATE api.userotp o SET attempts = o.attempts + 1 WHERE o.id = r.id;

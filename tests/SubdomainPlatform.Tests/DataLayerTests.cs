@@ -47,13 +47,15 @@ public class DataLayerTests
         var users = Service<IUserService>();
         var email = $"{Tag()}@example.org";
         Assert.Equal("No user found with this code or email.", await users.UserOTPRequest(new ClsOTPRequest { Ref_Domain_ID = 1, UserEmail = email, PlainOTP = "123456" }));
-        await users.UserSignUpAsync(new UserProfile { Ref_Domain_ID = 1, Email = email });
+        var region = Tag();
+        await users.UserSignUpAsync(new UserProfile { Ref_Domain_ID = 1, Email = email, UserMasters = new() { new() { UserMaster_Name = "Region", UserMasterData_Name = region } } });
 
         Assert.True(await users.SendOTPAsync(email, "session"));
         Assert.Contains("OTP", await users.UserOTPRequest(new ClsOTPRequest { Ref_Domain_ID = 1, UserEmail = email, PlainOTP = "482913", Flag = "LOGINWITHOTP" }));
 
         Assert.Equal("false", await users.ValidateUserOTP(new ClsOTPRequest { Ref_Domain_ID = 1, UserEmail = email, OTP = "111111" }));
         Assert.Equal("true", await users.ValidateUserOTP(new ClsOTPRequest { Ref_Domain_ID = 1, UserEmail = email, OTP = "482913" }));
+        Assert.Equal("true", await users.ValidateUserOTP(new ClsOTPRequest { Ref_Domain_ID = 1, UserFieldCode = "Region", UserFieldValue = region, OTP = "482913" }));
         for (var i = 0; i < 3; i++) await users.ValidateUserOTP(new ClsOTPRequest { Ref_Domain_ID = 1, UserEmail = email, OTP = "482913" });
         Assert.Contains("Maximum", await users.ValidateUserOTP(new ClsOTPRequest { Ref_Domain_ID = 1, UserEmail = email, OTP = "482913" }));
     }

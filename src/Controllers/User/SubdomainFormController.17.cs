@@ -59,9 +59,8 @@ namespace SubdomainPlatform.Controllers.User
                 string industry = "Technology";
                 if (bgFormData != null && bgFormData.Length > 0)
                 {
-                    // ToDictionary throws on duplicate StepId values, which sends the whole job to
-                    // the failure handler, not just the industry lookup.
-                    var formDataDict = bgFormData.Where(x => x != null && !string.IsNullOrEmpty(x.StepId)).ToDictionary(x => x.StepId, x => x);
+                    // Duplicate StepId values are kept once, as the other step lookups do.
+                    var formDataDict = bgFormData.Where(x => x != null && !string.IsNullOrEmpty(x.StepId)).GroupBy(x => x.StepId).Select(g => g.First()).ToDictionary(x => x.StepId, x => x);
                     // Falls back to "Technology" when the step, its field list, the Industry field
                     // or its value is missing.
                     industry = GetFormDataByStepId(formDataDict, "stp_industrydetails")?.Fields?.FirstOrDefault(f => f.Name == "Industry")?.Value ?? "Technology";

@@ -129,11 +129,11 @@ namespace SubdomainPlatform.Controllers.User
                             var industry = "Technology"; // Default
                             if (bgFormData != null && bgFormData.Length > 0)
                             {
-                                // ToDictionary throws on a duplicate StepId. That exception lands
-                                // in the general catch and ends the whole job with a failure
-                                // notification.
+                                // Duplicate StepId values are kept once, as the other step lookups do.
                                 var formDataDict = bgFormData
                                     .Where(x => x != null && !string.IsNullOrEmpty(x.StepId))
+                                    .GroupBy(x => x.StepId)
+                                    .Select(g => g.First())
                                     .ToDictionary(x => x.StepId!, x => x);
                                 var industryStep = GetFormDataByStepId(formDataDict, "stp_industrydetails");
                                 if (industryStep != null)

@@ -81,6 +81,8 @@ namespace SubdomainPlatform.Controllers.User
                 // Build form data dictionary by StepId
                 var formDataDict = formData
                     .Where(x => x != null && !string.IsNullOrEmpty(x.StepId))
+                    .GroupBy(x => x.StepId)
+                    .Select(g => g.First())
                     .ToDictionary(x => x.StepId, x => x);
 
                 // Extract step data

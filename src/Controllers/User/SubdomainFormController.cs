@@ -654,12 +654,12 @@ namespace SubdomainPlatform.Controllers.User
                 promptBuilder.AppendLine();
             }
 
-            promptBuilder.AppendLine("Realistic, high-quality website banner for a global mining & mineral-processing leader.");
-            promptBuilder.AppendLine("- Left corner: realistic 3D imagery of heavy industrial equipment (mill liner, conveyor system, wear components) with metallic textures, subtle reflections, and dynamic detail, positioned closer to the text area.");
-            promptBuilder.AppendLine("- Right corner: realistic imagery of a large mining operation or mineral-handling plant (stockpiles, conveyors, screens) under dramatic lighting, detailed and authentic, positioned closer to the text area.");
-            promptBuilder.AppendLine("- Background: smooth multi-layer gradient shifting from deep charcoal (#0D0D0D) through mining-steel grey (#1C1C1E) to a subtle white-glow accent; include soft radial glows, ambient light streaks, and curved abstract shapes. The background must remain balanced and not overpower the text.");
+            promptBuilder.AppendLine("Realistic, high-quality website banner for the organization and industry named above.");
+            promptBuilder.AppendLine("- Left corner: realistic 3D imagery of the equipment, tools or products of that industry with detailed textures, subtle reflections, and dynamic detail, positioned closer to the text area.");
+            promptBuilder.AppendLine("- Right corner: realistic imagery of that industry's workplace or operation under dramatic lighting, detailed and authentic, positioned closer to the text area.");
+            promptBuilder.AppendLine("- Background: smooth multi-layer gradient shifting from deep charcoal (#0D0D0D) through steel grey (#1C1C1E) to a subtle white-glow accent; include soft radial glows, ambient light streaks, and curved abstract shapes. The background must remain balanced and not overpower the text.");
             promptBuilder.AppendLine("- Text area: Place title text within the center zone, ensuring the text is closely framed by the graphics.");
-            promptBuilder.AppendLine("  - Line 1 text: \"Engineering the future of mining\"");
+            promptBuilder.AppendLine("  - Line 1 text: \"Engineering the future of our industry\"");
             promptBuilder.AppendLine("  - Line 2 text: \"Driven by precision\"");
             promptBuilder.AppendLine("- Text must be pure white (#FFFFFF) with a very soft glow, ensuring readability and contrast.");
             promptBuilder.AppendLine("- Ensure graphics do not overlap the text but are positioned so the overall design feels cohesive and integrated.");

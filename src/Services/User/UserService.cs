@@ -188,6 +188,8 @@ namespace SubdomainPlatform.Services.User
                     paramCol.Add(new DataHelper.DBParameter("@Ref_Domain_ID", ObjRequest.Ref_Domain_ID, DbType.Int64));
                     paramCol.Add(new DataHelper.DBParameter("@UserEmail", ObjRequest.UserEmail, DbType.String));
                     paramCol.Add(new DataHelper.DBParameter("@UserCode", ObjRequest.UserCode, DbType.String));
+                    paramCol.Add(new DataHelper.DBParameter("@UserFieldValue", ObjRequest.UserFieldValue, DbType.String));
+                    paramCol.Add(new DataHelper.DBParameter("@UserFieldCode", ObjRequest.UserFieldCode, DbType.String));
 
                     var objDBHelper = new DataHelper.MSSqlDBHelper(_configuration);
                     var userResult = await Task.Run(() => 
