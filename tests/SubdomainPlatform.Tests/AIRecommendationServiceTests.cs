@@ -9,6 +9,7 @@ namespace SubdomainPlatform.Tests;
 
 // Chat calls go to the AI stand-in on 127.0.0.1:5100; the organisation site, and chat answers in shapes the stand-in
 // does not give, are served here on 127.0.0.1.
+[Collection(nameof(OtherChatAddress))]
 public class AIRecommendationServiceTests : IClassFixture<WebApplicationFactory<Program>>, IAsyncLifetime
 {
     private readonly WebApplicationFactory<Program> _factory;

@@ -24,6 +24,13 @@ public static class AppFactory
 }
 
 /// <summary>
+/// Test classes that start the program with another chat address. The MOOC job reads that address from a static
+/// that each start sets, so these classes run alone, after the others, and no running job is sent elsewhere.
+/// </summary>
+[CollectionDefinition(nameof(OtherChatAddress), DisableParallelization = true)]
+public class OtherChatAddress { }
+
+/// <summary>
 /// Reads what the SMTP sink printed (run.sh writes it to the file named by SMTP_SINK_LOG).
 /// </summary>
 public static class MailSink

@@ -4,6 +4,7 @@ using System.Text.Json;
 
 namespace SubdomainPlatform.Tests;
 
+[Collection(nameof(OtherChatAddress))]
 public class PlatformNameApiTests
 {
     private static readonly object Request = new
@@ -57,6 +58,7 @@ public class PlatformNameApiTests
     }
 }
 
+[Collection(nameof(OtherChatAddress))]
 public class ProductRecommendationApiTests
 {
     private static async Task<List<string>> ProductsAsync(HttpResponseMessage response)
