@@ -9,7 +9,7 @@ public class FormServiceTests
 {
     private static readonly WebApplicationFactory<Program> Factory = new();
 
-    // The order of the controller's fallback map (SubdomainFormController.8.cs GetStepIdToIndexMapping)
+    // The order of the controller's fallback map (SubdomainFormController.ConditionsAndStepSave.cs GetStepIdToIndexMapping)
     private static readonly string[] StepOrder =
     {
         "stp_personneldetails", "stp_otpdetails", "stp_organizationdetails", "stp_industrydetails", "stp_usecasesdetails",
