@@ -19,12 +19,11 @@ public class AIServiceException : Exception
         // Cancellation, or an HttpRequestException for a failed connection, a 429 rate-limit
         // response or a wrapped timeout or cancellation, counts as transient. Any other inner
         // exception does not.
-        var transient = innerException is OperationCanceledException
+        IsTransient = innerException is OperationCanceledException
             || (innerException is HttpRequestException http &&
                 (http.HttpRequestError == HttpRequestError.ConnectionError
                  || http.StatusCode == System.Net.HttpStatusCode.TooManyRequests
                  || http.InnerException is TimeoutException || http.InnerException is OperationCanceledException));
-        IsTransient = transient;
     }
 
     public AIServiceException(string message, Exception innerException, bool isTransient) : base(message, innerException)

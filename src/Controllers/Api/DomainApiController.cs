@@ -6,7 +6,6 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Rendering;
 using Microsoft.Extensions.Logging;
 using SubdomainPlatform.Data;
-using SubdomainPlatform.Helpers;
 using SubdomainPlatform.Models;
 using SubdomainPlatform.Services.Interfaces;
 using SubdomainPlatform.Controllers.Base;

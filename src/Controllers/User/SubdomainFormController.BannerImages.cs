@@ -7,7 +7,6 @@ using SubdomainPlatform.Services.User;
 using SubdomainPlatform.Services.Utilities;
 using SubdomainPlatform.Services.Admin;
 using SubdomainPlatform.Controllers.Base;
-using SubdomainPlatform.Helpers;
 using System.Text;
 using System.Net.Http;
 using System.Text.Json;

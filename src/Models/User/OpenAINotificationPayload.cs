@@ -19,7 +19,7 @@ public class OpenAINotificationPayload
     /// </summary>
     public string RequestId { get; set; } = null!; // correlation id (guid/one per request)
     public string Context { get; set; } = null!; // "Name", "Courses", "Description", "ModifyDescription", "ModifyCourse", "ModifyEmailTemplate", etc.
-    public OpenAINotificationStatus Status { get; set; } // Success, Failed, PartialSuccess
+    public OpenAINotificationStatus Status { get; set; } // Success, Partial, Failure
     public string? Summary { get; set; } // 1-2 sentence summary
     /// <summary>
     /// Each key names one parsed output, and its value holds that output's strings.

@@ -1,5 +1,3 @@
-using System.Text.Json;
-
 namespace SubdomainPlatform.Models.User;
 
 /// <summary>

@@ -1,4 +1,4 @@
-namespace SubdomainPlatform.Helpers
+namespace SubdomainPlatform.Models
 {
     /// <summary>Body of POST api/DomainApi/report-provisioning-failure.</summary>
     public class ReportProvisioningFailureRequest
