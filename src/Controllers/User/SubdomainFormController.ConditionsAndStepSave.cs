@@ -34,8 +34,8 @@ namespace SubdomainPlatform.Controllers.User
             }
 
             // Get field value from current step
-            var fieldName = currentStep.Fields?.FirstOrDefault(f => f.Name == condition.FieldName);
-            var fieldValue = fieldName?.Value;
+            var currentStepField = currentStep.Fields?.FirstOrDefault(f => f.Name == condition.FieldName);
+            var fieldValue = currentStepField?.Value;
 
             // If not found in current step, search all steps
             if (string.IsNullOrEmpty(fieldValue))
@@ -47,10 +47,10 @@ namespace SubdomainPlatform.Controllers.User
                 {
                     if (step.Value?.Fields != null)
                     {
-                        var f = step.Value.Fields.FirstOrDefault(f => f.Name == condition.FieldName);
-                        if (f != null)
+                        var matchingField = step.Value.Fields.FirstOrDefault(f => f.Name == condition.FieldName);
+                        if (matchingField != null)
                         {
-                            fieldValue = f.Value;
+                            fieldValue = matchingField.Value;
                             break;
                         }
                     }
@@ -60,9 +60,9 @@ namespace SubdomainPlatform.Controllers.User
             // Fallback: If still not found and this is a multi-select field, use ValueList
             if (string.IsNullOrEmpty(fieldValue))
             {
-                if (fieldName?.ValueList != null && fieldName.ValueList.Count > 0)
+                if (currentStepField?.ValueList != null && currentStepField.ValueList.Count > 0)
                 {
-                    fieldValue = string.Join(",", fieldName.ValueList);
+                    fieldValue = string.Join(",", currentStepField.ValueList);
                 }
             }
 

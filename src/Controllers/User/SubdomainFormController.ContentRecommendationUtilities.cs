@@ -228,15 +228,15 @@ namespace SubdomainPlatform.Controllers.User
                 return Array.Empty<string?>();
             
             var list = new List<string?>(parts.Length);
-            bool launchInserted = false;
+            bool launchUrlSkipped = false;
             
             for (int i = 0; i < parts.Length; i++)
             {
                 var segment = parts[i]?.Trim() ?? string.Empty;
                 
-                if (!launchInserted && list.Count == 1 && LooksLikeUrl(segment))
+                if (!launchUrlSkipped && list.Count == 1 && LooksLikeUrl(segment))
                 {
-                    launchInserted = true;
+                    launchUrlSkipped = true;
                     continue;
                 }
                 

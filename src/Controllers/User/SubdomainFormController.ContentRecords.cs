@@ -235,7 +235,6 @@ namespace SubdomainPlatform.Controllers.User
                 return null;
             }
 
-            string[] originalParts = parts;
             // Positions are lost here: blanks are dropped and values trimmed, so OriginalPart
             // reads the untouched split, while the Take helpers consume the compacted list.
             var normalizedParts = NormalizeParts(parts)
@@ -279,7 +278,7 @@ namespace SubdomainPlatform.Controllers.User
 
             string OriginalPart(int index)
             {
-                return SafePart(originalParts, index);
+                return SafePart(parts, index);
             }
 
             // This can happen even when parts is non-empty, for example when every segment is
@@ -360,10 +359,10 @@ namespace SubdomainPlatform.Controllers.User
                     }
                     record.ExtraValue = TakeMedia();
                     // Index 6 is one past the six standard fields, so a course string only carries
-                    // its own progress value when it has a seventh segment. Otherwise it becomes
+                    // its own provider value when it has a seventh segment. Otherwise it becomes
                     // "normalCourse".
-                    var courseProgress = SafePart(parts, 6);
-                    record.Extra1Value = string.IsNullOrWhiteSpace(courseProgress) ? "normalCourse" : courseProgress;
+                    var moocProvider = SafePart(parts, 6);
+                    record.Extra1Value = string.IsNullOrWhiteSpace(moocProvider) ? "normalCourse" : moocProvider;
                     record.MappedObjectType = "Elearn";
                     break;
                 case "LP":
@@ -475,10 +474,10 @@ namespace SubdomainPlatform.Controllers.User
             // then any usable image anywhere in the original parts, including index 0 to 2.
             if (string.IsNullOrWhiteSpace(record.ObjectImage) && typeToken != "ClassroomTraining")
             {
-                var firstPartBeforeFallback = OriginalPart(3);
-                if (IsUsableImageUrl(firstPartBeforeFallback))
+                var thumbnailPart = OriginalPart(3);
+                if (IsUsableImageUrl(thumbnailPart))
                 {
-                    record.ObjectImage = firstPartBeforeFallback;
+                    record.ObjectImage = thumbnailPart;
                 }
                 else
                 {

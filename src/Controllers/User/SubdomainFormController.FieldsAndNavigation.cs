@@ -208,13 +208,11 @@ namespace SubdomainPlatform.Controllers.User
                 // Any navigation value other than exactly "back" is treated as forward.
                 if (navigation != "back")
                 {
-                    var forwardNavigation = await HandleForwardNavigationAsync(currentStepDefCopy, formData, model);
-                    nextStepId = forwardNavigation;
+                    nextStepId = await HandleForwardNavigationAsync(currentStepDefCopy, formData, model);
                 }
                 else
                 {
-                    var backwardNavigation = await HandleBackwardNavigationAsync(currentStepDefCopy, formData);
-                    nextStepId = backwardNavigation;
+                    nextStepId = await HandleBackwardNavigationAsync(currentStepDefCopy, formData);
                 }
             }
 
@@ -590,13 +588,7 @@ namespace SubdomainPlatform.Controllers.User
         private async Task<IActionResult> HandlePersonnelDetailsValidationAsync(DynamicStepModel model, string userEmail)
         {
             // Use the centralized UserSignUp logic
-            var signUpResult = await ProcessUserSignUpAsync(model);
-            if (signUpResult != null)
-            {
-                return signUpResult;
-            }
-
-            return null;
+            return await ProcessUserSignUpAsync(model);
         }
     }
 }

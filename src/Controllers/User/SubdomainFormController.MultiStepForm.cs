@@ -66,7 +66,7 @@ namespace SubdomainPlatform.Controllers.User
             // Only the exact string "true" locks OTP entry; a missing value counts as unlocked.
             ViewBag.OtpLocked = HttpContext.Session.GetString("OtpLocked") == "true";
             // The attempt limit is fixed here and passed to the view, not read from configuration.
-            ViewBag.MaxOtpAttempts = 5;
+            ViewBag.MaxOtpAttempts = MaxOtpAttempts;
 
             // Step definitions depend on the app name, so they must be loaded before LoadSteps and
             // before any step id is interpreted.
@@ -85,9 +85,9 @@ namespace SubdomainPlatform.Controllers.User
             // Get currently selected options from cache
             var (formData, stepData) = await InitializeFormDataAsync();
 
-            // Logo and user details are taken before the model is completed and saved, and are
+            // User details are taken before the model is completed and saved, and are
             // reused for validation and navigation at the end.
-            var (email, organizationName, organizationLogoBase64) = await ExtractUserInformationAsync(model, formData);
+            var (email, firstName, _) = await ExtractUserInformationAsync(model, formData);
 
             await EnsureModelPropertiesAsync(model, formData);
             // The platform's domain is the typed name with the suffix that the step shows beside it
@@ -801,7 +801,7 @@ namespace SubdomainPlatform.Controllers.User
 
                 // Handle navigation and response
                 result = await HandleNavigationAsync(
-                    nextStepId, organizationName, "", email
+                    nextStepId, firstName, "", email
                 );
             }
             // Returns before any background job finishes; its results appear later in the database

@@ -234,7 +234,7 @@ namespace SubdomainPlatform.Controllers.User
             attemptCount++;
             HttpContext.Session.SetInt32("OtpAttemptCount", attemptCount);
 
-            if (attemptCount >= 5) // OTP_MAX_ATTEMPTS
+            if (attemptCount >= MaxOtpAttempts)
             {
                 HttpContext.Session.SetString("OtpLocked", "true");
                 TempData["OtpLockedError"] = "Too many incorrect OTP attempts. Please click \"Resend OTP\" to get a new code.";
@@ -242,7 +242,7 @@ namespace SubdomainPlatform.Controllers.User
             }
             else
             {
-                TempData["OtpError"] = $"Invalid OTP. Please try again. ({attemptCount}/{5})";
+                TempData["OtpError"] = $"Invalid OTP. Please try again. ({attemptCount}/{MaxOtpAttempts})";
                 TempData.Remove("OtpLockedError");
             }
 
@@ -369,19 +369,19 @@ namespace SubdomainPlatform.Controllers.User
                 var dict = string.IsNullOrEmpty(json)
                     ? new Dictionary<string, long>(StringComparer.OrdinalIgnoreCase)
                     : (JsonSerializer.Deserialize<Dictionary<string, long>>(json) ?? new Dictionary<string, long>(StringComparer.OrdinalIgnoreCase));
-                var prObj = HttpContext.Session.GetInt32(SessionKeyAIStepTimingProductRecommendations);
-                if (prObj.HasValue)
+                var productRecommendationsMs = HttpContext.Session.GetInt32(SessionKeyAIStepTimingProductRecommendations);
+                if (productRecommendationsMs.HasValue)
                 {
                     HttpContext.Session.Remove(SessionKeyAIStepTimingProductRecommendations);
-                    dict["Product recommendations"] = (long)prObj.Value;
+                    dict["Product recommendations"] = productRecommendationsMs.Value;
                 }
                 // Platform names generation time, cached per session
                 var sessionId = HttpContext.Session.GetString("SessionID") ?? GetCacheSessionId();
                 if (!string.IsNullOrEmpty(sessionId))
                 {
-                    var companyNamesMs = PlatformNameCache.GetAndRemovePlatformNamesGenerationMs(sessionId);
-                    if (companyNamesMs.HasValue)
-                        dict["Platform names"] = companyNamesMs.Value;
+                    var platformNamesMs = PlatformNameCache.GetAndRemovePlatformNamesGenerationMs(sessionId);
+                    if (platformNamesMs.HasValue)
+                        dict["Platform names"] = platformNamesMs.Value;
                 }
                 return dict.Count > 0 ? dict : null;
             }

@@ -30,7 +30,7 @@ namespace SubdomainPlatform.Controllers.User
         public async Task<IActionResult> Step(string id = "stp_personneldetails", bool modal = false)
         {
 
-            var result = await HandleExceptionAsync(async () =>
+            return await HandleExceptionAsync(async () =>
             {
                 if (string.Equals(id, "stp_logoforyourplatformdetails", StringComparison.OrdinalIgnoreCase) &&
                     string.Equals(Request.Query["skipAILogo"], "1", StringComparison.OrdinalIgnoreCase))
@@ -86,13 +86,11 @@ namespace SubdomainPlatform.Controllers.User
 
                 return View(model);
             }, "Step GET");
-
-            return result;
         }
         [HttpPost]
         public async Task<IActionResult> ValidateDomain([FromBody] DomainValidationRequest request)
         {
-            var result = await HandleExceptionAsync(async () =>
+            return await HandleExceptionAsync(async () =>
             {
                 _logger?.LogInformation("Domain validation request received for domain: {Domain}", request.Domain);
 
@@ -128,8 +126,6 @@ namespace SubdomainPlatform.Controllers.User
                     return Json(new { exists = false, message = "Error checking domain availability. Please try again." });
                 }
             }, "Domain Validation");
-
-            return result;
         }
         
 
