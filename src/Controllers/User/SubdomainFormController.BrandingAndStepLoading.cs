@@ -92,10 +92,7 @@ namespace SubdomainPlatform.Controllers.User
         {
             var visited = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
-            bool success = await IsUrlReachableAsync(url, visited);
-            return success;
-
-
+            return await IsUrlReachableAsync(url, visited);
         }
 
         // API endpoint to check domain status
@@ -143,12 +140,10 @@ namespace SubdomainPlatform.Controllers.User
         }
         public bool isAdmin()
         {
-            var isSessionAdmin =
+            return
                         !string.IsNullOrEmpty(HttpContext.Session.GetString("loggedInUserEmail")) ||
                         !string.IsNullOrEmpty(HttpContext.Session.GetString("EditingEmail")) ||
                         !string.IsNullOrEmpty(HttpContext.Session.GetString("AdminEmail"));
-
-            return isSessionAdmin;
         }
         private bool IsStepAllowedWithoutOTP(string stepId)
         {

@@ -19,7 +19,6 @@ using SubdomainPlatform.Services.Utilities;
 using System.Threading.Tasks;
 using Microsoft.Data.SqlClient;
 using System.Text;
-using global::System.Text.Json;
 using System.Reflection;
 using Microsoft.AspNetCore.Hosting;
 using System.Net.Http.Json;

@@ -7,20 +7,8 @@ using System.Text.Json;
 using System.Text;
 using Microsoft.Data.SqlClient;
 using System.Data;
-
-
-
-using System.Text.Json;
-using Microsoft.AspNetCore.Http;
 using SubdomainPlatform.Services.User;
-
-using SubdomainPlatform.Models.User;
-using System.Data;
-using Microsoft.Data.SqlClient;
 using System.Security.Cryptography;
-using SubdomainPlatform.Services.Utilities;
-using SubdomainPlatform.Data;
-using System.Text;
 using Microsoft.Extensions.Caching.Memory;
 
 

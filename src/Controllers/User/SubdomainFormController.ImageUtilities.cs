@@ -366,14 +366,12 @@ namespace SubdomainPlatform.Controllers.User
             var lower = url.ToLowerInvariant();
             
             // Check for placeholder service URLs
-            bool isPlaceholder = lower.Contains("placeholder") || 
+            return lower.Contains("placeholder") || 
                                 lower.Contains("/images/logo_placeholder") ||
                                 lower.Contains("via.placeholder.com") ||
                                 lower.Contains("example.com") ||
                                 lower.StartsWith("https://via.placeholder") ||
                                 lower.StartsWith("http://via.placeholder");
-            
-            return isPlaceholder;
         }
 
         /// <summary>

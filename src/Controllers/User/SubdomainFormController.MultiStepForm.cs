@@ -48,9 +48,6 @@ namespace SubdomainPlatform.Controllers.User
             string stepId = null,
             bool modal = false)
         {
-            // =============================================
-            // STEP 1: Initialize & Load Session Data
-            // =============================================
             _logger?.LogInformation(
                 "Starting Step POST processing for StepId: {StepId}, Navigation: {Navigation}",
                 model?.StepId, navigation);
@@ -144,8 +141,6 @@ namespace SubdomainPlatform.Controllers.User
             }
 
             // ====== BACKGROUND COURSE RECOMMENDATIONS ======
-            // Note: Course preview generation (ProcessCoursePreviewSelectionAsync, CaptureAllCoursePreviewTitlesFromForm)
-            // is now handled in FetchCoursesAndContent background task to avoid blocking the user
 
             // ✅ BACKGROUND EXECUTION: Provider recommendations when MOOC content provider step is submitted
             if (model.StepId == "stp_mooccontentprovider")
@@ -174,7 +169,6 @@ namespace SubdomainPlatform.Controllers.User
 
                 // Capture DI services and info outside the background task
                 var scopeFactory = _scopeFactory;
-                var openAINotification = _openAIFailureNotification;
                 var userOrgInfo = GetUserAndOrganizationInfoForNotification();
                 // The token ties the worker to a cancellation source; cancelling it makes Task.Run
                 // skip a not-yet-started worker, and code that observes it throws
@@ -244,21 +238,19 @@ namespace SubdomainPlatform.Controllers.User
                             }
 
                             // Initialize form service within the scope
-                            var formServiceScope = new DynamicFormService?(new DynamicFormService());
+                            var formService = new DynamicFormService();
                             // A fresh DynamicFormService is made per job, not the request's
                             // _formService, so the worker does not share state with the controller
                             // instance.
-                            await formServiceScope.Value.InitializeAsync();
+                            await formService.InitializeAsync();
                               
-                            // Step 1: Fetch MOOC courses and generate content, all from ONE process
-                            // NOTE: The background task will fetch ALL recommended providers from the [run_recommend_providers] procedure
-                            // and use TitleOnly() to extract just the provider title from each "Title || Why" string
+                            // Fetch MOOC courses and generate content, all from ONE process
                             var result = await DynamicFormService.FetchCoursesAndContent(
                                 tempData,
                                 bgSessionId,
                                 selectedProvidersJson,
                                 null,  // No selected course previews at provider step
-                                formServiceScope.Value,
+                                formService,
                                 backgroundDomainService,
                                 backgroundOpenAIApiKey,
                                 bgFormData,
@@ -365,7 +357,6 @@ namespace SubdomainPlatform.Controllers.User
 
                 // Capture DI services and info outside the background task
                 var scopeFactory = _scopeFactory;
-                var openAINotificationClassroom = _openAIFailureNotification;
                 var notificationUserInfoVc = GetUserAndOrganizationInfoForNotification();
                 // Registered before the dedupe check so a duplicate can cancel it by token.
                 var classroomJobToken = RegisterBackgroundJobToken(
@@ -419,8 +410,8 @@ namespace SubdomainPlatform.Controllers.User
                             }
 
                             // Initialize form service within the scope
-                            var formServiceScope = new DynamicFormService?(new DynamicFormService());
-                            await formServiceScope.Value.InitializeAsync();
+                            var formService = new DynamicFormService();
+                            await formService.InitializeAsync();
                               
                             // Step 1: Fetch MOOC courses and generate content
                             var result = await DynamicFormService.FetchCoursesAndContent(
@@ -428,7 +419,7 @@ namespace SubdomainPlatform.Controllers.User
                                 bgSessionId,  // Session ID
                                 selectedProvidersJson,  // Use the extracted providers from session
                                 null,  // Course previews (already merged server-side)
-                                formServiceScope.Value, 
+                                formService, 
                                 backgroundDomainService, 
                                 backgroundOpenAIApiKey, 
                                 bgFormData,
@@ -444,7 +435,7 @@ namespace SubdomainPlatform.Controllers.User
                             // Step 2: Store generated content to virtual_classroom_course_details
                             Console.WriteLine($"[Background] Storing {result.CourseLinks.Count} generated content items to virtual_classroom_course_details");
                             
-                            // ✅ CORRECT: Check if record exists in virtual_classroom_course_details for THIS SESSION ID
+                            // Check if record exists in virtual_classroom_course_details for THIS SESSION ID
                             Console.WriteLine($"[Background] Checking if virtual_classroom_course_details record exists for SessionID: {bgSessionId}");
                             // Looks up the first existing row for this cache session, lowest Id
                             // first, so repeated runs update one row instead of adding more.
@@ -558,13 +549,13 @@ namespace SubdomainPlatform.Controllers.User
                                         FROM [dbo].[virtual_classroom_course_details]
                                         WHERE SessionId = @SessionId";
 
-                                    var result1 = await conn.QueryFirstOrDefaultAsync<int?>(
+                                    var existingRow = await conn.QueryFirstOrDefaultAsync<int?>(
                                         query,
                                         new { SessionId = sessionIdForDb });
 
                                     // QueryFirstOrDefaultAsync<int?> returns null when no row
                                     // matches, so HasValue means at least one row exists.
-                                    hasRows = result1.HasValue;
+                                    hasRows = existingRow.HasValue;
                                 }
 
 
@@ -739,8 +730,8 @@ namespace SubdomainPlatform.Controllers.User
                         // the option name is read from the sibling ".Name" key.
                         if (key.Contains("Fields[") && key.Contains("Options[") && key.Contains("Selected"))
                         {
-                            var selectedBool = Request.Form[key];
-                            if (selectedBool == "true")
+                            var selectedValue = Request.Form[key];
+                            if (selectedValue == "true")
                             {
                                 var nameKey = key.Replace(".Selected", ".Name");
                                 if (Request.Form.ContainsKey(nameKey))
@@ -782,11 +773,11 @@ namespace SubdomainPlatform.Controllers.User
 
             // A non-null result from validation short-circuits both the modal and the normal
             // navigation responses.
-            var sideResult = await HandleStepValidationsAsync(model, navigation, email);
+            var validationResult = await HandleStepValidationsAsync(model, navigation, email);
             IActionResult result;
-            if (sideResult != null)
+            if (validationResult != null)
             {
-                result = sideResult;
+                result = validationResult;
             }
             else if (modal)
             {

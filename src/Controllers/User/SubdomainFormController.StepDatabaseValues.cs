@@ -260,7 +260,7 @@ namespace SubdomainPlatform.Controllers.User
                 if (parts.Length == 3)
                 {
                     // TeamMember_1_FirstName => index = 1
-                    if (int.TryParse(parts[1], out int idx))
+                    if (int.TryParse(parts[1], out _))
                         return parts[1];
                     else
                         return parts[2];
@@ -290,7 +290,7 @@ namespace SubdomainPlatform.Controllers.User
                     var parts = r.LabelName.Split('_');
                     if (parts.Length == 3)
                     {
-                        if (int.TryParse(parts[1], out int idx))
+                        if (int.TryParse(parts[1], out _))
                             return parts[2];
                         else
                             return parts[1];
@@ -310,7 +310,7 @@ namespace SubdomainPlatform.Controllers.User
                 string field = "Unknown";
                 if (parts != null && parts.Length == 3)
                 {
-                    if (int.TryParse(parts[1], out int idx))
+                    if (int.TryParse(parts[1], out _))
                         field = parts[2];
                     else
                         field = parts[1];
