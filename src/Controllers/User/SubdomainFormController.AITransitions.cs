@@ -12,7 +12,7 @@ using Violet.API.DataAccessLayer;
 namespace SubdomainPlatform.Controllers.User
 {
     /// <summary>
-    /// Wizard-step handlers for this controller part: AI product and communication-medium
+    /// Wizard-step handlers: AI product and communication-medium
     /// recommendations, plus session hydration of manual selections and platform names between
     /// steps.
     /// </summary>

@@ -20,7 +20,6 @@ using System.Linq;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Security.Cryptography;
-using DateTime = System.DateTime;
 
 namespace SubdomainPlatform.Controllers.User
 {
@@ -184,11 +183,9 @@ namespace SubdomainPlatform.Controllers.User
                 // Save banner images (or placeholder entries) to database using stored procedure
                 var storedProcedureExecutor = new StoredProcedureExecutor(_context);
                 var environmentBaseUrl = GetEnvironmentSpecificBaseUrl(false);
-                string? environmentHost = null;
                 if (!string.IsNullOrWhiteSpace(environmentBaseUrl))
                 {
                     environmentBaseUrl = environmentBaseUrl.Trim().TrimEnd('/');
-                    environmentHost = ExtractHostFromUrl(environmentBaseUrl);
                     Console.WriteLine($"[GenerateAndSaveBannerImages] Using environment-specific base URL for banners: '{environmentBaseUrl}'");
                 }
 

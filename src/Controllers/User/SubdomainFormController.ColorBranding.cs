@@ -80,7 +80,7 @@ namespace SubdomainPlatform.Controllers.User
             {
                 Console.WriteLine("[BRANDING] No user colors found, generating AI colors...");
                 // Prefer logo for color extraction, fallback to organization URL.
-                var colorExtractionUrl = !string.IsNullOrWhiteSpace(logoUrl) ? logoUrl : (orgWebsiteUrl ?? "");
+                var colorExtractionUrl = !string.IsNullOrWhiteSpace(logoUrl) ? logoUrl : orgWebsiteUrl;
                 Console.WriteLine($"[BRANDING] Using URL for color extraction (logo preferred): '{colorExtractionUrl}'");
 
                 Stopwatch colorExtractionAiStopwatch = Stopwatch.StartNew();

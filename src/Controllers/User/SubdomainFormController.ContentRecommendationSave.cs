@@ -297,7 +297,7 @@ namespace SubdomainPlatform.Controllers.User
 
                     // CRITICAL: Only add up to the maximum limit for this type
                     // Prefer records with images over records without
-                    var bucketAddedToCount = bucket.Count;
+                    var bucketCount = bucket.Count;
                     // OrderByDescending is stable, so records keep their order within the image
                     // and no-image groups. For example, with a limit of 5 and 3 imaged records
                     // among 7, those 3 come first and 2 no-image records follow.
@@ -306,7 +306,7 @@ namespace SubdomainPlatform.Controllers.User
                         .Take(requiredLimit)
                         .ToList();
                     finalPaddedRecords.AddRange(orderedBucket);
-                    Console.WriteLine($"[SaveAllContentRecommendationsWithParams] Added {orderedBucket.Count} {typeName} records to final (had {bucketAddedToCount} in bucket)");
+                    Console.WriteLine($"[SaveAllContentRecommendationsWithParams] Added {orderedBucket.Count} {typeName} records to final (had {bucketCount} in bucket)");
                 }
 
                 Console.WriteLine($"[SaveAllContentRecommendationsWithParams] Final record count after filling defaults: {finalPaddedRecords.Count}");

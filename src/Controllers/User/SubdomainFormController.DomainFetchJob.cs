@@ -64,10 +64,9 @@ namespace SubdomainPlatform.Controllers.User
                     // domain list is cached.
                     if (!string.IsNullOrWhiteSpace(organization))
                     {
-                        var organizationName = organization;
                         var platformRequest = new PlatformNameRequest
                         {
-                            Organization = organizationName,
+                            Organization = organization,
                             Industry = industryStep?.Fields?.FirstOrDefault(f => f.Name == "Industry")?.Value ?? string.Empty,
                             UseCases = GetUseCasesFromFormData(GetFormDataByStepId(stepLookup, "stp_usecasesdetails")).Split(',').Select(s => s.Trim()).Where(s => !string.IsNullOrWhiteSpace(s)).ToList(),
                             SelectedProduct = "VioletLMS",
@@ -84,7 +83,7 @@ namespace SubdomainPlatform.Controllers.User
                             // The domain list just fetched is passed in directly, even when it is
                             // null or empty, so generation does not have to wait on the session
                             // cache.
-                            var platformNamesTwo = await GeneratePlatformNamesWithCachedDomainsAsync(
+                            var platformNames = await GeneratePlatformNamesWithCachedDomainsAsync(
                                 platformRequest,
                                 domainService,
                                 _openAI_API_KEY,
@@ -92,15 +91,15 @@ namespace SubdomainPlatform.Controllers.User
                             perfSw.Stop();
 
                             // Cache platform names so frontend can reuse them instantly
-                            if (platformNamesTwo != null && platformNamesTwo.PlatformNames != null && platformNamesTwo.PlatformNames.Count > 0)
+                            if (platformNames != null && platformNames.PlatformNames != null && platformNames.PlatformNames.Count > 0)
                             {
                                 // Names are stored only when at least one came back, so an empty
                                 // result never overwrites an earlier list for the same session.
-                                PlatformNameCache.StorePlatformNames(sessionId, platformNamesTwo);
+                                PlatformNameCache.StorePlatformNames(sessionId, platformNames);
                                 // The timing is stored after the names and only with them, so any
                                 // session that has a timing also has names.
                                 PlatformNameCache.SetPlatformNamesGenerationMs(sessionId, perfSw.ElapsedMilliseconds);
-                                Console.WriteLine($"[OTP Validation] Background OpenAI call generated {platformNamesTwo.PlatformNames.Count} platform names for session {sessionId} in {perfSw.ElapsedMilliseconds} ms");
+                                Console.WriteLine($"[OTP Validation] Background OpenAI call generated {platformNames.PlatformNames.Count} platform names for session {sessionId} in {perfSw.ElapsedMilliseconds} ms");
                             }
                             else
                             {

@@ -10,7 +10,6 @@ using SubdomainPlatform.Models.User;
 using SubdomainPlatform.Services.User;
 namespace SubdomainPlatform.Controllers.User
 {
-    // Partial class to separate utility-style helper methods from request handling logic
     public partial class SubdomainFormController : BaseController
     {
         /// <summary>
@@ -172,9 +171,6 @@ namespace SubdomainPlatform.Controllers.User
                                 {
                                     ViewBag.Branding_LogoDevUrl = apiLogoResponse.LogoDevUrl;
                                 }
-                                // These two assignments have no effect outside this block.
-                                originalLogoUrl = null;
-                                preferredLogoUrl = null;
 
                             }
                         }
@@ -317,7 +313,7 @@ namespace SubdomainPlatform.Controllers.User
                     var providersJson = JsonSerializer.Serialize(capturedProviders);
                     HttpContext.Session.SetString("SelectedMOOCProviders", providersJson);
 
-                    // Also set the monthly provider for backward compatibility
+                    // Also set the single provider for backward compatibility
                     HttpContext.Session.SetString("SelectedMOOCProvider", capturedProviders.First());
 
                     Console.WriteLine($"[CaptureAllMOOCProvidersFromForm] Successfully captured {capturedProviders.Count} providers: {string.Join(", ", capturedProviders)}");

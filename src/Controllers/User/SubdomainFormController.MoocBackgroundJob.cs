@@ -29,7 +29,7 @@ namespace SubdomainPlatform.Controllers.User
             string bgUserEmail,
             string sessionIdForDb,
             IOpenAIFailureNotificationService openAINotification,
-            (string, string, string, string, string, string, string, string) notificationUserInfo,
+            (string UserName, string UserEmail, string UserPhone, string OrganizationName, string OrganizationUrl, string DomainName, string SenderEmail, string SupportEmail) notificationUserInfo,
             string moocJobToken)
         {
             try
@@ -202,14 +202,14 @@ namespace SubdomainPlatform.Controllers.User
                         Status = OpenAINotificationStatus.Success,
                         Summary = $"Generated MOOC courses for {moocForNotification.Count} provider(s), {moocCount} courses total.",
                         GeneratedData = moocForNotification,
-                        UserName = notificationUserInfo.Item1,
-                        UserEmail = notificationUserInfo.Item2,
-                        UserPhone = notificationUserInfo.Item3,
-                        OrganizationName = notificationUserInfo.Item4,
-                        OrganizationUrl = notificationUserInfo.Item5,
-                        DomainName = notificationUserInfo.Item6,
-                        SenderEmail = notificationUserInfo.Item7,
-                        SupportEmail = notificationUserInfo.Rest.Item1,
+                        UserName = notificationUserInfo.UserName,
+                        UserEmail = notificationUserInfo.UserEmail,
+                        UserPhone = notificationUserInfo.UserPhone,
+                        OrganizationName = notificationUserInfo.OrganizationName,
+                        OrganizationUrl = notificationUserInfo.OrganizationUrl,
+                        DomainName = notificationUserInfo.DomainName,
+                        SenderEmail = notificationUserInfo.SenderEmail,
+                        SupportEmail = notificationUserInfo.SupportEmail,
                         CourseGenerationTimesMs = courseGenTimes.Count > 0 ? courseGenTimes : null,
                     });
                 }
@@ -246,7 +246,7 @@ namespace SubdomainPlatform.Controllers.User
             Dictionary<string, List<string>>? moocForNotification,
             Dictionary<string, long> courseGenTimes,
             IOpenAIFailureNotificationService? openAINotification,
-            (string?, string?, string?, string?, string?, string?, string?, string?) notificationUserInfo)
+            (string? UserName, string? UserEmail, string? UserPhone, string? OrganizationName, string? OrganizationUrl, string? DomainName, string? SenderEmail, string? SupportEmail) notificationUserInfo)
         {
             // Fetch and remove pending unified notification
             var pendingUnified = PlatformNameCache.GetAndRemovePendingUnifiedNotification(bgSessionId);
@@ -278,13 +278,13 @@ namespace SubdomainPlatform.Controllers.User
                     GeneratedData = mergedData,
                     RawAIResponse = pendingUnified.MainRawResponse,
                     UserName = pendingUnified.UserName,
-                    UserEmail = pendingUnified.UserEmail ?? notificationUserInfo.Item2,
+                    UserEmail = pendingUnified.UserEmail ?? notificationUserInfo.UserEmail,
                     UserPhone = pendingUnified.UserPhone,
                     OrganizationName = pendingUnified.OrganizationName,
                     OrganizationUrl = pendingUnified.OrganizationUrl,
-                    DomainName = pendingUnified.DomainName ?? notificationUserInfo.Item6,
-                    SenderEmail = pendingUnified.SenderEmail ?? notificationUserInfo.Item7,
-                    SupportEmail = pendingUnified.SupportEmail ?? notificationUserInfo.Rest.Item1,
+                    DomainName = pendingUnified.DomainName ?? notificationUserInfo.DomainName,
+                    SenderEmail = pendingUnified.SenderEmail ?? notificationUserInfo.SenderEmail,
+                    SupportEmail = pendingUnified.SupportEmail ?? notificationUserInfo.SupportEmail,
                     MainContentGenerationTimeMs = pendingUnified.MainContentGenerationTimeMs,
                     CourseGenerationTimesMs = courseGenTimes.Count > 0 ? courseGenTimes : null,
                     AIStepTimingsMs = pendingUnified.AIStepTimingsMs,

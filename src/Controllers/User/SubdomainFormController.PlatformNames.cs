@@ -42,10 +42,9 @@ namespace SubdomainPlatform.Controllers.User
                 // Get existing domains to ensure uniqueness across all environments
                 // First try to get from static cache, then from session, then database
                 List<string> existingDomains = null;
-                var cacheSessionId = (string)null;
                 
                 // Try to get from static cache first
-                cacheSessionId = GetCacheSessionId();
+                var cacheSessionId = GetCacheSessionId();
                 // The static cache is checked first, then the session, then the database. An empty
                 // list at any level is treated the same as a miss, so an empty domain list is
                 // never cached and every call in that case goes back to the database.
@@ -169,8 +168,7 @@ All 50 names must be unique within the list with no duplicate or near-duplicate 
 Return the response in the specified JSON format with exactly 50 unique platform names in the PlatformNames array.";
 
                 // Debug: Log the prompt being sent
-                var fullPrompt = $"{userMessage}";
-                Console.WriteLine($"DEBUG - Platform Name - OpenAI Request: {fullPrompt}");
+                Console.WriteLine($"DEBUG - Platform Name - OpenAI Request: {userMessage}");
                 
                 // Call OpenAI API
                 var requestData = new
@@ -179,7 +177,7 @@ Return the response in the specified JSON format with exactly 50 unique platform
                     messages = new[]
                     {
                         new { role = "system", content = systemMessage },
-                        new { role = "user", content = fullPrompt }
+                        new { role = "user", content = userMessage }
                     },
                     temperature = 0.8,
                     max_tokens = 1500

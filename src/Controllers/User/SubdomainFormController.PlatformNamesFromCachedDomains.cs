@@ -207,7 +207,6 @@ Return the response in the specified JSON format with exactly 50 unique platform
                             }
 
                             // Deduplicate generated names: normalize for comparison while preserving original formatting when in final output
-                            int beforeDedupeCount = platformResponse.PlatformNames.Count;
                             // Names are trimmed, blanks dropped, then grouped by
                             // NormalizeNameForUniqueness; the first name in each group is kept in
                             // AI order, so variants that normalize to the same key collapse to

@@ -83,7 +83,7 @@ namespace SubdomainPlatform.Controllers.User
                 // Try to get data from Session first
                 Console.WriteLine("\nDEBUG - Checking Session Data:");
                 const string SESSION_KEY = "MultiStepForm_UserData";
-                var sessionData = SubdomainPlatform.Services.Utilities.SessionExtensions.GetObjectFromJson<DynamicStepModel[]>(HttpContext.Session, SESSION_KEY);
+                var sessionData = HttpContext.Session.GetObjectFromJson<DynamicStepModel[]>(SESSION_KEY);
                 
                 if (sessionData != null)
                 {
@@ -616,8 +616,7 @@ Return ONLY the JSON array with the keys 'Library', 'Course', 'LP', 'Assessment'
                             Console.WriteLine("DEBUG - Cannot save recommended names: No UserEmailID available");
                         }
 
-                        // NOW ALSO SAVE TO GEN_DomainObjectRecommendation TABLE (for consistency with other content types)
-                        var recommendationsDict = BuildContentRecommendationsFromRecommendedNames(recommendedNames);
+                                var recommendationsDict = BuildContentRecommendationsFromRecommendedNames(recommendedNames);
 
                         if (!string.IsNullOrWhiteSpace(sessionID))
                         {
@@ -700,19 +699,19 @@ Return ONLY the JSON array with the keys 'Library', 'Course', 'LP', 'Assessment'
                             // Defer notification until MOOC job completes - store for unified email
                             if (moocGeneratedData == null || moocGeneratedData.Count == 0)
                             {
-                                var (nUserName2, nUserEmail2, nUserPhone2, nOrgName2, nOrgUrl2, nDomainName2, nSenderEmail2, nSupport) = GetUserAndOrganizationInfoForNotification();
+                                var (nUserName, nUserEmail, nUserPhone, nOrgName, nOrgUrl, nDomainName, nSenderEmail, nSupport) = GetUserAndOrganizationInfoForNotification();
                                 PlatformNameCache.SetPendingUnifiedNotification(sessionID, new PendingUnifiedNotificationState
                                 {
                                     MainGeneratedData = generatedData,
                                     MainSummary = summary,
                                     MainRawResponse = rawResponse,
-                                    UserName = nUserName2,
-                                    UserEmail = nUserEmail2,
-                                    UserPhone = nUserPhone2,
-                                    OrganizationName = nOrgName2,
-                                    OrganizationUrl = nOrgUrl2,
-                                    DomainName = nDomainName2,
-                                    SenderEmail = nSenderEmail2,
+                                    UserName = nUserName,
+                                    UserEmail = nUserEmail,
+                                    UserPhone = nUserPhone,
+                                    OrganizationName = nOrgName,
+                                    OrganizationUrl = nOrgUrl,
+                                    DomainName = nDomainName,
+                                    SenderEmail = nSenderEmail,
                                     SupportEmail = nSupport,
                                     MainContentGenerationTimeMs = sw.ElapsedMilliseconds,
                                     AIStepTimingsMs = GetAndClearAIStepTimingsForEmail()
@@ -724,7 +723,7 @@ Return ONLY the JSON array with the keys 'Library', 'Course', 'LP', 'Assessment'
 
                         if (!notificationDeferred)
                         {
-                            var (nUserName3, nUserEmail3, nUserPhone3, nOrgName3, nOrgUrl3, nDomainName3, nSenderEmail3, nSupport3) = GetUserAndOrganizationInfoForNotification();
+                            var (nUserName, nUserEmail, nUserPhone, nOrgName, nOrgUrl, nDomainName, nSenderEmail, nSupport) = GetUserAndOrganizationInfoForNotification();
                             _openAIFailureNotification.NotifyOpenAIResultAsync(new OpenAINotificationPayload
                             {
                                 Context = "GenerateRecommendedNames",
@@ -732,14 +731,14 @@ Return ONLY the JSON array with the keys 'Library', 'Course', 'LP', 'Assessment'
                                 Summary = summary,
                                 GeneratedData = generatedData,
                                 RawAIResponse = rawResponse,
-                                UserName = nUserName3,
-                                UserEmail = nUserEmail3,
-                                UserPhone = nUserPhone3,
-                                OrganizationName = nOrgName3,
-                                OrganizationUrl = nOrgUrl3,
-                                DomainName = nDomainName3,
-                                SenderEmail = nSenderEmail3,
-                                SupportEmail = nSupport3,
+                                UserName = nUserName,
+                                UserEmail = nUserEmail,
+                                UserPhone = nUserPhone,
+                                OrganizationName = nOrgName,
+                                OrganizationUrl = nOrgUrl,
+                                DomainName = nDomainName,
+                                SenderEmail = nSenderEmail,
+                                SupportEmail = nSupport,
                                 MainContentGenerationTimeMs = sw.ElapsedMilliseconds,
                                 AIStepTimingsMs = GetAndClearAIStepTimingsForEmail()
                             });
@@ -803,7 +802,7 @@ Return ONLY the JSON array with the keys 'Library', 'Course', 'LP', 'Assessment'
                 Console.WriteLine($"DEBUG - Exception: {ex.Message}");
                 
                 // Notify DevOps/owner about OpenAI failure with server/session info
-                var (userName, userEmail, userPhone, orgName, orgUrl, domainName, senderEmail, supportEmail5) = GetUserAndOrganizationInfoForNotification();
+                var (userName, userEmail, userPhone, orgName, orgUrl, domainName, senderEmail, supportEmail) = GetUserAndOrganizationInfoForNotification();
                 var failure = new OpenAINotificationPayload
                 {
                     Context = "GenerateRecommendedNames",
@@ -827,7 +826,7 @@ Return ONLY the JSON array with the keys 'Library', 'Course', 'LP', 'Assessment'
                     OrganizationUrl = orgUrl,
                     DomainName = domainName,
                     SenderEmail = senderEmail,
-                    SupportEmail = supportEmail5
+                    SupportEmail = supportEmail
                 };
                 if (failure.GeneratedData == null || failure.GeneratedData.Count == 0)
                     failure.GeneratedData = null;

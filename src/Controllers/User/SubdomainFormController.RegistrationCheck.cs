@@ -27,13 +27,6 @@ namespace SubdomainPlatform.Controllers.User
 
             try
             {
-                var db = new StoredProcedureExecutor(_context);
-
-                var parameters = new[]
-                {
-                    new SqlParameter("@UserEmailID", email)
-                };
-
                 // The connection belongs to the DbContext; it is closed afterwards only if this
                 // method opened it, so a connection already open for the context stays open.
                 var connection = _context.Database.GetDbConnection();

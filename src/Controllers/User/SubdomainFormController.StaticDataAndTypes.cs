@@ -656,9 +656,9 @@ namespace SubdomainPlatform.Controllers.User
         /// Points banner URLs at the current environment's host. Blank input, or a blank
         /// environment base, is returned unchanged.
         /// </summary>
-        private string RewriteBannerUrl(string? bannerUrl, ref ContentRecordComponents a)
+        private string RewriteBannerUrl(string? bannerUrl, ref EnvironmentUrlParts urlParts)
         {
-            if (string.IsNullOrWhiteSpace(bannerUrl) || string.IsNullOrWhiteSpace(a.environmentBaseUrl))
+            if (string.IsNullOrWhiteSpace(bannerUrl) || string.IsNullOrWhiteSpace(urlParts.environmentBaseUrl))
             {
                 return bannerUrl;
             }
@@ -667,7 +667,7 @@ namespace SubdomainPlatform.Controllers.User
             {
                 // This check runs first, so a URL already on the environment is never prefixed a
                 // second time.
-                if (bannerUrl.StartsWith(a.environmentBaseUrl, StringComparison.OrdinalIgnoreCase))
+                if (bannerUrl.StartsWith(urlParts.environmentBaseUrl, StringComparison.OrdinalIgnoreCase))
                 {
                     return bannerUrl;
                 }
@@ -676,7 +676,7 @@ namespace SubdomainPlatform.Controllers.User
                 // or the result contains "//".
                 if (bannerUrl.StartsWith("/uploads/", StringComparison.OrdinalIgnoreCase))
                 {
-                    return $"{a.environmentBaseUrl}{bannerUrl}";
+                    return $"{urlParts.environmentBaseUrl}{bannerUrl}";
                 }
 
                 // Relative paths other than /uploads/ fail the absolute parse and are returned as
@@ -684,9 +684,9 @@ namespace SubdomainPlatform.Controllers.User
                 if (Uri.TryCreate(bannerUrl, UriKind.Absolute, out var bannerUri))
                 {
                     var bannerHost = bannerUri.Host;
-                    if (ShouldRewriteHost(bannerHost, a.environmentHost))
+                    if (ShouldRewriteHost(bannerHost, urlParts.environmentHost))
                     {
-                        return $"{a.environmentBaseUrl}{bannerUri.PathAndQuery}";
+                        return $"{urlParts.environmentBaseUrl}{bannerUri.PathAndQuery}";
                     }
                 }
             }

@@ -20,7 +20,7 @@ namespace SubdomainPlatform.Controllers.User
 
         private string _sqlConn => _configuration.GetConnectionString("DefaultConnection") ?? string.Empty;
 
-        private struct ContentRecordComponents
+        private struct EnvironmentUrlParts
         {
             public string? environmentBaseUrl;
             public string? environmentHost;
@@ -150,7 +150,7 @@ namespace SubdomainPlatform.Controllers.User
 
         private string NormalizeBannerImageUrl(string? url, string? environmentBaseUrl)
         {
-            var components = new ContentRecordComponents { environmentBaseUrl = environmentBaseUrl?.TrimEnd('/'), environmentHost = ExtractHostFromUrl(environmentBaseUrl ?? "") };
+            var components = new EnvironmentUrlParts { environmentBaseUrl = environmentBaseUrl?.TrimEnd('/'), environmentHost = ExtractHostFromUrl(environmentBaseUrl ?? "") };
             return RewriteBannerUrl(url, ref components);
         }
 

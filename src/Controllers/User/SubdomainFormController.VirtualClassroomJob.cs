@@ -222,11 +222,11 @@ namespace SubdomainPlatform.Controllers.User
                                 Console.WriteLine($"[Background] Saved MOOC course recommendations to database");
 
                                 // Send unified notification with AI data (if any) and MOOC recommendations
-                                var moocSectionsPv = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
+                                var moocSections = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
                                 foreach (var kvp in moocRecommendationsByProvider)
                                 {
-                                    var provKey = string.IsNullOrWhiteSpace(kvp.Key) ? "MOOC Provider" : kvp.Key.Trim();
-                                    var topicForSeed = SubdomainFormController.NormalizeProviderCore(kvp.Key);
+                                    var displayName = string.IsNullOrWhiteSpace(kvp.Key) ? "MOOC Provider" : kvp.Key.Trim();
+                                    var normalizedProvider = NormalizeProviderCore(kvp.Key);
                                     if (kvp.Value == null || kvp.Value.Count == 0)
                                         continue;
                                     var lines = new List<string>();
@@ -236,22 +236,22 @@ namespace SubdomainPlatform.Controllers.User
                                         // Blank fields fall back to values built from the
                                         // normalized provider name, so every line has text in each
                                         // slot except the URL and the fourth field.
-                                        var tn = string.IsNullOrWhiteSpace(r.TopicName) ? topicForSeed : r.TopicName;
-                                        var cn = string.IsNullOrWhiteSpace(r.CourseName) ? topicForSeed + " Course" : r.CourseName;
-                                        var cat = string.IsNullOrWhiteSpace(r.CourseCategory) ? "MOOC Course" : r.CourseCategory;
-                                        var co = string.IsNullOrWhiteSpace(r.CourseDescription) ? "Featured course from " + topicForSeed : r.CourseDescription;
-                                        var lu = string.IsNullOrWhiteSpace(r.LaunchUrl) ? "" : r.LaunchUrl;
+                                        var topic = string.IsNullOrWhiteSpace(r.TopicName) ? normalizedProvider : r.TopicName;
+                                        var courseName = string.IsNullOrWhiteSpace(r.CourseName) ? normalizedProvider + " Course" : r.CourseName;
+                                        var category = string.IsNullOrWhiteSpace(r.CourseCategory) ? "MOOC Course" : r.CourseCategory;
+                                        var description = string.IsNullOrWhiteSpace(r.CourseDescription) ? "Featured course from " + normalizedProvider : r.CourseDescription;
+                                        var launchUrl = string.IsNullOrWhiteSpace(r.LaunchUrl) ? "" : r.LaunchUrl;
                                         // Each line has seven fields joined by " ~ ": topic,
                                         // course, category, an empty fourth slot, description,
                                         // launch URL and the normalized provider. The empty slot
                                         // keeps later fields at fixed positions. For example "Data
                                         // ~ Intro ~ MOOC Course ~  ~ Featured course from X ~  ~
                                         // X".
-                                        lines.Add(string.Join(" ~ ", new[] { tn, cn, cat, string.Empty, co, lu, topicForSeed }));
+                                        lines.Add(string.Join(" ~ ", new[] { topic, courseName, category, string.Empty, description, launchUrl, normalizedProvider }));
                                     }
                                     if (lines.Count > 0)
                                     {
-                                        moocSectionsPv["MOOC: " + provKey] = lines;
+                                        moocSections["MOOC: " + displayName] = lines;
                                     }
                                 }
 
@@ -259,16 +259,16 @@ namespace SubdomainPlatform.Controllers.User
                                 // single unified message is sent per session. If AI data was
                                 // queued earlier, the MOOC sections are merged into it; otherwise
                                 // a MOOC-only notification is sent below.
-                                if (!SendPendingUnifiedNotification(bgSessionId, moocSectionsPv, moocCourseTimingsMs, openAINotificationClassroom, notificationUserInfoVc)
-                                    && moocSectionsPv.Count > 0 && openAINotificationClassroom != null)
+                                if (!SendPendingUnifiedNotification(bgSessionId, moocSections, moocCourseTimingsMs, openAINotificationClassroom, notificationUserInfoVc)
+                                    && moocSections.Count > 0 && openAINotificationClassroom != null)
                                 {
-                                    var totalNames = moocSectionsPv.Values.Sum(l => l.Count);
+                                    var courseCount = moocSections.Values.Sum(l => l.Count);
                                     openAINotificationClassroom.NotifyOpenAIResultAsync(new OpenAINotificationPayload
                                     {
                                         Context = "GenerateRecommendedNames",
                                         Status = OpenAINotificationStatus.Success,
-                                        Summary = $"Generated MOOC courses for {moocSectionsPv.Count} provider(s), {totalNames} courses total.",
-                                        GeneratedData = moocSectionsPv,
+                                        Summary = $"Generated MOOC courses for {moocSections.Count} provider(s), {courseCount} courses total.",
+                                        GeneratedData = moocSections,
                                         UserName = notificationUserInfoVc.UserName,
                                         UserEmail = notificationUserInfoVc.UserEmail,
                                         UserPhone = notificationUserInfoVc.UserPhone,
