@@ -46,7 +46,7 @@ namespace SubdomainPlatform.Controllers.User
                 _openAIFailureNotification.NotifyOpenAIFailureAsync("PlatformNameController_Generate", ex.Message, ex);
                 return Ok(new PlatformNameResponse
                 {
-                    PlatformNames = new List<string> { "ThriveLearn", "IgnitusLMS", "BrightPath", "LearnQuest", "EduFlow" },
+                    PlatformNames = GetDefaultNames(),
                     RecommendedName = "ThriveLearn"
                 });
             }
@@ -77,7 +77,7 @@ namespace SubdomainPlatform.Controllers.User
                 _openAIFailureNotification.NotifyOpenAIFailureAsync("PlatformNameController_Regenerate", ex.Message, ex);
                 return Ok(new PlatformNameResponse
                 {
-                    PlatformNames = new List<string> { "ThriveLearn", "IgnitusLMS", "BrightPath", "LearnQuest", "EduFlow" },
+                    PlatformNames = GetDefaultNames(),
                     RecommendedName = "ThriveLearn"
                 });
             }

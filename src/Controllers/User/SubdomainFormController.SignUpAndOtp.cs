@@ -223,7 +223,7 @@ namespace SubdomainPlatform.Controllers.User
                         return;
                     using var scope = serviceScopeFactory.CreateScope();
                     var domainService = scope.ServiceProvider.GetRequiredService<IDomainService>();
-                    await domainService.SimulateDomainSignup(sessionId, openAIKey, formData);
+                    await domainService.CacheExistingDomainsAsync(sessionId, openAIKey, formData);
                 });
 
                 return null; // Allow navigation to next step

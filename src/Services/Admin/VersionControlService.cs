@@ -188,8 +188,7 @@ public class VersionControlService
 
             if (versionFiles.Length > 0)
             {
-                var content = await File.ReadAllTextAsync(versionFiles[0]);
-                return content;
+                return await File.ReadAllTextAsync(versionFiles[0]);
             }
 
             return null;

@@ -83,6 +83,6 @@ namespace SubdomainPlatform.Services.Interfaces
         /// <summary>
         /// Background work after the OTP is validated: caches the existing domain names for the session's platform-name generation
         /// </summary>
-        Task SimulateDomainSignup(string sessionId, string openAIKey, SubdomainPlatform.Models.User.DynamicStepModel[]? formData);
+        Task CacheExistingDomainsAsync(string sessionId, string openAIKey, SubdomainPlatform.Models.User.DynamicStepModel[]? formData);
     }
 }

@@ -84,8 +84,8 @@ namespace SubdomainPlatform.Services.User
 
         private static int Distance(string a, string b)
         {
-            int C(string h, int i) => Convert.ToInt32(h.Substring(1 + i * 2, 2), 16);
-            return Math.Abs(C(a, 0) - C(b, 0)) + Math.Abs(C(a, 1) - C(b, 1)) + Math.Abs(C(a, 2) - C(b, 2));
+            int Channel(string h, int i) => Convert.ToInt32(h.Substring(1 + i * 2, 2), 16);
+            return Math.Abs(Channel(a, 0) - Channel(b, 0)) + Math.Abs(Channel(a, 1) - Channel(b, 1)) + Math.Abs(Channel(a, 2) - Channel(b, 2));
         }
 
         private async Task<string?> FetchTextAsync(string? url, bool svgOnly = false)

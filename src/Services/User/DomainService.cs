@@ -650,7 +650,7 @@ namespace SubdomainPlatform.Services.User
         /// <summary>
         /// After the OTP: caches the existing domain names for the session, so platform-name generation can leave them out
         /// </summary>
-        public async Task SimulateDomainSignup(string sessionId, string openAIKey, DynamicStepModel[]? formData)
+        public async Task CacheExistingDomainsAsync(string sessionId, string openAIKey, DynamicStepModel[]? formData)
         {
             var domains = await GetAllDomainListFromAllEnvironmentsAsync();
             PlatformNameCache.StoreDomains(sessionId, domains);

@@ -177,12 +177,9 @@ namespace SubdomainPlatform.Services.User
 
                 string htmlContent = await File.ReadAllTextAsync(filePath);
 
-                string processedContent = htmlContent;
                 // If every source failed, domainName is still the sentinel or empty. In that case
                 // the guide is returned unchanged.
-                processedContent = ReplaceDomainPlaceholders(processedContent, domainName);
-
-                return processedContent;
+                return ReplaceDomainPlaceholders(htmlContent, domainName);
             }
             catch (Exception ex)
             {

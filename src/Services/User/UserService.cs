@@ -64,23 +64,23 @@ namespace SubdomainPlatform.Services.User
             {
                 using var objCommon = new ClsCommon(_configuration);
 
-                var ObJParameterCOl = new DataHelper.DBParameterCollection();
-                ObJParameterCOl.Add(new DataHelper.DBParameter("@Ref_Domain_ID", userProfile.Ref_Domain_ID, DbType.Int64, ParameterDirection.Input));
+                var paramCol = new DataHelper.DBParameterCollection();
+                paramCol.Add(new DataHelper.DBParameter("@Ref_Domain_ID", userProfile.Ref_Domain_ID, DbType.Int64, ParameterDirection.Input));
                 // If no user code is supplied, the email doubles as the user code, so the email
                 // must be present whenever the code is empty.
-                ObJParameterCOl.Add(new DataHelper.DBParameter("@UserCode", string.IsNullOrEmpty(userProfile.UserCode) ? userProfile.Email : userProfile.UserCode, DbType.String, ParameterDirection.Input));
-                ObJParameterCOl.Add(new DataHelper.DBParameter("@UserEmail", userProfile.Email, DbType.String, ParameterDirection.Input));
-                ObJParameterCOl.Add(new DataHelper.DBParameter("@FirstName", userProfile.FirstName, DbType.String, ParameterDirection.Input));
-                ObJParameterCOl.Add(new DataHelper.DBParameter("@LastName", userProfile.LastName, DbType.String, ParameterDirection.Input));
-                ObJParameterCOl.Add(new DataHelper.DBParameter("@MobileNumber", userProfile.MobileNumber, DbType.String, ParameterDirection.Input));
+                paramCol.Add(new DataHelper.DBParameter("@UserCode", string.IsNullOrEmpty(userProfile.UserCode) ? userProfile.Email : userProfile.UserCode, DbType.String, ParameterDirection.Input));
+                paramCol.Add(new DataHelper.DBParameter("@UserEmail", userProfile.Email, DbType.String, ParameterDirection.Input));
+                paramCol.Add(new DataHelper.DBParameter("@FirstName", userProfile.FirstName, DbType.String, ParameterDirection.Input));
+                paramCol.Add(new DataHelper.DBParameter("@LastName", userProfile.LastName, DbType.String, ParameterDirection.Input));
+                paramCol.Add(new DataHelper.DBParameter("@MobileNumber", userProfile.MobileNumber, DbType.String, ParameterDirection.Input));
                 // Passwords are encrypted with the tenant's own key. An empty password stores the
                 // literal "DomainConfig" instead of an encrypted value.
-                ObJParameterCOl.Add(new DataHelper.DBParameter("@UserPassword", string.IsNullOrEmpty(userProfile.User_Password) ? "DomainConfig" : Violet.API.Security.ClsEncryption.EncryptString(userProfile.User_Password, objCommon.GetEncryptionKey(userProfile.Ref_Domain_ID)), DbType.String, ParameterDirection.Input));
-                ObJParameterCOl.Add(new DataHelper.DBParameter("@IsOTPRequired", userProfile.IsOTPRequired, DbType.Boolean, ParameterDirection.Input));
+                paramCol.Add(new DataHelper.DBParameter("@UserPassword", string.IsNullOrEmpty(userProfile.User_Password) ? "DomainConfig" : Violet.API.Security.ClsEncryption.EncryptString(userProfile.User_Password, objCommon.GetEncryptionKey(userProfile.Ref_Domain_ID)), DbType.String, ParameterDirection.Input));
+                paramCol.Add(new DataHelper.DBParameter("@IsOTPRequired", userProfile.IsOTPRequired, DbType.Boolean, ParameterDirection.Input));
 
                 var objDBHelper = new DataHelper.MSSqlDBHelper(_configuration);
                 long UserID = await Task.Run(() => 
-                    Convert.ToInt64(objDBHelper.ExecuteScalar("[API].[UserSignUp]", ObJParameterCOl, CommandType.StoredProcedure)));
+                    Convert.ToInt64(objDBHelper.ExecuteScalar("[API].[UserSignUp]", paramCol, CommandType.StoredProcedure)));
 
                 // The procedure signals an existing user with an id of 0 or below. Mappings are
                 // imported only when a new id greater than 0 comes back.
@@ -93,13 +93,13 @@ namespace SubdomainPlatform.Services.User
                         // out of the method.
                         userProfile.UserMasters.ForEach(Mapping =>
                         {
-                            var ObjParameterCol1 = new DataHelper.DBParameterCollection();
-                            ObjParameterCol1.Add(new DataHelper.DBParameter("@Ref_Domain_ID", userProfile.Ref_Domain_ID, DbType.Int64, ParameterDirection.Input));
-                            ObjParameterCol1.Add(new DataHelper.DBParameter("@Ref_User_ID", UserID, DbType.Int64, ParameterDirection.Input));
-                            ObjParameterCol1.Add(new DataHelper.DBParameter("@UserMaster", Mapping.UserMaster_Name, DbType.String, ParameterDirection.Input));
-                            ObjParameterCol1.Add(new DataHelper.DBParameter("@UserMasterData", Mapping.UserMasterData_Name, DbType.String, ParameterDirection.Input));
+                            var mappingParamCol = new DataHelper.DBParameterCollection();
+                            mappingParamCol.Add(new DataHelper.DBParameter("@Ref_Domain_ID", userProfile.Ref_Domain_ID, DbType.Int64, ParameterDirection.Input));
+                            mappingParamCol.Add(new DataHelper.DBParameter("@Ref_User_ID", UserID, DbType.Int64, ParameterDirection.Input));
+                            mappingParamCol.Add(new DataHelper.DBParameter("@UserMaster", Mapping.UserMaster_Name, DbType.String, ParameterDirection.Input));
+                            mappingParamCol.Add(new DataHelper.DBParameter("@UserMasterData", Mapping.UserMasterData_Name, DbType.String, ParameterDirection.Input));
 
-                            _ = objDBHelper.ExecuteScalar("[API].[ImportUserMasterMapping]", ObjParameterCol1, CommandType.StoredProcedure);
+                            _ = objDBHelper.ExecuteScalar("[API].[ImportUserMasterMapping]", mappingParamCol, CommandType.StoredProcedure);
                         });
                     }
 
@@ -140,7 +140,7 @@ namespace SubdomainPlatform.Services.User
 
                 var objDBHelper = new DataHelper.MSSqlDBHelper(_configuration);
                 
-                var result = await Task.Run(() => 
+                return await Task.Run(() => 
                 {
                     try
                     {
@@ -164,8 +164,6 @@ namespace SubdomainPlatform.Services.User
                         return $"Error: {ex.Message}";
                     }
                 });
-                
-                return result;
             }
             catch (Exception ex)
             {
@@ -224,7 +222,7 @@ namespace SubdomainPlatform.Services.User
             }
         }
 
-        #region New Interface Implementations
+        #region Interface Implementations
 
         public async Task<bool> ValidateEmailAsync(string email)
         {
