@@ -29,7 +29,7 @@ namespace SubdomainPlatform.Controllers.User
 {
     public partial class SubdomainFormController : Base.BaseController
     {
-        #region Add
+        #region GetDomainNameByStepId
 
         /// <summary>
         /// Gets domain name for a specific step ID from session data
