@@ -616,7 +616,7 @@ Return ONLY the JSON array with the keys 'Library', 'Course', 'LP', 'Assessment'
                             Console.WriteLine("DEBUG - Cannot save recommended names: No UserEmailID available");
                         }
 
-                                var recommendationsDict = BuildContentRecommendationsFromRecommendedNames(recommendedNames);
+                        var recommendationsDict = BuildContentRecommendationsFromRecommendedNames(recommendedNames);
 
                         if (!string.IsNullOrWhiteSpace(sessionID))
                         {
